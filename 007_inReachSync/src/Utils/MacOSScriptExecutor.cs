@@ -1,0 +1,6 @@
+namespace inReach.Sync.Utils
+{
+    public static partial class MacOSScriptExecutor
+    {
+    }
+}
