@@ -335,8 +335,8 @@ namespace AldeFen.Common.Devices.Usb
 
                 var blockData = (byte[])ProcessInputReports(() =>
                 {
-                    SendBootLoaderCommand(BootLoaderMessageCode.BOOT_CMD_READ, DefaultTimeout, payload);
-                    var response = ReadBootLoaderResponse(BootLoaderMessageCode.BOOT_CMD_READ, DefaultTimeout);
+                    SendBootLoaderCommand(BootLoaderMessageCode.BOOT_CMD_READFLASH, DefaultTimeout, payload);
+                    var response = ReadBootLoaderResponse(BootLoaderMessageCode.BOOT_CMD_READFLASH, DefaultTimeout);
                     if (response == null)
                         return null;
 
@@ -454,7 +454,7 @@ namespace AldeFen.Common.Devices.Usb
             DeviceChangedHandler eventHandler = (p, t) =>
             {
                 _log.Debug("AutoResetEvent device changed: " + t);
-                if (t == DeviceChangeType.Plugin)
+                if (t == DeviceChangeType.DeviceAdded)
                     deviceReconnect.Set();
             };
             try
@@ -619,7 +619,7 @@ namespace AldeFen.Common.Devices.Usb
         {
             var result = ProcessInputReports(() =>
                 {
-                    var response = SendBootLoaderCommand(BootLoaderMessageCode.BOOT_CMD_RMODEL, true, DefaultTimeout);
+                    var response = SendBootLoaderCommand(BootLoaderMessageCode.BOOT_CMD_IMEI, true, DefaultTimeout);
                     if (response != null && response.Data != null && response.Data.Length == 16)
                     {
                         return Encoding.ASCII.GetString(response.Data).TrimEnd('\0');
@@ -635,7 +635,7 @@ namespace AldeFen.Common.Devices.Usb
             {
                 // The product-name read expects exactly 24 bytes. EnterBootLoader and the OSX wait
                 // treat a non-null result here as proof the unit is in the bootloader.
-                var response = SendBootLoaderCommand(BootLoaderMessageCode.BOOT_CMD_RDEVID, true, DefaultTimeout);
+                var response = SendBootLoaderCommand(BootLoaderMessageCode.BOOT_CMD_PRODUCT_NAME, true, DefaultTimeout);
                 if (response != null && response.Data != null && response.Data.Length == 24)
                 {
                     return Encoding.ASCII.GetString(response.Data).TrimEnd('\0');
@@ -649,7 +649,7 @@ namespace AldeFen.Common.Devices.Usb
         {
             var result = ProcessInputReports(() =>
             {
-                var response = SendBootLoaderCommand(BootLoaderMessageCode.BOOT_CMD_RFWVER, true, DefaultTimeout);
+                var response = SendBootLoaderCommand(BootLoaderMessageCode.BOOT_CMD_FIRMWARE_VERSION, true, DefaultTimeout);
                 if (response != null && response.Data != null && response.Data.Length == 24)
                 {
                     return Encoding.ASCII.GetString(response.Data).TrimEnd('\0');
@@ -663,7 +663,7 @@ namespace AldeFen.Common.Devices.Usb
         {
             var result = ProcessInputReports(() =>
             {
-                var response = SendBootLoaderCommand(BootLoaderMessageCode.BOOT_CMD_RBTVER, true, DefaultTimeout);
+                var response = SendBootLoaderCommand(BootLoaderMessageCode.BOOT_CMD_BOOTLOADER_VERSION, true, DefaultTimeout);
                 if (response != null && response.Data != null)
                 {
                     // No length check and no NUL trimming here, unlike the other identity reads.
@@ -682,7 +682,7 @@ namespace AldeFen.Common.Devices.Usb
 
         public bool Shutdown()
         {
-            return SendBootLoaderCommand(BootLoaderMessageCode.BOOT_CMD_POWERDOWN, true, DefaultTimeout) != null;
+            return SendBootLoaderCommand(BootLoaderMessageCode.BOOT_CMD_SHUTDOWN, true, DefaultTimeout) != null;
         }
 
 
@@ -698,7 +698,7 @@ namespace AldeFen.Common.Devices.Usb
             return (bool)ProcessInputReports(() =>
                 {
                     // Ensure there's no pending pings... if so, we'll respond with an NAK_PING, just in case we got a response.
-                    if (ReadBootLoaderResponse(BootLoaderMessageCode.ACK_PING, DefaultTimeout) != null)
+                    if (ReadBootLoaderResponse(BootLoaderMessageCode.BOOT_CMD_PING, DefaultTimeout) != null)
                     {
                         // If we're here, it's because our caller didn't check the previous result and performed the
                         // ping again. Wasn't sure before this, but at this point, we're pretty certain the device
@@ -708,13 +708,13 @@ namespace AldeFen.Common.Devices.Usb
                         var i = 0;
 
                         // Send the NAK.
-                        SendBootLoaderCommand(BootLoaderMessageCode.ACK_PING, DefaultTimeout);
+                        SendBootLoaderCommand(BootLoaderMessageCode.BOOT_CMD_PING, DefaultTimeout);
 
                         // Toggling input reports off and on appears to discard reports that are
                         // already queued before the quiet period is checked.
                         Device.EnableInputReports = false;
                         Device.EnableInputReports = true;
-                        while (ReadBootLoaderResponse(BootLoaderMessageCode.ACK_PING, DefaultTimeout) != null)
+                        while (ReadBootLoaderResponse(BootLoaderMessageCode.BOOT_CMD_PING, DefaultTimeout) != null)
                         {
                             if (i++ > 5)
                             {
@@ -738,7 +738,7 @@ namespace AldeFen.Common.Devices.Usb
         {
             return (BlockCount)ProcessInputReports(() =>
                 {
-                    var response = SendBootLoaderCommand(BootLoaderMessageCode.BOOT_CMD_BCNT, true, DefaultTimeout);
+                    var response = SendBootLoaderCommand(BootLoaderMessageCode.BOOT_CMD_BLOCK_COUNT, true, DefaultTimeout);
                     if (response != null && response.Data != null && response.Data.Length == 8)
                     {
                         var totalBlocks = (int)GetValue32(response.Data, 0);
@@ -833,7 +833,7 @@ namespace AldeFen.Common.Devices.Usb
 
                                 // Send command to prepare bootloader to receive
                                 var bytes = new byte[blockSize + 12];
-                                SendBootLoaderCommand(BootLoaderMessageCode.BOOT_CMD_RPAGE, timeoutMS);
+                                SendBootLoaderCommand(BootLoaderMessageCode.BOOT_CMD_WRITE, timeoutMS);
 
                                 // Get package that will be "written"...
                                 var copySize = Math.Min(blockSize, block.Data.Length - low);
@@ -900,7 +900,7 @@ namespace AldeFen.Common.Devices.Usb
                         }
                     }
                     // Sent after the last chunk without waiting for a reply.
-                    SendBootLoaderCommand(BootLoaderMessageCode.BOOT_CMD_DONE, timeoutMS);
+                    SendBootLoaderCommand(BootLoaderMessageCode.BOOT_CMD_EOF, timeoutMS);
                     return true;
                 });
         }
@@ -1191,7 +1191,7 @@ namespace AldeFen.Common.Devices.Usb
                     Array.Copy(data, offset, packet, 3, copySize);
                 }
                 Device.WriteOutputReport(packet, millisecondsTimeout);
-                offset += packetSize;
+                offset += (int)packetSize;
             } while (offset < size);
         }
 

@@ -1,5 +1,6 @@
 using static Common.Devices.Sync.inReachSE;
 using AldeFen.Common.Devices.Usb.Interfaces;
+using MsgCodes = AldeFen.Common.Devices.Usb.Interfaces.MsgCodes;
 using log4net;
 using System;
 using System.Collections.Generic;
@@ -665,7 +666,7 @@ namespace AldeFen.Common.Devices.Usb
         {
             // IDLE and Unknown return without restarting; every other mode triggers Restart.
             MsgCodes.AppMode mode = _aldefenUsb.GetAppMode();
-            if (mode == MsgCodes.AppMode.IDLE || mode == MsgCodes.AppMode.Unknown)
+            if (mode == MsgCodes.AppMode.App || mode == MsgCodes.AppMode.Unknown)
             {
                 return;
             }

@@ -1,5 +1,6 @@
 using System;
 using AldeFen.Common.Devices.Usb.Interfaces;
+using MsgCodes = AldeFen.Common.Devices.Usb.Interfaces.MsgCodes;
 using System.Text;
 
 namespace AldeFen.Common.Devices.Usb

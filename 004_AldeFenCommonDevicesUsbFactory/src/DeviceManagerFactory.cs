@@ -7,7 +7,7 @@ namespace AldeFen.Common.Devices.Usb.Factory {
         public static AldeFen.Common.Devices.Usb.Interfaces.IDeviceManager GetManager() {
             //Dynamically determine OS and return appropriate manager
             if (Path.DirectorySeparatorChar == '\\')
-                return GetManager(Platform.WIN);
+                return GetManager(Platform.WINDOWS);
 
             // Defaults to OSX as environment is unix based
             return GetManager(Platform.OSX);
@@ -15,7 +15,7 @@ namespace AldeFen.Common.Devices.Usb.Factory {
 
         public static Interfaces.IDeviceManager GetManager(Platform platform) {
             switch (platform) {
-                case Platform.WIN: 
+                case Platform.WINDOWS: 
                     // The Windows manager gets the platform value plus its own Windows
                     // change-event source and connected-device list.
                     return new DeviceManager(platform,

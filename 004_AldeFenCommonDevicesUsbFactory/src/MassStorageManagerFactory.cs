@@ -10,7 +10,7 @@ namespace AldeFen.Common.Devices.Usb.Factory {
             // A backslash directory separator is taken to mean Windows; any other separator is
             // treated as macOS.
             if (Path.DirectorySeparatorChar == '\\')
-                return GetManager(Platform.WIN);
+                return GetManager(Platform.WINDOWS);
 
             // Defaults to OSX as environment is unix based
             return GetManager(Platform.OSX);
@@ -18,7 +18,7 @@ namespace AldeFen.Common.Devices.Usb.Factory {
 
         public static IMassStorageManager GetManager(Platform platform) {
             switch (platform) {
-                case Platform.WIN:
+                case Platform.WINDOWS:
                     return new MassStorageManager();
                 case Platform.OSX:
                     // The macOS path always throws, so every non-Windows caller gets

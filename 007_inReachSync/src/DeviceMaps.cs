@@ -1,4 +1,4 @@
-using Common.Devices.Sync.inReachSE;
+using static Common.Devices.Sync.inReachSE;
 using AldeFen.Common.Devices.Usb.Factory;
 using AldeFen.Common.Devices.Usb.Interfaces;
 using ICSharpCode.SharpZipLib.Zip;
@@ -289,7 +289,7 @@ namespace inReach.Sync
 						// Hunt maps were removed for a user without hunt, update the device record.
 						var msgQueue = new Queue<string>();
 						msgQueue.Enqueue("i,1624," + "1");
-						var table = _device.GetTable(TableNames.Messaging);
+						var table = _device.GetTable(TableNames.Settings);
 						_device.BatchTableWrite(table, msgQueue);
 					}
 					_log.Info("Mass storage Leave;");
@@ -379,7 +379,7 @@ namespace inReach.Sync
 
 		public void DeviceRemovedEvent(SyncStatus status, string message = null, object data = null)
 		{
-			if (status == SyncStatus.Unplugged)
+			if (status == SyncStatus.NotConnected)
 			{
 				// Clearing MassStorageMode makes SyncMaps throw the unplugged error instead of
 				// trying to eject.

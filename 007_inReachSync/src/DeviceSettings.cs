@@ -1,4 +1,4 @@
-using Common.Devices.Sync.inReachSE;
+using static Common.Devices.Sync.inReachSE;
 using LumenWorks.Framework.IO.Csv;
 using SyncRestClient.Models;
 using System;

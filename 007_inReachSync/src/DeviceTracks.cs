@@ -1,4 +1,4 @@
-using Common.Devices.Sync.inReachSE;
+using static Common.Devices.Sync.inReachSE;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -46,7 +46,7 @@ namespace inReach.Sync
 
         public bool AreSupported()
         {
-            return Device.TableIsSupported(TableNames.Tracks, SMALLEST_SUPPORTED_TRACK_VERSION, LARGEST_SUPPORTED_TRACK_VERSION);
+            return Device.TableIsSupported(TableNames.TrackBlocks, SMALLEST_SUPPORTED_TRACK_VERSION, LARGEST_SUPPORTED_TRACK_VERSION);
         }
 
 
@@ -61,7 +61,7 @@ namespace inReach.Sync
 
         private List<string> GetTrackBlocks()
         {
-            TableInfo tracksTable = Device.GetTable(TableNames.Tracks);
+            TableInfo tracksTable = Device.GetTable(TableNames.TrackBlocks);
 
             SyncDevice.ValidateTableVersion(tracksTable, SMALLEST_SUPPORTED_TRACK_VERSION, LARGEST_SUPPORTED_TRACK_VERSION);
 
@@ -82,7 +82,7 @@ namespace inReach.Sync
 
         internal void ValidateVersion()
         {
-            TableInfo tracksTable = Device.GetTable(TableNames.Tracks);
+            TableInfo tracksTable = Device.GetTable(TableNames.TrackBlocks);
 
             SyncDevice.ValidateTableVersion(tracksTable, SMALLEST_SUPPORTED_TRACK_VERSION, LARGEST_SUPPORTED_TRACK_VERSION);
         }
@@ -99,7 +99,7 @@ namespace inReach.Sync
             // id.
             if (TrackBlocks.Count == 0) { return; }
 
-            TableInfo tracksTable = Device.GetTable(TableNames.Tracks);
+            TableInfo tracksTable = Device.GetTable(TableNames.TrackBlocks);
             SyncDevice.ValidateTableVersion(tracksTable, SMALLEST_SUPPORTED_TRACK_VERSION, LARGEST_SUPPORTED_TRACK_VERSION);
             System.Text.StringBuilder rm = new System.Text.StringBuilder();
             rm.Append("d,");
@@ -114,7 +114,7 @@ namespace inReach.Sync
 
         internal void Write(string trackBlocks)
         {
-            TableInfo tracksTable = Device.GetTable(TableNames.Tracks);
+            TableInfo tracksTable = Device.GetTable(TableNames.TrackBlocks);
             SyncDevice.ValidateTableVersion(tracksTable, SMALLEST_SUPPORTED_TRACK_VERSION, LARGEST_SUPPORTED_TRACK_VERSION);
 
             // Blocks are separated by "\r\n"; empty entries are dropped so a trailing separator

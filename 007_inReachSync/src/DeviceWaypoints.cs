@@ -1,4 +1,4 @@
-using Common.Devices.Sync.inReachSE;
+using static Common.Devices.Sync.inReachSE;
 using LumenWorks.Framework.IO.Csv;
 using SyncRestClient.Models;
 using System;
@@ -193,7 +193,7 @@ namespace inReach.Sync
 
         private static bool NeedsSync(Waypoint waypointFromDevice)
         {
-            return waypointFromDevice.HiddenOnDevice || waypointFromDevice.SyncStatus != SyncStatusEnum.None;
+            return waypointFromDevice.HiddenOnDevice || waypointFromDevice.SyncStatus != SyncStatusEnum.Synchronized;
         }
 
         public Waypoint[] Waypoints

@@ -149,7 +149,7 @@ namespace inReach.Sync
 		{
 			try
 			{
-				var trackingTable = GetTable(TableNames.Setting);
+				var trackingTable = GetTable(TableNames.Settings);
 				using(var strRdr = new StringReader(ReadTable(trackingTable)))
 				{
 					using(CsvReader row = new CsvReader(strRdr, false))
@@ -254,7 +254,7 @@ namespace inReach.Sync
 		{
 			try
 			{
-				var contactsTable = GetTable(TableNames.Contact);
+				var contactsTable = GetTable(TableNames.Contacts);
 				var syncDataTable = GetTable(TableNames.SyncData);
 				var commands = new Queue<string>();
 				var qAddresses = new Queue<string>();
@@ -393,7 +393,7 @@ namespace inReach.Sync
 		{
 			try
 			{
-				var settingTable = GetTable(TableNames.Setting);
+				var settingTable = GetTable(TableNames.Settings);
 				Queue<String> qCommands = new Queue<string>();
 				qCommands.Enqueue(string.Format("i,{0},{1}", 73, GetUnixTime(DateTime.UtcNow)));
 				BatchTableWrite(settingTable, qCommands);
@@ -409,7 +409,7 @@ namespace inReach.Sync
 		{
 			try
 			{
-				var settingTable = GetTable(TableNames.Setting);
+				var settingTable = GetTable(TableNames.Settings);
 				Queue<String> qCommands = new Queue<string>();
 				qCommands.Enqueue(string.Format("i,{0},{1}", 89, GetUnixTime(lastModified)));
 				BatchTableWrite(settingTable, qCommands);
@@ -425,7 +425,7 @@ namespace inReach.Sync
 		{
 			try
 			{
-				var settingTable = GetTable(TableNames.Setting);
+				var settingTable = GetTable(TableNames.Settings);
 				Queue<String> qCommands = new Queue<string>();
 				qCommands.Enqueue(string.Format("i,{0},{1}", 97, GetUnixTime(lastModified)));
 				BatchTableWrite(settingTable, qCommands);
@@ -512,13 +512,13 @@ namespace inReach.Sync
 						if(!String.IsNullOrEmpty(error))
 						{
 							succeeded = false;
-							command.StatusCode = DeviceCommandStatusCode.ClientAbort;
+							command.StatusCode = DeviceCommandStatusCode.Cancelled;
 							command.ErrorMsg = error;
 							_log.Error("Failed to write Device Command, TransactionID: " + command.TransactionId);
 							throw new Exception("Error writing device command");
 						}
 					}                  
-					command.StatusCode = DeviceCommandStatusCode.Success;
+					command.StatusCode = DeviceCommandStatusCode.Completed;
 				}
 				catch(Exception e)
 				{
@@ -740,7 +740,7 @@ namespace inReach.Sync
 
 		public string GetEventLog()
 		{
-			var eventLogTable = GetTable(TableNames.EventLogIridium);
+			var eventLogTable = GetTable(TableNames.EventLog);
 			return Locker(() => _devMgr.ReadTable(eventLogTable));
 		}
 

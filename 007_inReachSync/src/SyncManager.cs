@@ -1,9 +1,10 @@
 using Common.Devices.Sync;
-using Common.Devices.Sync.inReachSE;
+using static Common.Devices.Sync.inReachSE;
 using AldeFen.Common.Attributes;
 using AldeFen.Common.Devices.Usb;
 using AldeFen.Common.Devices.Usb.Factory;
 using AldeFen.Common.Devices.Usb.Interfaces;
+using MsgCodes = AldeFen.Common.Devices.Usb.Interfaces.MsgCodes;
 using log4net;
 using log4net.Appender;
 using log4net.Repository.Hierarchy;
@@ -203,7 +204,7 @@ namespace inReach.Sync
 							{
 								if (string.IsNullOrWhiteSpace(this.Environment))
 								{
-									result = EnumValues.GetStringValue(AccountApiServer.production, null);
+									result = EnumValues.GetStringValue(AccountApiServer.Production, null);
 								}
 								else
 								{
@@ -212,22 +213,22 @@ namespace inReach.Sync
 							}
 							else
 							{
-								result = EnumValues.GetStringValue(AccountApiServer.stage, null);
+								result = EnumValues.GetStringValue(AccountApiServer.Stage, null);
 							}
 						}
 						else
 						{
-							result = EnumValues.GetStringValue(AccountApiServer.test, null);
+							result = EnumValues.GetStringValue(AccountApiServer.Test, null);
 						}
 					}
 					else
 					{
-						result = EnumValues.GetStringValue(AccountApiServer.dev, null);
+						result = EnumValues.GetStringValue(AccountApiServer.Developer, null);
 					}
 				}
 				else
 				{
-					result = EnumValues.GetStringValue(AccountApiServer.local, null);
+					result = EnumValues.GetStringValue(AccountApiServer.LocalHost, null);
 				}
 				return result;
 			}
@@ -417,7 +418,7 @@ namespace inReach.Sync
 			}
 			// Clear per-device state so the next device re-reads its settings, sync info, color
 			// and incoming IMEI. _imei and _deviceVersionInfo are left as they are.
-			if (status == SyncStatus.Disconnected)
+			if (status == SyncStatus.NotConnected)
 			{
 				SyncManager._log.Info("Device disconnected, resetting sync manager data");
 				object connectedLock = this._connectedLock;
@@ -720,8 +721,8 @@ namespace inReach.Sync
 			{
 				throw new ServerError(new AuthFailureModel
 				{
-					ReasonCode = AuthFailureModel.ReasonCodeEnum.RequiredProductCode,
-					ActionCode = AuthFailureModel.ActionCodeEnum.Unauthorized
+					ReasonCode = AuthFailureModel.ReasonCodeEnum.ProvisionedUserNeedsCreds,
+					ActionCode = AuthFailureModel.ActionCodeEnum.ShowLogin
 				}, this.AccountApiUrl);
 			}
 		}
@@ -957,7 +958,7 @@ namespace inReach.Sync
 		private string GetPlatformName()
 		{
 			string result;
-			if (this._platform == Platform.Windows)
+			if (this._platform == Platform.WINDOWS)
 			{
 				result = "Windows";
 			}
@@ -965,7 +966,7 @@ namespace inReach.Sync
 			{
 				// Only Windows and Mac are supported. The ArgumentException is caught and logged
 				// by the CheckForAppUpdate worker.
-				if (this._platform != Platform.Mac)
+				if (this._platform != Platform.OSX)
 				{
 					throw new ArgumentException("Unsupported operation system.");
 				}
@@ -1170,7 +1171,7 @@ namespace inReach.Sync
 							// The true flag is used when there is no version info, when the device
 							// may be bricked and is not in boot mode, or when the device is OneX.
 							// All others use false.
-							if (this._deviceVersionInfo == null || (this._devicePossiblyBricked && appMode != MsgCodes.AppMode.BootMode) || productType == ProductType.OneX)
+							if (this._deviceVersionInfo == null || (this._devicePossiblyBricked && appMode != MsgCodes.AppMode.BlueLoader) || productType == ProductType.OneX)
 							{
 								installed = this._syncDevice.InstallFirmware(firmware, true);
 								if (productType == ProductType.OneX)
@@ -1552,7 +1553,7 @@ namespace inReach.Sync
 							// An unassigned device is not an error. Steps needing an assigned
 							// device are skipped at run time, and the steps after the point where
 							// the call threw are not added.
-							if (((SyncErrorModel)serverError.Error).Code == SyncErrorCode.DeviceMustBeRegisteredToREST)
+							if (((SyncErrorModel)serverError.Error).Code == SyncErrorCode.UnassignedDeviceError)
 							{
 								this.UnassignedDevice = true;
 							}
@@ -1720,7 +1721,7 @@ namespace inReach.Sync
 				{
 					Tracks tracks = new Tracks();
 					tracks.imei = imei;
-					tracks.tableVersion = (int)this._syncDevice.GetTable(TableNames.Tracks).Version;
+					tracks.tableVersion = (int)this._syncDevice.GetTable(TableNames.TrackBlocks).Version;
 					tracks.trackBlocks = highDetailTracksToSync.ToArray();
 					rest.InsertTracks(tracks);
 				}
@@ -1807,7 +1808,7 @@ namespace inReach.Sync
 			try
 			{
 				// The table version sent is the one from the Tracks table.
-				Route[] updatedRoutes = rest.UpdateRoutes(imei, (int)this._syncDevice.GetTable(TableNames.Tracks).Version, routes.Routes.ToArray());
+				Route[] updatedRoutes = rest.UpdateRoutes(imei, (int)this._syncDevice.GetTable(TableNames.TrackBlocks).Version, routes.Routes.ToArray());
 				routes.Write(updatedRoutes);
 			}
 			catch (RestHttpClient.ResourceNotFoundException ex)

@@ -16,7 +16,7 @@ namespace inReach.Sync
 
         public SyncWeb()
         {
-            _server = EnumValues.GetStringValue(AccountApiServer.ProductionServer, null);
+            _server = EnumValues.GetStringValue(AccountApiServer.Production, null);
         }
 
         public SyncWeb(string server)

@@ -56,7 +56,7 @@ namespace inReach.Sync.Core
                     return result;
                 }
 
-                if (platform == Platform.Windows || platform == Platform.Mac)
+                if (platform == Platform.WINDOWS || platform == Platform.OSX)
                 {
                     try
                     {
@@ -100,7 +100,7 @@ namespace inReach.Sync.Core
             try
             {
                 string entropy = "";
-                if (platform == Platform.Windows || platform == Platform.Mac)
+                if (platform == Platform.WINDOWS || platform == Platform.OSX)
                 {
                     SyncDeskSettings.Default.UserName = creds.Username;
                     SyncDeskSettings.Default.UserPassword = convertPass(creds.Password, out entropy);

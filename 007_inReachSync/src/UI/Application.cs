@@ -536,7 +536,7 @@ namespace inReach.Sync.UI
 
                     // This one reason and action pair shows the login without forcing it and sets
                     // no status message, because errMessage becomes null.
-                    if (err.ReasonCode == AuthFailureModel.ReasonCodeEnum.NUMBER_7 && err.ActionCode == AuthFailureModel.ActionCodeEnum.NUMBER_1)
+                    if (err.ReasonCode == AuthFailureModel.ReasonCodeEnum.ProvisionedUserNeedsCreds && err.ActionCode == AuthFailureModel.ActionCodeEnum.ShowLogin)
                     {
                         forceLoginApper = false;
                         errMessage = null;
@@ -557,7 +557,7 @@ namespace inReach.Sync.UI
                     SyncErrorModel err = e.Error as SyncErrorModel;
                     switch (err.Code)
                     {
-                        case SyncErrorCode.NotAuthorized:
+                        case SyncErrorCode.AuthenticationError:
                             if (NeedCredentials())
                             {
                                 errMessage = RESOURCES_SYNCAPP.SYNCAPP_LOGIN_REQUIRED + "\n" + RESOURCES_SYNCAPP.SYNCAPP_TO_CONTINUE_SYNCING_LOGIN;
@@ -568,7 +568,7 @@ namespace inReach.Sync.UI
                             }
                             ShowLogin(true);
                             break;
-                        case SyncErrorCode.DeviceNotRegistered:
+                        case SyncErrorCode.UnassignedDeviceError:
                             ShowUnassignedDevice();
                             errMessage = RESOURCES_SYNCAPP.SYNCAPP_ERROR_BOX_CAPTION + "\n" + err.Message;
                             break;
@@ -706,11 +706,11 @@ namespace inReach.Sync.UI
             _appVersion = VersionInfo.AssemblyDescription;
             if (PlatformDetection.IsWindows)
             {
-                _platform = Platform.Windows;
+                _platform = Platform.WINDOWS;
             }
             if (PlatformDetection.IsMac)
             {
-                _platform = Platform.Mac;
+                _platform = Platform.OSX;
             }
         }
 

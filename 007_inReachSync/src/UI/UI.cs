@@ -1,6 +1,5 @@
 using SyncRestClient;
 using inReach.Sync.Resources;
-using Common.Devices.Sync.Poller;
 using log4net;
 
 namespace inReach.Sync.UI

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Newtonsoft.Json;
-using AldeFen.Common.Converters;
 
 namespace SyncRestClient.Models
 {

@@ -23,6 +23,7 @@ namespace AldeFen.Common.Devices.Usb.Interfaces.MsgCodes
         BOOT_CMD_TASK_COMPLETE        = 192,
         BOOT_CMD_BLOCK_ERASED         = 235,
         BOOT_CMD_BLOCK_COUNT          = 188,
-        BOOT_CMD_READFLASH            = 117
+        BOOT_CMD_READFLASH            = 117,
+        ACK                           = 6
     }
 }

@@ -1,0 +1,17 @@
+// Stand-in for the maker's Windows USB layer (not available here): ejecting the device's drive.
+using System.IO;
+using AldeFen.Common.Devices.Usb.Interfaces;
+
+namespace AldeFen.Common.Devices.Usb.Windows.MassStorage
+{
+    public class MassStorageManager : IMassStorageManager
+    {
+        public void Init()
+        {
+        }
+
+        public void Eject(DriveInfo drive)
+        {
+        }
+    }
+}

@@ -1,0 +1,54 @@
+using System.Globalization;
+using System.IO;
+using System.Threading;
+using AldeFen.Common.Attributes;
+using Common.Devices.Sync;
+using LumenWorks.Framework.IO.Csv;
+using SyncRestClient;
+using Xunit;
+
+namespace SyncDesk.Tests
+{
+    public class RulesTests
+    {
+        [Fact]
+        public void SyncErrorMessageComesFromTheResourceText()
+        {
+            Thread.CurrentThread.CurrentUICulture = new CultureInfo("en-US");
+            var error = new SyncErrorModel(SyncErrorCode.UnassignedDeviceError, "x");
+
+            Assert.Equal(inReach.Sync.Resources.RESOURCES_SYNCAPP.SYNCAPP_IMEI_NOT_ASSIGNED, error.Message);
+            Assert.False(string.IsNullOrEmpty(error.Message));
+            Assert.Equal("inReach Address", AddressType.inReach.GetStringValue());
+            Assert.Equal("http://localhost:53540", AccountApiServer.LocalHost.GetStringValue());
+        }
+
+        [Fact]
+        public void CsvReaderReadsTheDevicesQuoting()
+        {
+            var reader = new CsvReader(new StringReader("1,\"a \"\"b\"\", c\",x\r\n2,y\r\n"), false);
+            reader.MissingFieldAction = MissingFieldAction.ReplaceByEmpty;
+
+            Assert.True(reader.ReadNextRecord());
+            Assert.Equal(3, reader.FieldCount);
+            Assert.Equal("a \"b\", c", reader[1]);
+            Assert.True(reader.ReadNextRecord());
+            Assert.Equal("y", reader[1]);
+            Assert.Equal("", reader[2]);
+            Assert.False(reader.ReadNextRecord());
+        }
+
+        [Fact]
+        public void PresetLineDropsRecipientsFromTheEndToFit()
+        {
+            var recipients = string.Join(",", System.Linq.Enumerable.Select(System.Linq.Enumerable.Range(0, 200), i => "person" + i + "@example.com"));
+
+            var line = Commands.GetPresetWriteString(2, recipients, "On \"my\" way");
+
+            Assert.True(System.Text.Encoding.UTF8.GetByteCount(line) + 6 <= inReachSE.MAX_SCRIPT_LENGTH);
+            Assert.StartsWith("i,3,2,\"person0@example.com,person1@example.com,", line);
+            Assert.EndsWith("|On \"\"my\"\" way\"\r\n", line);
+            Assert.DoesNotContain("person199@", line);
+        }
+    }
+}
