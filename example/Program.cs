@@ -1,0 +1,81 @@
+using System;
+using System.Configuration;
+using System.Linq;
+using System.Threading;
+using AldeFen.Common.Devices.Usb;
+using inReach.Sync;
+
+namespace SyncExample
+{
+    /// <summary>
+    /// Runs one sync the way the apps do through SyncManager, printing every status and error.
+    /// Usage: SyncExample.exe USERNAME PASSWORD [imei=IMEI] [color=Green|Blue] [reinstall=yes|no]
+    /// [environment=local] [wait=SECONDS]
+    /// </summary>
+    public class Program
+    {
+        public static int Main(string[] args)
+        {
+            log4net.Config.XmlConfigurator.Configure();
+            var options = args.Skip(2).Select(a => a.Split(new[] { '=' }, 2)).Where(a => a.Length == 2).ToDictionary(a => a[0], a => a[1]);
+            Func<string, string, string> option = (name, fallback) => options.ContainsKey(name) ? options[name] : fallback;
+
+            var finished = new ManualResetEvent(false);
+            var failed = false;
+            var manager = new SyncManager(new SyncManager.Config
+            {
+                Platform = Platform.WINDOWS,
+                OsVersion = Environment.OSVersion.ToString(),
+                AppVersion = typeof(Program).Assembly.GetName().Version.ToString(),
+                Environment = option("environment", ConfigurationManager.AppSettings["SyncEnvironment"])
+            });
+            manager.Username = args.Length > 0 ? args[0] : null;
+            manager.Password = args.Length > 1 ? args[1] : null;
+
+            manager.SyncError += ex =>
+            {
+                Console.WriteLine("ERROR " + ex.GetType().Name + ": " + ex.Message);
+                failed = true;
+                finished.Set();
+            };
+            manager.SyncStatusChanged += (status, message, data) =>
+            {
+                Console.WriteLine("STATUS " + status + (message != null ? " " + message : "") + (data != null ? " [" + data + "]" : ""));
+                switch (status)
+                {
+                    case SyncStatus.NeedIMEI:
+                        manager.IncomingIMEI = option("imei", string.Empty);
+                        ThreadPool.QueueUserWorkItem(x => manager.ConnectDevice(null, null));
+                        break;
+                    case SyncStatus.NeedColor:
+                        manager.DeviceType = (DeviceColor)Enum.Parse(typeof(DeviceColor), option("color", "None"));
+                        ThreadPool.QueueUserWorkItem(x => manager.ConnectDevice(null, null));
+                        break;
+                    case SyncStatus.PossibleBrickedDevice:
+                        if (option("reinstall", "no") == "yes")
+                            ThreadPool.QueueUserWorkItem(x => manager.GetAndInstallFirmwareForBrickedDevice());
+                        else
+                            finished.Set();
+                        break;
+                    case SyncStatus.Complete:
+                        // "No updates found" comes before the steps run; the run ends with a bare Complete.
+                        if (message == null)
+                            finished.Set();
+                        break;
+                }
+            };
+
+            manager.CheckForAppUpdate();
+            manager.ConnectDevice(null, null);
+            if (!finished.WaitOne(TimeSpan.FromSeconds(int.Parse(option("wait", "600")))))
+            {
+                Console.WriteLine("TIMEOUT connected=" + manager.Connected);
+                failed = true;
+            }
+            if (manager.UnassignedDevice)
+                Console.WriteLine("UNASSIGNED device");
+            manager.Dispose();
+            return failed ? 1 : 0;
+        }
+    }
+}
