@@ -10,12 +10,12 @@ namespace OsxInstallLocalizer
     {
         /// <summary>
         /// Relative paths resolve against the working directory, so the tool must run from its
-        /// build output folder three levels below the solution.
+        /// build output folder four levels below the solution.
         /// </summary>
-        private const string DEST_RESOURCE_PATH = "../../../SyncDesk.MacNib/Installer/resources";
+        private const string DEST_RESOURCE_PATH = "../../../../006_SyncDeskMacNib/Installer/resources";
 
-        private const string SOURCE_LICENSE_FILE_PREFIX = "../../../inReach.Sync.Resources/Installer/license.";
-        private const string DEFAULT_SOURCE_LICENSE_PATH = "../../../inReach.Sync.Resources/Installer/license.en-US.rtf";
+        private const string SOURCE_LICENSE_FILE_PREFIX = "../../../../008_inReachSyncResources/Installer/license.";
+        private const string DEFAULT_SOURCE_LICENSE_PATH = "../../../../008_inReachSyncResources/Installer/license.en-US.rtf";
         public static void Run()
         {
             // Get all supported languages and the fallback langauges.
