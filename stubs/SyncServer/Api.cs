@@ -23,9 +23,10 @@ namespace SyncServer
             Account account;
             Device device;
 
-            if (request.HttpMethod == "GET" && path.StartsWith("/files/") && File.Exists(FilePath(Uri.UnescapeDataString(path.Substring(7)))))
+            string file = path.StartsWith("/files/") ? FilePath(Uri.UnescapeDataString(path.Substring(7))) : null;
+            if (request.HttpMethod == "GET" && file != null && File.Exists(file))
             {
-                return File.ReadAllBytes(FilePath(Uri.UnescapeDataString(path.Substring(7))));
+                return File.ReadAllBytes(file);
             }
 
             switch (request.HttpMethod + " " + path)
