@@ -1,4 +1,4 @@
-// Stand-in for the maker's Windows USB layer (not available here): ejecting the device's drive.
+// Stand-in for the maker's Windows USB layer (not available here): ejecting the device's drive, which unmounts it and sends the simulated messenger back to app mode.
 using System.IO;
 using AldeFen.Common.Devices.Usb.Interfaces;
 
@@ -12,6 +12,7 @@ namespace AldeFen.Common.Devices.Usb.Windows.MassStorage
 
         public void Eject(DriveInfo drive)
         {
+            SimulatedDevice.Eject(drive.Name);
         }
     }
 }
