@@ -4,6 +4,8 @@ using System.Linq;
 using System.Threading;
 using AldeFen.Common.Devices.Usb;
 using inReach.Sync;
+using Newtonsoft.Json;
+using SyncRestClient;
 
 namespace SyncExample
 {
@@ -34,7 +36,8 @@ namespace SyncExample
 
             manager.SyncError += ex =>
             {
-                Console.WriteLine("ERROR " + ex.GetType().Name + ": " + ex.Message);
+                var serverError = ex as ServerError;
+                Console.WriteLine("ERROR " + ex.GetType().Name + ": " + (serverError == null ? ex.Message : serverError.Error.GetType().Name + " " + JsonConvert.SerializeObject(serverError.Error)));
                 failed = true;
                 finished.Set();
             };
