@@ -47,11 +47,17 @@ namespace SyncExample
                 switch (status)
                 {
                     case SyncStatus.NeedIMEI:
-                        manager.IncomingIMEI = option("imei", string.Empty);
-                        ThreadPool.QueueUserWorkItem(x => manager.ConnectDevice(null, null));
-                        break;
                     case SyncStatus.NeedColor:
-                        manager.DeviceType = (DeviceColor)Enum.Parse(typeof(DeviceColor), option("color", "None"));
+                        // Without an answer the user has cancelled the question.
+                        if (option(status == SyncStatus.NeedIMEI ? "imei" : "color", null) == null)
+                        {
+                            finished.Set();
+                            break;
+                        }
+                        if (status == SyncStatus.NeedIMEI)
+                            manager.IncomingIMEI = option("imei", null);
+                        else
+                            manager.DeviceType = (DeviceColor)Enum.Parse(typeof(DeviceColor), option("color", null));
                         ThreadPool.QueueUserWorkItem(x => manager.ConnectDevice(null, null));
                         break;
                     case SyncStatus.PossibleBrickedDevice:

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -51,7 +52,7 @@ namespace SyncDesk.Tests
                 RedirectStandardOutput = true,
                 RedirectStandardError = true
             });
-            _server.OutputDataReceived += (s, e) => { };
+            _server.OutputDataReceived += (s, e) => { lock (Requests) Requests.Add(e.Data); };
             _server.ErrorDataReceived += (s, e) => _errors.AppendLine(e.Data);
             _server.BeginOutputReadLine();
             _server.BeginErrorReadLine();
@@ -66,6 +67,11 @@ namespace SyncDesk.Tests
         }
 
         public string StatePath { get; private set; }
+
+        /// <summary>
+        /// The requests the stand-in has answered, one line each ("POST /V1/Sync/Reset?imei=... -> 200").
+        /// </summary>
+        public readonly List<string> Requests = new List<string>();
 
         public JObject State
         {
