@@ -197,6 +197,8 @@ namespace SyncDesk.Tests
             {
                 Attach(d => d["Tables"].First(t => (string)t["Name"] == "Settings")["Rows"].Last.AddAfterSelf("50,5,1"));
                 Sync("walker@example.com", "pw1", (s, m) => s == SyncStatus.Complete && m == null);
+                // The event log is posted after Complete; disposing waits for the run to end.
+                Manager.Dispose();
             }
         }
 
