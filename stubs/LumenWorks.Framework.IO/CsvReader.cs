@@ -11,21 +11,18 @@ namespace LumenWorks.Framework.IO.Csv
     public enum MissingFieldAction
     {
         ParseError = 0,
-        ReplaceByEmpty = 1,
-        ReplaceByNull = 2
+        ReplaceByEmpty = 1
     }
 
     public class CsvReader : IDisposable
     {
         private readonly CsvParser _parser;
-        private readonly bool _hasHeaders;
         private string[] _record;
         private int _fieldCount = -1;
 
         public CsvReader(TextReader reader, bool hasHeaders)
         {
-            _hasHeaders = hasHeaders;
-            _parser = new CsvParser(reader, new CsvConfiguration(CultureInfo.InvariantCulture) { HasHeaderRecord = hasHeaders, BadDataFound = null });
+            _parser = new CsvParser(reader, new CsvConfiguration(CultureInfo.InvariantCulture) { BadDataFound = null });
         }
 
         public MissingFieldAction MissingFieldAction { get; set; }
@@ -48,11 +45,7 @@ namespace LumenWorks.Framework.IO.Csv
             _record = _parser.Record;
 
             if (_fieldCount < 0)
-            {
                 _fieldCount = _record.Length;
-                if (_hasHeaders)
-                    return ReadNextRecord();
-            }
             if (_record.Length > _fieldCount)
                 throw new IOException("The CSV record at row " + _parser.Row + " has more fields than the first.");
             return true;
@@ -66,15 +59,9 @@ namespace LumenWorks.Framework.IO.Csv
                     throw new ArgumentOutOfRangeException(nameof(field));
                 if (field < _record.Length)
                     return _record[field];
-                switch (MissingFieldAction)
-                {
-                    case MissingFieldAction.ReplaceByEmpty:
-                        return string.Empty;
-                    case MissingFieldAction.ReplaceByNull:
-                        return null;
-                    default:
-                        throw new IOException("The CSV record at row " + _parser.Row + " has no field " + field + ".");
-                }
+                if (MissingFieldAction == MissingFieldAction.ReplaceByEmpty)
+                    return string.Empty;
+                throw new IOException("The CSV record at row " + _parser.Row + " has no field " + field + ".");
             }
         }
 
