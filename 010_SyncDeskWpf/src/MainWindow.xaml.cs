@@ -376,7 +376,7 @@ namespace SyncDesk.Wpf
             Model.DisableSync();
 
             // We failed to even auth so show an error and return empty credentials
-            if (failInfo != null && failInfo.ActionCode == AuthFailureModel.ActionCodeEnum.Shutdown)
+            if (failInfo != null && failInfo.ActionCode == AuthFailureModel.ActionCodeEnum.Message)
             {
                 App.ShowError(failInfo.DisplayMessage);
                 return null;

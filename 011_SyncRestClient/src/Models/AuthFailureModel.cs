@@ -29,7 +29,8 @@ namespace SyncRestClient.Models
         {
             Nothing,
             ShowLogin,
-            DisableAutoSync
+            DisableAutoSync,
+            Message
         }
         public ActionCodeEnum ActionCode { get; set; }
 
