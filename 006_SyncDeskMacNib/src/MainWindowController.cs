@@ -190,17 +190,17 @@ namespace SyncDesk.Mac.Nib
 		{
 			switch (pt)
 			{
-				case ProductType.explorer_plus:
+				case ProductType.Explorer3:
 					return "inreachexplorerplus.png";
-				case ProductType.inreach:
+				case ProductType.OneX:
 					return "inreach.png";
-				case ProductType.se:
+				case ProductType.SE:
 					return "inreachse.png";
-				case ProductType.explorer:
+				case ProductType.Explorer:
 					return "inreachexplorer.png";
-				case ProductType.se_plus:
+				case ProductType.SE3:
 					return "inreachseplus.png";
-				case ProductType.mini:
+				case ProductType.Mini:
 					return "InReachMini.png";
 				default:
 					return "inreachplaceholder.png";
@@ -218,9 +218,9 @@ namespace SyncDesk.Mac.Nib
 			{
 				var report = args[1] as MapsProgressReport;
 
-				var statusUp = inReach.Sync.Resources.Localizer.Format (inReach.Sync.Resources.RESOURCES_SYNCAPP.SYNCAPP_MAIN_STATUS_MAP_OVERALL_PROGRESS_DETAIL, report.DownloadProgressReport.CompleteCount, report.DownloadProgressReport.TotalItems, inReach.Sync.Resources.Localizer.GetPercent (report.DownloadProgressReport.PercentComplete),
-					report.CopyProgressReport.CompleteCount, report.CopyProgressReport.TotalItems, inReach.Sync.Resources.Localizer.GetPercent (report.CopyProgressReport.PercentComplete));
-				var statusDown = inReach.Sync.Resources.Localizer.Format (inReach.Sync.Resources.RESOURCES_SYNCAPP.SYNCAPP_MAIN_STATUS_MAP_OVERALL_PROGRESS, inReach.Sync.Resources.Localizer.GetPercent (report.OverallPercentComplete));
+				var statusUp = inReach.Sync.Resources.Localizer.Format (inReach.Sync.Resources.RESOURCES_SYNCAPP.SYNCAPP_MAIN_STATUS_MAP_OVERALL_PROGRESS_DETAIL, report.DownloadProgressReport.CompleteCount, report.DownloadProgressReport.TotalItems, inReach.Sync.Resources.Localizer.GetPercent ((float) report.DownloadProgressReport.PercentComplete),
+					report.CopyProgressReport.CompleteCount, report.CopyProgressReport.TotalItems, inReach.Sync.Resources.Localizer.GetPercent ((float) report.CopyProgressReport.PercentComplete));
+				var statusDown = inReach.Sync.Resources.Localizer.Format (inReach.Sync.Resources.RESOURCES_SYNCAPP.SYNCAPP_MAIN_STATUS_MAP_OVERALL_PROGRESS, inReach.Sync.Resources.Localizer.GetPercent ((float) report.OverallPercentComplete));
 
 				// A finished report hides the map controls whether or not the user cancelled.
 				if (report.IsComplete)
