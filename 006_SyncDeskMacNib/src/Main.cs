@@ -75,6 +75,7 @@ namespace SyncDesk.Mac.Nib
 			// NSApplication.Init must precede NSApplication.Main, which needs the stored
 			// command-line arguments.
 			NSApplication.Init ();
+			NSApplication.SharedApplication.Delegate = new AppDelegate ();
 
 			NSApplication.Main (_args);
 		}

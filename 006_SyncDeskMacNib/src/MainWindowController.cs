@@ -177,6 +177,10 @@ namespace SyncDesk.Mac.Nib
 			});
 			_app.EnvironmentChanged += () => {
 			};
+			_app.ShowLoginMenuItem += () => {
+			};
+			_app.ShowLogoutMenuItem += () => {
+			};
 			SyncButton.Activated += (sender, e) => {
 				_app.SyncButtonPressed ();
 			};
