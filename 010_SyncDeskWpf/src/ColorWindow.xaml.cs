@@ -10,11 +10,11 @@ namespace SyncDesk.Wpf
     public partial class ColorWindow
     {
         /// <summary>
-        /// UNKNOWN stays the result when the dialog is closed without choosing either button.
+        /// None stays the result when the dialog is closed without choosing either button.
         /// </summary>
         private ColorWindow()
         {
-            this.Color = DeviceColor.UNKNOWN;
+            this.Color = DeviceColor.None;
 
             InitializeComponent();
 
@@ -39,13 +39,13 @@ namespace SyncDesk.Wpf
 
         private void ZigbeeButton_Click(object sender, EventArgs e)
         {
-            Color = DeviceColor.ZIGBEE_BLACK;
+            Color = DeviceColor.Green;
             Close();
         }
 
         private void BluetoothButton_Click(object sender, EventArgs e)
         {
-            Color = DeviceColor.BLUETOOTH_WHITE;
+            Color = DeviceColor.Blue;
             Close();
         }
         

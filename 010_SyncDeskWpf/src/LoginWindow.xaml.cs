@@ -6,7 +6,6 @@ using inReach.Sync;
 using log4net;
 using SyncRestClient.Models;
 using SyncDesk.Wpf.Annotations;
-using SyncDesk.Wpf.Shared;
 
 
 namespace SyncDesk.Wpf

@@ -323,7 +323,7 @@ namespace SyncDesk.Wpf
         {
             var window = ColorWindow.CreateAndShow(this);
 
-            if (window.Color == DeviceColor.NoSelection)
+            if (window.Color == DeviceColor.None)
             {
                 return;
             }
