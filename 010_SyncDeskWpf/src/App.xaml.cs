@@ -65,6 +65,7 @@ namespace SyncDesk.Wpf
 
         public static void BeforeStart()
         {
+            Synchronization.Running = true;
             var app = new App();
             app.InitializeComponent();
 
@@ -109,23 +110,28 @@ namespace SyncDesk.Wpf
 
         public static void BringMainToFront()
         {
-            Application.Current.Dispatcher.Invoke(new Action(() =>
+            // One bring-to-front for each signal from a second launch; the signal the core sends
+            // after Run, with Running cleared, ends the thread.
+            while (Synchronization.BringToFrontEventWait.WaitOne() && Synchronization.Running)
             {
-                if (_main == null)
+                Application.Current.Dispatcher.Invoke(new Action(() =>
                 {
-                    return;
-                }
+                    if (_main == null)
+                    {
+                        return;
+                    }
 
-                if (_main.WindowState == WindowState.Minimized)
-                {
-                    _main.WindowState = WindowState.Normal;
-                }
+                    if (_main.WindowState == WindowState.Minimized)
+                    {
+                        _main.WindowState = WindowState.Normal;
+                    }
 
-                _main.Activate();
-                _main.Topmost = true;
-                _main.Topmost = false;
-                _main.Focus();
-            }));
+                    _main.Activate();
+                    _main.Topmost = true;
+                    _main.Topmost = false;
+                    _main.Focus();
+                }));
+            }
         }
 
         private static string[] SetCultureFromArgs(string[] args)
