@@ -100,9 +100,10 @@ namespace SyncDesk.Wpf
         public bool CanLogIn => PasswordHasValue && !string.IsNullOrWhiteSpace(Email);
 
         /// <summary>
-        /// Builds a new object on each read, taking the password from the box at that moment.
+        /// Null unless Log In closed the window; otherwise builds a new object on each read, taking
+        /// the password from the box at that moment.
         /// </summary>
-        public Credentials Credentials => new Credentials
+        public Credentials Credentials => !_loginButtonClicked ? null : new Credentials
         {
             User = this.Email,
             Password = this.Password.Password,
