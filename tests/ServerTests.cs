@@ -248,7 +248,7 @@ namespace SyncDesk.Tests
         }
 
         [Fact]
-        public void DeviceCommandsStayUntilCompleted()
+        public void DeviceCommandsAreOfferedUntilCompletedOrCancelled()
         {
             var client = Client();
             var commands = client.GetDeviceCommands(Se3a, 10);
@@ -258,13 +258,13 @@ namespace SyncDesk.Tests
             command.StatusCode = DeviceCommandStatusCode.Cancelled;
             command.ErrorMsg = "busy";
             client.AcknowledgeDeviceCommands(Se3a, commands);
-            var failed = client.GetDeviceCommands(Se3a, 10).DeviceCommands.Single();
-            Assert.Equal(DeviceCommandStatusCode.Cancelled, failed.StatusCode);
+            Assert.Empty(client.GetDeviceCommands(Se3a, 10).DeviceCommands);
+            Assert.Equal("busy", (string)_fixture.Device(Se3a)["Commands"].Single()["ErrorMsg"]);
             Assert.Equal(10, (int)_fixture.Device(Se3a)["TrackingInterval"]);
 
             command.StatusCode = DeviceCommandStatusCode.Completed;
             client.AcknowledgeDeviceCommands(Se3a, commands);
-            Assert.Empty(client.GetDeviceCommands(Se3a, 30).DeviceCommands);
+            Assert.Empty(_fixture.Device(Se3a)["Commands"]);
         }
 
         [Fact]

@@ -101,7 +101,7 @@ namespace SyncServer
                         device.TrackingInterval = interval;
                         Save();
                     }
-                    return new DeviceCommandsResponseModel { DeviceCommands = device.Commands };
+                    return new DeviceCommandsResponseModel { DeviceCommands = device.Commands.Where(c => c.StatusCode != DeviceCommandStatusCode.Cancelled) };
 
                 case "POST /V1/Sync/Plans":
                     device = CheckDevice(request, query["imei"], false, out account);
@@ -119,6 +119,7 @@ namespace SyncServer
                 case "POST /V1/Sync/Routes":
                     var routes = JsonConvert.DeserializeObject<JObject>(body, State.Json);
                     account = Owner(request, (string)routes["imei"], out device);
+                    device.TrackBlockVersion = (int?)routes["trackBlockVersion"];
                     var mergedRoutes = MergeRoutes(account, device, routes["routes"].ToObject<Route[]>());
                     Save();
                     return mergedRoutes;

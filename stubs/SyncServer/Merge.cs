@@ -117,8 +117,8 @@ namespace SyncServer
         }
 
         /// <summary>
-        /// A completed command is done and dropped; any other result is kept, with its status and
-        /// error, to be sent again.
+        /// A completed command is done and dropped; a cancelled one is kept with its error and no
+        /// longer offered; any other result is kept to be sent again.
         /// </summary>
         private static void AcknowledgeCommands(Device device, IEnumerable<DeviceCommandsModel> results)
         {

@@ -65,6 +65,7 @@ namespace SyncServer
         public string Firmware { get; set; }
         public int? FirmwareRevId { get; set; }
         public int? TrackingInterval { get; set; }
+        public int? TrackBlockVersion { get; set; }
         public DateTime? LastSynced { get; set; }
 
         /// <summary>
