@@ -1,8 +1,10 @@
 using System;
 using System.Configuration;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using AldeFen.Common.Devices.Usb;
+using AldeFen.Common.Devices.Usb.Factory;
 using inReach.Sync;
 using Newtonsoft.Json;
 using SyncRestClient;
@@ -13,14 +15,47 @@ namespace SyncExample
     /// Runs one sync the way the apps do through SyncManager, printing every status and error.
     /// Usage: SyncExample.exe USERNAME PASSWORD [imei=IMEI] [color=Green|Blue] [reinstall=yes|no]
     /// [environment=local] [wait=SECONDS]
+    /// With config=FILE first (SyncExample.exe config=FILE [wait=SECONDS]) it does not sync: it
+    /// applies the device configuration FILE to the unit with DeviceConfig and prints it.
     /// </summary>
     public class Program
     {
         public static int Main(string[] args)
         {
             log4net.Config.XmlConfigurator.Configure();
-            var options = args.Skip(2).Select(a => a.Split(new[] { '=' }, 2)).Where(a => a.Length == 2).ToDictionary(a => a[0], a => a[1]);
+            var options = args.Skip(args.Length > 0 && args[0].StartsWith("config=") ? 0 : 2).Select(a => a.Split(new[] { '=' }, 2)).Where(a => a.Length == 2).ToDictionary(a => a[0], a => a[1]);
             Func<string, string, string> option = (name, fallback) => options.ContainsKey(name) ? options[name] : fallback;
+
+            if (options.ContainsKey("config"))
+            {
+                // DeviceConfig works on the connected unit, so wait for it as SyncManager does.
+                var connected = new ManualResetEvent(false);
+                var devices = DeviceManagerFactory.GetManager(Platform.WINDOWS);
+                devices.DeviceConnected += device => connected.Set();
+                devices.Connect();
+                if (!connected.WaitOne(TimeSpan.FromSeconds(int.Parse(option("wait", "600")))))
+                {
+                    Console.WriteLine("TIMEOUT connected=False");
+                    return 1;
+                }
+                var config = new DeviceConfig();
+                var applied = false;
+                try
+                {
+                    AldeFenBinaryInstance.Instance.Device.Open();
+                    config.Load(options["config"]);
+                    applied = config.ApplyUpdates(AldeFenBinaryInstance.Instance);
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine("ERROR " + ex.GetType().Name + ": " + ex.Message);
+                }
+                Console.WriteLine("APPLIED " + applied);
+                config.Store(new StreamWriter(Console.OpenStandardOutput()) { AutoFlush = true });
+                Console.WriteLine();
+                devices.Disconnect();
+                return applied ? 0 : 1;
+            }
 
             var finished = new ManualResetEvent(false);
             var failed = false;
