@@ -1,4 +1,5 @@
 using static Common.Devices.Sync.inReachSE;
+using AldeFen.Common.Devices.Usb;
 using AldeFen.Common.Devices.Usb.Factory;
 using AldeFen.Common.Devices.Usb.Interfaces;
 using ICSharpCode.SharpZipLib.Zip;
@@ -49,6 +50,7 @@ namespace inReach.Sync
 		private static string[] _earthmateHuntTypes = new[] { "ir_plss_vectors", "ir_hunting_vectors", "ir_parcel_vectors" };
 
 		private IDeviceManager _deviceManager;
+		private Platform _platform;
 		private volatile bool _mapsChanged;
 		/// <summary>
 		/// Starts at zero with a maximum of one, so every Wait() on it blocks until SyncMaps has
@@ -77,7 +79,7 @@ namespace inReach.Sync
 			set { _deviceManager = value; }
 		}
 
-		public DeviceMaps(SyncDevice device, SyncStatusChangedHandler syncStatusCallback, ProductType deviceType, SyncRestClient.SyncRestClient rest)
+		public DeviceMaps(SyncDevice device, SyncStatusChangedHandler syncStatusCallback, ProductType deviceType, SyncRestClient.SyncRestClient rest, Platform platform)
 		{
 			_deviceBaseMapsPath = Path.Combine("Dorleren", "maps");
 			_deviceDownloadMapsPath = Path.Combine(_deviceBaseMapsPath, "download");
@@ -89,6 +91,7 @@ namespace inReach.Sync
 			_progress = new ProgressTracker();
 			SyncStatusChanged = syncStatusCallback;
 			_restClient = rest;
+			_platform = platform;
 
 			SyncMapsCancellationTokenSource = new CancellationTokenSource();
 		}
@@ -278,7 +281,7 @@ namespace inReach.Sync
 					}
 					// Short pause before ejecting the drive.
 					Thread.Sleep(2000);
-					IMassStorageManager usbmgr = MassStorageManagerFactory.GetManager();
+					IMassStorageManager usbmgr = MassStorageManagerFactory.GetManager(_platform);
 					_device.EjectDrive(_deviceDriveToUse, usbmgr);
 					issuedEjectCommand = true;
 

@@ -1451,7 +1451,7 @@ namespace inReach.Sync
 						}
 						if (!this._devicePossiblyBricked)
 						{
-							this.MapsManager = new DeviceMaps(this._syncDevice, this.SyncStatusChanged, this.GetProductType(this._deviceVersionInfo, null), rest);
+							this.MapsManager = new DeviceMaps(this._syncDevice, this.SyncStatusChanged, this.GetProductType(this._deviceVersionInfo, null), rest, this._platform);
 							this.MapsManager.CreatePreloadScanTask(imei);
 							this.MapsManager.CreateMapDownloadAndMoveTasks(imei);
 						}
