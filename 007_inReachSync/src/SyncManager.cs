@@ -856,11 +856,11 @@ namespace inReach.Sync
 			}
 			catch (Exception error)
 			{
+				this._submitErrorReport(error, true);
 				if (this.SyncError != null)
 				{
 					this.SyncError(error);
 				}
-				this._submitErrorReport(error, true);
 			}
 			finally
 			{
