@@ -1761,7 +1761,7 @@ namespace inReach.Sync
 			if (this.GetProductType(this._deviceVersionInfo, null) == ProductType.Explorer3)
 			{
 				bool skipMaps = false;
-				if (bool.TryParse(ConfigurationManager.AppSettings["SkipMaps"], out skipMaps))
+				if (bool.TryParse(ConfigurationManager.AppSettings["SkipMaps"], out skipMaps) && skipMaps)
 				{
 					return;
 				}
