@@ -1059,7 +1059,7 @@ namespace inReach.Sync
 					//touch Disables Trashes
 					try
 					{
-						File.Create(newDir + ".Trashes");
+						File.Create(newDir + ".Trashes").Close();
 					}
 					catch (Exception trashesEx)
 					{
