@@ -76,6 +76,22 @@ namespace AldeFen.Common.Devices.Usb.Windows
             }
         }
 
+        /// <summary>
+        /// The cable is pulled: the unit leaves and does not come back, and its drive goes at once,
+        /// even with files open on it.
+        /// </summary>
+        public static void Unplug(string file)
+        {
+            var device = Get(Path.GetFullPath(file));
+            lock (device._lock)
+            {
+                device._away = true;
+                device._open = false;
+                device.Unmount(true);
+            }
+            Raise(device.DevicePath, DeviceChangeType.DeviceRemoved);
+        }
+
         public bool Present
         {
             get { lock (_lock) { return !_away; } }
@@ -501,10 +517,10 @@ namespace AldeFen.Common.Devices.Usb.Windows
             Run("mount", "--bind \"" + storage + "\" \"" + DrivePath + "\"");
         }
 
-        private void Unmount()
+        private void Unmount(bool lazy = false)
         {
             if (File.ReadAllText("/proc/mounts").Split('\n').Any(l => l.Split(' ').ElementAtOrDefault(1) == DrivePath))
-                Run("umount", "\"" + DrivePath + "\"");
+                Run("umount", (lazy ? "-l " : "") + "\"" + DrivePath + "\"");
         }
 
         private static void Run(string command, string arguments)
