@@ -856,11 +856,11 @@ namespace inReach.Sync
 			}
 			catch (Exception error)
 			{
+				this._submitErrorReport(error, true);
 				if (this.SyncError != null)
 				{
 					this.SyncError(error);
 				}
-				this._submitErrorReport(error, true);
 			}
 			finally
 			{
@@ -1451,7 +1451,7 @@ namespace inReach.Sync
 						}
 						if (!this._devicePossiblyBricked)
 						{
-							this.MapsManager = new DeviceMaps(this._syncDevice, this.SyncStatusChanged, this.GetProductType(this._deviceVersionInfo, null), rest);
+							this.MapsManager = new DeviceMaps(this._syncDevice, this.SyncStatusChanged, this.GetProductType(this._deviceVersionInfo, null), rest, this._platform);
 							this.MapsManager.CreatePreloadScanTask(imei);
 							this.MapsManager.CreateMapDownloadAndMoveTasks(imei);
 						}
@@ -1761,7 +1761,7 @@ namespace inReach.Sync
 			if (this.GetProductType(this._deviceVersionInfo, null) == ProductType.Explorer3)
 			{
 				bool skipMaps = false;
-				if (bool.TryParse(ConfigurationManager.AppSettings["SkipMaps"], out skipMaps))
+				if (bool.TryParse(ConfigurationManager.AppSettings["SkipMaps"], out skipMaps) && skipMaps)
 				{
 					return;
 				}
