@@ -741,6 +741,7 @@ namespace inReach.Sync
 			SyncManager._log.Info("Steps: " + string.Join(", ", from s in this.SyncSteps
 			select s.Step.ToString()));
 			bool failed = false;
+			bool recheck = false;
 			try
 			{
 				// Flush errors queued before this run, so they do not abort the first step.
@@ -828,12 +829,13 @@ namespace inReach.Sync
 							// schedules a fresh check, so the data steps are worked out against
 							// the new firmware. This return skips SendEventLog and the Complete
 							// status; the follow-up run reports them. The finally block still
-							// flushes queued errors.
+							// flushes queued errors, and schedules the check once the sync lock
+							// is released, since a check that finds it held is dropped.
 							if (this._syncSteps.Any((SyncTaskStep x) => x.Step == SyncStep.Firmware))
 							{
 								SyncManager._log.Info("Succesful sync with steps that included firmware; going to re-check sync data now (and possibly resync)");
 								this.SyncSteps.Clear();
-								this.CheckRunner.ScheduleRun();
+								recheck = true;
 								return;
 							}
 							if (!this._syncSteps.Any((SyncTaskStep x) => x.Step == SyncStep.Firmware))
@@ -865,6 +867,10 @@ namespace inReach.Sync
 			finally
 			{
 				this.SendErrors();
+				if (recheck)
+				{
+					this.CheckRunner.ScheduleRun();
+				}
 			}
 		}
 
