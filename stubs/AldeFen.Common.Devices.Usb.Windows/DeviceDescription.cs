@@ -29,6 +29,11 @@ namespace AldeFen.Common.Devices.Usb.Windows
         /// count, which makes the host use 256-byte page writes.
         /// </summary>
         public int[] BlockCount;
+        /// <summary>
+        /// True for a unit whose bootloader takes no written chunk: it answers none, so the host
+        /// gives up the write.
+        /// </summary>
+        public bool RefusesWrites;
 
         public List<DeviceTable> Tables = new List<DeviceTable>();
     }

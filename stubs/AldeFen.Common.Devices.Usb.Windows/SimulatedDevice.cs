@@ -336,7 +336,7 @@ namespace AldeFen.Common.Devices.Usb.Windows
                 uint check = address;
                 for (int i = 8; i < 264; i++)
                     check ^= page[i];
-                if (check == Get32(page, 4))
+                if (check == Get32(page, 4) && !_d.RefusesWrites)
                 {
                     _image[address] = page.Skip(8).Take((int)Get32(page, 264)).ToArray();
                     Reply(_flashCommand, null);
@@ -365,7 +365,7 @@ namespace AldeFen.Common.Devices.Usb.Windows
                 byte check = 0;
                 for (int i = 4; i < size; i++)
                     check ^= block[i];
-                if (check == 0)
+                if (check == 0 && !_d.RefusesWrites)
                 {
                     _image[Get32(block, 4)] = block.Skip(10).Take(size - 11).ToArray();
                     Reply(_flashCommand, null);
