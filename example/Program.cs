@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Configuration;
 using System.Linq;
 using System.Threading;
@@ -24,6 +25,7 @@ namespace SyncExample
 
             var finished = new ManualResetEvent(false);
             var failed = false;
+            var answered = new List<SyncStatus>();
             var manager = new SyncManager(new SyncManager.Config
             {
                 Platform = Platform.WINDOWS,
@@ -48,12 +50,14 @@ namespace SyncExample
                 {
                     case SyncStatus.NeedIMEI:
                     case SyncStatus.NeedColor:
-                        // Without an answer the user has cancelled the question.
-                        if (option(status == SyncStatus.NeedIMEI ? "imei" : "color", null) == null)
+                        // Without an answer the user has cancelled the question; a 1.x unit asks
+                        // again when it restarts after its install, and the run ends there.
+                        if (option(status == SyncStatus.NeedIMEI ? "imei" : "color", null) == null || answered.Contains(status))
                         {
                             finished.Set();
                             break;
                         }
+                        answered.Add(status);
                         if (status == SyncStatus.NeedIMEI)
                             manager.IncomingIMEI = option("imei", null);
                         else
@@ -68,7 +72,8 @@ namespace SyncExample
                         break;
                     case SyncStatus.Complete:
                         // "No updates found" comes before the steps run; the run ends with a bare Complete.
-                        if (message == null)
+                        // A 1.x unit is left disconnected to restart after its install and ends above.
+                        if (message == null && manager.Connected)
                             finished.Set();
                         break;
                 }
