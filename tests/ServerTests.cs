@@ -278,7 +278,7 @@ namespace SyncDesk.Tests
             Assert.Equal("( 3.1.0 )", firmware.ToString());
             Assert.StartsWith(ServerFixture.Url + "/files/", firmware.URL);
             Assert.Equal(firmware.CheckSum, Md5(image));
-            Assert.Contains("FWVERSION=3.1.0", Encoding.ASCII.GetString(image));
+            Assert.StartsWith("00010000 46 57 56 45 52 3D 33 2E 31 2E 30 00", Encoding.ASCII.GetString(image));
             Assert.Null(anonymous.GetFirmwareByIMEI(Explorer3a, 3, 0, 0, 0));
             Assert.Equal(310, anonymous.GetLatestNoDeviceInfo().FirmwareRevId);
 
