@@ -134,7 +134,7 @@ namespace SyncDesk.Tests
         public void TheSameVersionIsOfferedWhenForceFirmwareUpdateIsSet()
         {
             var config = XDocument.Load(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile);
-            config.Root.AddFirst(new XElement("appSettings", new XElement("add", new XAttribute("key", "ForceFirmwareUpdate"), new XAttribute("value", "true"))));
+            config.Root.Element("appSettings").Add(new XElement("add", new XAttribute("key", "ForceFirmwareUpdate"), new XAttribute("value", "true")));
             string file = Path.Combine(Path.GetTempPath(), "forced-" + Guid.NewGuid().ToString("N") + ".config");
             config.Save(file);
             var domain = AppDomain.CreateDomain("forced", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = file });
