@@ -8,6 +8,10 @@ namespace SyncDesk.Mac.Nib
 	{
 		MainWindowController mainWindowController;
 
+		public MainWindowController MainWindowController {
+			get { return mainWindowController; }
+		}
+
 		public override void DidFinishLaunching (NSNotification notification)
 		{
 			// Reading Window loads the nib, whose AwakeFromNib builds the Application that Start runs.

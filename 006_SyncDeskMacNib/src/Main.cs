@@ -8,15 +8,19 @@ using log4net;
 using log4net.Config;
 using log4net.Layout;
 using log4net.Appender;
+using ObjCRuntime;
 
 namespace SyncDesk.Mac.Nib
 {
 	/// <summary>
-	/// Receives get-URL Apple events; the Callback set by OsxCallback is stored but HandleUrl only
-	/// logs the call.
+	/// Receives get-URL Apple events and hands the event's URL (its direct object) to the Callback
+	/// set by OsxCallback.
 	/// </summary>
-	public class UrlHandler
+	public class UrlHandler : NSObject
 	{
+		// '----', the Apple event key of the direct object.
+		const uint keyDirectObject = 0x2d2d2d2d;
+
 		public Action<string> Callback { get; set; }
 
 		static ILog log = log4net.LogManager.GetLogger (typeof (UrlHandler));
@@ -24,6 +28,7 @@ namespace SyncDesk.Mac.Nib
 		public void HandleUrl (NSAppleEventDescriptor descriptor, NSAppleEventDescriptor replyEvent)
 		{
 			log.MethodCalled ();
+			Callback (descriptor.ParamDescriptorForKeyword (keyDirectObject).StringValue);
 		}
 	}
 
@@ -62,6 +67,7 @@ namespace SyncDesk.Mac.Nib
 		{
 			_handler = new UrlHandler ();
 			_handler.Callback = callback;
+			NSAppleEventManager.SharedAppleEventManager.SetEventHandler (_handler, new Selector ("handleGetURLEvent:withReplyEvent:"), AEEventClass.Internet, AEEventID.GetUrl);
 		}
 
 		private static void ShowError (string message, Exception ex)
@@ -83,6 +89,9 @@ namespace SyncDesk.Mac.Nib
 		private static void ReceiveUrl (string obj)
 		{
 			log.MethodCalled ();
+			// Queued, so a URL that launches the app arrives after DidFinishLaunching has created
+			// the main window controller.
+			NSApplication.SharedApplication.BeginInvokeOnMainThread (() => ((AppDelegate)NSApplication.SharedApplication.Delegate).MainWindowController.ReceiveUrl (obj));
 		}
 
 		private static void BeforeStart ()

@@ -423,6 +423,22 @@ namespace SyncDesk.Mac.Nib
 			});
 		}
 
+		/// <summary>
+		/// A URL with imei= gives the 1.x unit's IMEI and opens the bootloader instructions, unless
+		/// they are open already or a unit is connected.
+		/// </summary>
+		public void ReceiveUrl (string url)
+		{
+			if (string.IsNullOrEmpty (url) || !url.Contains ("imei=") || bootLoaderWindow != null || _app.IsDeviceConnected ())
+			{
+				return;
+			}
+
+			_app.SetIncomingIMEI (url);
+			Show1XBootInstructions ();
+			bootLoaderWindow.Window.WillClose += (sender, e) => bootLoaderWindow = null;
+		}
+
 		public void Show1XBootInstructions ()
 		{
 			bootLoaderWindow = new BootLoaderWindow1xController ();

@@ -1,5 +1,5 @@
-// Stand-in for Xamarin.Mac's Foundation and CoreGraphics (not to be had here): only the types and
-// members the Mac app calls, plain; nothing reaches Cocoa, and main-thread calls run at once.
+// Stand-in for Xamarin.Mac's Foundation, ObjCRuntime and CoreGraphics (not to be had here): only the
+// types and members the Mac app calls, plain; nothing reaches Cocoa, and main-thread calls run at once.
 using System;
 
 namespace Foundation
@@ -40,7 +40,28 @@ namespace Foundation
 	public class NSCoder : NSObject { }
 	public class NSDictionary : NSObject { }
 	public class NSNotification : NSObject { }
-	public class NSAppleEventDescriptor : NSObject { }
+	public class NSAppleEventDescriptor : NSObject
+	{
+		public string StringValue { get; set; }
+		public NSAppleEventDescriptor ParamDescriptorForKeyword (uint keyword) { return null; }
+	}
+
+	public enum AEEventClass : uint { Internet = 0x4755524c }
+	public enum AEEventID : uint { GetUrl = 0x4755524c }
+
+	public class NSAppleEventManager : NSObject
+	{
+		public static NSAppleEventManager SharedAppleEventManager { get; } = new NSAppleEventManager ();
+		public void SetEventHandler (NSObject handler, ObjCRuntime.Selector handleEventSelector, AEEventClass eventClass, AEEventID eventID) { }
+	}
+}
+
+namespace ObjCRuntime
+{
+	public class Selector
+	{
+		public Selector (string name) { }
+	}
 }
 
 namespace CoreGraphics
