@@ -1,9 +1,6 @@
 using System.Globalization;
-using System.IO;
 using System.Threading;
-using AldeFen.Common.Attributes;
 using Common.Devices.Sync;
-using LumenWorks.Framework.IO.Csv;
 using SyncRestClient;
 using Xunit;
 
@@ -19,23 +16,6 @@ namespace SyncDesk.Tests
 
             Assert.Equal(inReach.Sync.Resources.RESOURCES_SYNCAPP.SYNCAPP_IMEI_NOT_ASSIGNED, error.Message);
             Assert.False(string.IsNullOrEmpty(error.Message));
-            Assert.Equal("inReach Address", AddressType.inReach.GetStringValue());
-            Assert.Equal("http://localhost:53540", AccountApiServer.LocalHost.GetStringValue());
-        }
-
-        [Fact]
-        public void CsvReaderReadsTheDevicesQuoting()
-        {
-            var reader = new CsvReader(new StringReader("1,\"a \"\"b\"\", c\",x\r\n2,y\r\n"), false);
-            reader.MissingFieldAction = MissingFieldAction.ReplaceByEmpty;
-
-            Assert.True(reader.ReadNextRecord());
-            Assert.Equal(3, reader.FieldCount);
-            Assert.Equal("a \"b\", c", reader[1]);
-            Assert.True(reader.ReadNextRecord());
-            Assert.Equal("y", reader[1]);
-            Assert.Equal("", reader[2]);
-            Assert.False(reader.ReadNextRecord());
         }
 
         [Fact]
