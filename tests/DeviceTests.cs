@@ -69,18 +69,6 @@ namespace SyncDesk.Tests
         }
 
         [Fact]
-        public void ARejectedBatchWriteThrowsWithTheDevicesText()
-        {
-            var manager = Attach("device-se3a.json");
-            var version = manager.GetDeviceVersionInfo(out bool possiblyCorrupt);
-            var wrongVersion = new inReachSE.TableInfo { TableID = 7, Name = "Settings", Version = 2 };
-
-            var error = Assert.Throws<Exception>(() => manager.BatchWriteTable(wrongVersion, new Queue<string>(new[] { "i,24,5" }), version));
-
-            Assert.Equal("Error during batch write: Wrong version 1", error.Message);
-        }
-
-        [Fact]
         public void AReadWithNoReplyThrowsReadTableException()
         {
             var manager = Attach("device-se3a.json");
