@@ -3,13 +3,11 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using Newtonsoft.Json.Linq;
 using SyncRestClient;
-using SyncRestClient.Models;
 using Xunit;
 
 namespace SyncDesk.Tests
