@@ -38,7 +38,7 @@ namespace SyncDesk.Tests
                     Rows(d, "Waypoints").Replace(new JArray(
                         "1,0,1,1,47.5,-121.8,2026-10-01T08:00:00Z,2026-10-01T08:00:00Z,\"Trailhead\"",
                         "2,3,0,5,47.52,-121.75,2026-10-01T08:00:00Z,2026-12-01T09:00:00Z,\"Lake shore\"",
-                        "40,7,0,12,45.5402,-122.6519,2026-11-30T09:10:00Z,2026-11-30T09:10:00Z,\"Spring\""));
+                        "40,7,0,12,45.5402,0,2026-11-30T09:10:00Z,2026-11-30T09:10:00Z,\"Spring\""));
                     Rows(d, "TrackBlocks").Replace(new JArray(block("0,0,1", "2026-11-30T08:00:00Z"), block("0,0,2", "2026-11-20T08:00:00Z"), block("0,1,1", "2026-11-30T08:00:00Z")));
                     Rows(d, "Routes").Replace(new JArray("1,101,2026-10-03T12:00:00Z,2026-12-01T10:00:00Z,64520,0,0,1,\"Short loop\""));
                 });
@@ -89,7 +89,7 @@ namespace SyncDesk.Tests
             Assert.Equal(new[]
             {
                 "2,0,0,5,47.52,-121.75,2026-10-01T08:00:00Z,2026-12-01T09:00:00Z,Lake shore",
-                "40,0,0,12,45.5402,-122.6519,2026-11-30T09:10:00Z,2026-11-30T09:10:00Z,Spring"
+                "40,0,0,12,45.5402,0,2026-11-30T09:10:00Z,2026-11-30T09:10:00Z,Spring"
             }, _runs.First["Waypoints"]);
 
             var after = _runs.Server.State["Accounts"][0];

@@ -98,7 +98,7 @@ namespace SyncDesk.Tests
             Assert.Equal(512, new FileInfo(_run.Maps("download", "ir_topo_vectors", "topo", "12", "map-test-1.img")).Length);
             Assert.Equal(512, new FileInfo(_run.Maps("preload", "ir_basemap", "world", "7", "map-test-1.img")).Length);
             Assert.False(Directory.Exists(_run.Maps("download", "ir_topo_vectors", "topo", "11")));
-            Assert.Equal(0, new FileInfo(Path.Combine(_run.Storage, "placeholder.txt")).Length);
+            Assert.Equal(0, new FileInfo(Path.Combine(_run.Storage, "base", "placeholder.txt")).Length);
             Assert.True(_run.BackInAppMode());
         }
 
@@ -152,6 +152,24 @@ namespace SyncDesk.Tests
             Assert.True(unplugged);
             Assert.Equal(RESOURCES_SYNCAPP.SYNCAPP_DEVICE_UNPLUGGED_IN_MAP_SYNC, Assert.Single(_run.Errors).Message);
             Assert.DoesNotContain("Complete", _run.Statuses);
+            Assert.False(Directory.Exists(_run.Maps("download", "ir_topo_vectors", "topo", "12")));
+        }
+
+        [Fact]
+        public void AMapFileWhoseDownloadFailsIsNotCopied()
+        {
+            string cache = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SyncDesk", "Dorleren", "maps", "download", "ir_topo_vectors", "topo");
+            if (Directory.Exists(cache))
+                Directory.Delete(cache, true);
+            _run.Attach3A().Sync((s, m) =>
+            {
+                // Listed when the steps were gathered, gone from the server when it is fetched.
+                if (s == SyncStatus.MapsStarted)
+                    File.Delete(Path.Combine(Path.GetDirectoryName(_run.Server.StatePath), "files", "map-test-1.img"));
+            });
+
+            Assert.Empty(_run.Errors);
+            Assert.Contains("Complete", _run.Statuses);
             Assert.False(Directory.Exists(_run.Maps("download", "ir_topo_vectors", "topo", "12")));
         }
 

@@ -168,6 +168,16 @@ namespace SyncDesk.Tests
         }
 
         [Fact]
+        public void AQuickTextTheUnitCannotTakeIsNotMarkedSynced()
+        {
+            _run.Attach(d => d["Serial"] = "300434030000080").Sync("writer@example.com", "pw3", (s, m) => false);
+            _run.Manager.Dispose();
+
+            Assert.StartsWith("Error writing to 'SyncData' table", _run.Errors.First().Message);
+            Assert.Null(_run.Server.Device(300434030000080)["Synced"]["QuickTexts"]);
+        }
+
+        [Fact]
         public void WithNoDeviceNothingConnects()
         {
             _run.Manager = new SyncManager(new SyncManager.Config { Platform = Platform.WINDOWS, Environment = "local" });

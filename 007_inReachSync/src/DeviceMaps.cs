@@ -472,9 +472,10 @@ namespace inReach.Sync
 
 				if (updateMapPackages.Any())
 				{
-					// This clears the task lists and progress, so nothing queued before this point
-					// is still tracked afterwards.
-					InitializeNewMapSync();
+					// This clears the task lists, so nothing queued before this point is still
+					// tracked afterwards; the change and cancel flags of the download phase stay.
+					ClearTasks();
+					SyncStatusChanged(SyncStatus.MapsStarted, null, null);
 					// set available packages to download to the correct directory on the device
 					updateMapPackages.ForEach(z => z.TargetDirectory = _devicePreloadMapsPath);
 					DownloadAndMoveFiles(updateMapPackages, cancellation);
@@ -543,10 +544,9 @@ namespace inReach.Sync
 						mapPackages.AddRange(maps.packages);
 					}
 
-					// Runs under the device semaphore alongside the downloads. It is added to
-					// pkgMoveTasks so SyncMaps waits for it.
+					// Runs under the device semaphore alongside the downloads. Once started it is
+					// added to pkgMoveTasks so SyncMaps waits for it.
 					var deleteUnknownTask = new Task<bool>(() => DeleteUnknownDownloadFiles(mapPackages.ToArray()));
-					pkgMoveTasks.Add(deleteUnknownTask);
 
 					if(CkMapsCancelled(cancelMapsToken))
 					{
@@ -554,6 +554,7 @@ namespace inReach.Sync
 					}
 
 					deleteUnknownTask.Start();
+					pkgMoveTasks.Add(deleteUnknownTask);
 
 					if(CkMapsCancelled(cancelMapsToken))
 					{
@@ -943,9 +944,8 @@ namespace inReach.Sync
 					DirectoryInfo[] secondLevelDirs = firstLevelDir.GetDirectories();
 					foreach (DirectoryInfo secondLevel in secondLevelDirs)
 					{
-						// This is a prefix test on full names, so a folder whose name is a prefix
-						// of a kept package's path is kept as well.
-						if (!knownMapDirectories.Any(x => { return x.FullName.StartsWith(secondLevel.FullName); }))
+						// A folder is kept when it is a kept package's folder or one of its parents.
+						if (!knownMapDirectories.Any(x => { return (x.FullName + Path.DirectorySeparatorChar).StartsWith(secondLevel.FullName + Path.DirectorySeparatorChar); }))
 						{
 							try
 							{
@@ -1042,6 +1042,7 @@ namespace inReach.Sync
 
 					if (!File.Exists(newFilePath) && !Directory.Exists(newFilePath))
 					{
+						Directory.CreateDirectory(Path.GetDirectoryName(newFilePath));
 						File.Copy(filePath, newFilePath, true);
 
 					}
@@ -1199,7 +1200,7 @@ namespace inReach.Sync
 				catch(Exception ex)
 				{
 					_log.Warn("Error Downloading Map Package files", ex);
-					mapFilesToMove.Add(destinationFilePath, false);	
+					mapFilesToMove[destinationFilePath] = false;
 				}
 			}
 			return mapFilesToMove;
@@ -1232,7 +1233,7 @@ namespace inReach.Sync
 
 		/// <summary>
 		/// Blocks until DownloadFileCompleted fires, which also happens after CancelAsync. The call
-		/// returns false on a cancel request or an exception, and true otherwise.
+		/// returns false on a cancel request, a failed download or an exception, and true otherwise.
 		/// </summary>
 		private bool DownloadFile(string url, string destination, Action<string, DownloadProgressChangedEventArgs> downloadProgress, CancellationToken cancelMapsToken)
 		{
@@ -1241,6 +1242,7 @@ namespace inReach.Sync
 				try
 				{
 					ManualResetEvent wait = new ManualResetEvent(false);
+					Exception downloadError = null;
 					Uri uri = new Uri(url);
 					client.DownloadProgressChanged += (s, e) =>
 					{
@@ -1254,14 +1256,15 @@ namespace inReach.Sync
 					};
 					client.DownloadFileCompleted += (s, e) =>
 					{
+						downloadError = e.Error;
 						downloadProgress(url, null);
 						wait.Set();
 					};
 
 					client.DownloadFileAsync(uri, destination);
 					wait.WaitOne();						
-					//Check if the user has canceled
-					if(this.CkMapsCancelled(cancelMapsToken))
+					//Check if the user has canceled or the download failed
+					if(this.CkMapsCancelled(cancelMapsToken) || downloadError != null)
 					{
 						return false;
 					}

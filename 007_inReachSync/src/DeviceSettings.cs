@@ -34,7 +34,7 @@ namespace inReach.Sync
             _device = device;
 
             // Device errors are stored in LastException instead of thrown here; SyncSettings
-            // clears it before building its batch.
+            // clears it before the device type change and its batch.
             _device.DeviceError += _device_DeviceError;
 
             _table = _device.GetTable(TableNames.Settings);
@@ -94,8 +94,8 @@ namespace inReach.Sync
 
         /// <summary>
         /// Install writes key, quoted current value and quoted default only when the default is
-        /// non-blank. Remove writes only the key. Values are quoted without escaping any quotes
-        /// inside them.
+        /// non-blank. Remove writes only the key. Values are quoted, with any quotes inside them
+        /// doubled.
         /// </summary>
         internal void SerializeSettingToString(Queue<string> qSettings, DeviceSetting setting, SettingAction action)
         {
@@ -103,10 +103,10 @@ namespace inReach.Sync
             switch (action)
             {
                 case SettingAction.Install:
-                    sb.AppendFormat("i,{0},\"{1}\"", setting.Key, setting.CurrentValue);
+                    sb.AppendFormat("i,{0},\"{1}\"", setting.Key, CsvTools.EscapeField(setting.CurrentValue));
                     if (!string.IsNullOrWhiteSpace(setting.DefaultValue))
                     {
-                        sb.AppendFormat(",\"{0}\"", setting.DefaultValue);
+                        sb.AppendFormat(",\"{0}\"", CsvTools.EscapeField(setting.DefaultValue));
                     }
                     break;
                 case SettingAction.Remove:
@@ -134,6 +134,7 @@ namespace inReach.Sync
             {
                 RefreshSettings();
             }
+            LastException = null;
             bool isDeviceTypeChange = HasDeviceTypeChange(settingsModel);
             // Applying defaults after a type change must come before the batch, or the defaults
             // would overwrite the values written below.
@@ -143,7 +144,6 @@ namespace inReach.Sync
             }
 
             Queue<string> qSettings = new Queue<string>();
-            LastException = null;
             DeviceSetting setting;
             SettingAction action;
             int settingKey;
@@ -198,6 +198,7 @@ namespace inReach.Sync
             string deviceTypeValue = "i," + DEVICE_TYPE_FIELD_INT + "," + settingsModel.Settings[DEVICE_TYPE_FIELD];
             WriteSingleCommand(deviceTypeValue);
             _device.ApplyDefaultSettings();
+            RefreshSettings();
         }
 
         /// <summary>

@@ -174,15 +174,14 @@ namespace inReach.Sync
 
             StringBuilder add = new StringBuilder();
             // Sync state and hidden are always written as 0. Coordinates keep at most eight
-            // decimals and drop trailing zeros; with the "#" format, a zero coordinate is written
-            // as an empty string.
+            // decimals and drop trailing zeros; a zero coordinate is written as 0.
             add.Append("i").Append(",")
                 .Append((uint)waypoint.SyncId).Append(",")
                 .Append(0).Append(",")
                 .Append(0).Append(",")
                 .Append(waypoint.IconIndex).Append(",")
-                .Append(waypoint.Latitude.ToString("#.########", CultureInfo.InvariantCulture.NumberFormat)).Append(",")
-                .Append(waypoint.Longitude.ToString("#.########", CultureInfo.InvariantCulture.NumberFormat)).Append(",")
+                .Append(waypoint.Latitude.ToString("0.########", CultureInfo.InvariantCulture.NumberFormat)).Append(",")
+                .Append(waypoint.Longitude.ToString("0.########", CultureInfo.InvariantCulture.NumberFormat)).Append(",")
                 .Append(SyncDevice.ToDeviceUtcString(waypoint.CreateDate))
                 .Append(",")
                 .Append(SyncDevice.ToDeviceUtcString(waypoint.ModifiedDate))

@@ -138,10 +138,10 @@ namespace inReach.Sync
         public long TotalBytesReported { get { return TrackedItems.Sum(x => x.Value.BytesTotal); } }
         public long TotalBytesExpected { get { return TrackedItems.Sum(x => x.Value.BytesTotalExpected); } }
         /// <summary>
-        /// Items reporting 100 add their expected bytes instead of the completed bytes, so an
-        /// expected value of -1 lowers the sum.
+        /// Items reporting 100 add the larger of their reported and expected bytes instead of the
+        /// completed bytes, so an unknown (-1) size on one side does not lower the sum.
         /// </summary>
-        public long TotalBytesCompleted { get { return TrackedItems.Sum(x => (x.Value.ProgressPercentageExplicitlyReported == 100 ? x.Value.BytesTotalExpected : x.Value.BytesComplete)); } }
+        public long TotalBytesCompleted { get { return TrackedItems.Sum(x => (x.Value.ProgressPercentageExplicitlyReported == 100 ? Math.Max(x.Value.BytesTotal, x.Value.BytesTotalExpected) : x.Value.BytesComplete)); } }
 
         public bool IsComplete { get { return CompleteCount == TotalItems; } }
 

@@ -62,9 +62,9 @@ namespace inReach.Sync
                 ItemSet items;
                 if (Items.TryGetValue(itemType, out items))
                 {
-                    // The report shares the live dictionary rather than a copy, so it can change
-                    // after the lock is released.
-                    progressReport.TrackedItems = items.TrackedItems;
+                    // The report gets a copy of the dictionary, so it can be enumerated while
+                    // the sync thread adds or replaces items.
+                    progressReport.TrackedItems = new Dictionary<string, TrackedItem>(items.TrackedItems);
                 }
             }
 

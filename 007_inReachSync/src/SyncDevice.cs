@@ -259,7 +259,10 @@ namespace inReach.Sync
 				var commands = new Queue<string>();
 				var qAddresses = new Queue<string>();
 
-				deleteTypesFromTable(contactsTable, 1, synced => synced == "1");
+				if(!deleteTypesFromTable(contactsTable, 1, synced => synced == "1"))
+				{
+					return false;
+				}
 				foreach(var contact in model.Contacts)
 				{
 					commands.Enqueue("i," + GenerateRowForTableVersion(contactsTable, contact) + "\r\n");
@@ -273,8 +276,10 @@ namespace inReach.Sync
 					}
 				}
 
-				BatchTableWrite(contactsTable, commands);
-				BatchTableWrite(syncDataTable, qAddresses);
+				if(!BatchTableWrite(contactsTable, commands) || !BatchTableWrite(syncDataTable, qAddresses))
+				{
+					return false;
+				}
 				WriteSyncBreadcrumb();
 				return true;
 			}
@@ -290,7 +295,7 @@ namespace inReach.Sync
 			VoidLocker(() => _devMgr.ChangeToAppMode());
 		}
 
-		private void deleteTypesFromTable(TableInfo table, int valueIndex, Predicate<string> ValuePredicate)
+		private bool deleteTypesFromTable(TableInfo table, int valueIndex, Predicate<string> ValuePredicate)
 		{
 			using(var strRdr = new StringReader(Locker(() => _devMgr.ReadTable(table))))
 			{
@@ -308,7 +313,7 @@ namespace inReach.Sync
 
 					var qDelete = new Queue<string>();
 					lsIdstoDelete.ForEach(id => qDelete.Enqueue("d," + id + "\r\n"));
-					BatchTableWrite(table, qDelete);
+					return BatchTableWrite(table, qDelete);
 				}				
 			}
 		}
@@ -350,7 +355,10 @@ namespace inReach.Sync
 					}
 				}
 			
-				BatchTableWrite(contactTable, qCommands);
+				if(!BatchTableWrite(contactTable, qCommands))
+				{
+					return false;
+				}
 				WriteSyncBreadcrumb();
 				if(lastModified != null) WriteSyncedPresetsTimestamp(lastModified.Value);
 				return true;
@@ -377,7 +385,10 @@ namespace inReach.Sync
 					qCommands.Enqueue("i," + 2 + "," + qt.ID + ",\"" + CsvTools.EscapeField(qt.Text) + "\"\r\n");
 				}
 
-				BatchTableWrite(contactTable, qCommands);
+				if(!BatchTableWrite(contactTable, qCommands))
+				{
+					return false;
+				}
 				WriteSyncBreadcrumb();
 				if(lastModified != null) WriteSyncedQuickTextsTimeStamp(lastModified.Value);
 				return true;
@@ -474,10 +485,12 @@ namespace inReach.Sync
 							var currFieldChar = deviceData[i];
 							if(currFieldChar == '"')
 							{
-								//if the character before us is a quote... we are part of a double quoted field
-								if(i > 0 && deviceData[i - 1] == '"') continue;
-								//if the character after us is a quote... we are the beginning of a double quoted field
-								if(i < deviceData.Length - 1 && deviceData[i + 1] == '"') continue;
+								//inside a quoted field, a doubled quote is an escaped quote and keeps the field open
+								if(inEscapedField && i < deviceData.Length - 1 && deviceData[i + 1] == '"')
+								{
+									i++;
+									continue;
+								}
 								inEscapedField = !inEscapedField;
 							}
 							else if(i < deviceData.Length - 1 && currFieldChar == '\r' && deviceData[i + 1] == '\r' && !inEscapedField)
@@ -535,13 +548,16 @@ namespace inReach.Sync
 			{
 				try
 				{
-					WebClient _webClient = new WebClient();
-					_webClient.DownloadProgressChanged += (sender, e) =>
+					byte[] firmwareBytes;
+					using(WebClient _webClient = new WebClient())
 					{
-						_log.Debug("Download " + e.ProgressPercentage + "%");
-					};
-					_log.Debug("Beginning download of \"" + firmware.URL + "\"");
-					byte[] firmwareBytes = _webClient.DownloadData(firmware.URL);
+						_webClient.DownloadProgressChanged += (sender, e) =>
+						{
+							_log.Debug("Download " + e.ProgressPercentage + "%");
+						};
+						_log.Debug("Beginning download of \"" + firmware.URL + "\"");
+						firmwareBytes = _webClient.DownloadData(firmware.URL);
+					}
 					_log.Debug("Finished download.");
 
 					if(!ChecksumValid(firmware, firmwareBytes)) return false;
@@ -626,7 +642,7 @@ namespace inReach.Sync
 			}
 		}
 
-		internal void BatchTableWrite(TableInfo table, Queue<String> commands)
+		internal bool BatchTableWrite(TableInfo table, Queue<String> commands)
 		{
 			try
 			{
@@ -635,10 +651,12 @@ namespace inReach.Sync
 					throw new Exception("Null device version info...");
 				}
 				VoidLocker(() => _devMgr.BatchWriteTable(table, commands, lastDeviceVersion));
+				return true;
 			}
 			catch(Exception e)
 			{
 				handleError(new IOException("Error writing to '" + table.Name + "' table: " + e));
+				return false;
 			}
 		}
 		private void handleError(string err)

@@ -1586,7 +1586,7 @@ namespace inReach.Sync
 								}
 							});
 						}
-						if (this.UnassignedDevice && (this._syncSteps.Any((SyncTaskStep x) => x.Step == SyncStep.Firmware) || (cmds != null && cmds.DeviceCommands.Count<DeviceCommandsModel>() > 0)))
+						if (this.UnassignedDevice && (this._syncSteps.Any((SyncTaskStep x) => x.Step == SyncStep.Firmware) || (cmds != null && cmds.DeviceCommands != null && cmds.DeviceCommands.Count<DeviceCommandsModel>() > 0)))
 						{
 							rest.CheckDeviceOwned(imei);
 						}
