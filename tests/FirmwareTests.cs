@@ -3,7 +3,9 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Xml.Linq;
+using AldeFen.Common.Devices.Usb.Windows;
 using inReach.Sync;
+using inReach.Sync.Resources;
 using Newtonsoft.Json.Linq;
 using SyncRestClient;
 using SyncRestClient.Models;
@@ -94,6 +96,10 @@ namespace SyncDesk.Tests
         public void AWriteTheUnitRefusesEndsInTheErrorWithTheUnitLeftInItsBootloader()
         {
             _run.Attach(d => { At300(d); d["RefusesWrites"] = true; }).Sync("walker@example.com", "pw1", (s, m) => false);
+            // Once the run has ended, pulling the unit out still reaches the manager.
+            Assert.True(SpinWait.SpinUntil(() => { lock (_run.Errors) return _run.Errors.Any(e => e.Message == RESOURCES_SYNCAPP.SYNCAPP_FAILED_TO_READ_DEVICE); }, 60000));
+            SimulatedDevice.Unplug(_run.DeviceFile);
+            Assert.Contains("NotConnected", _run.Statuses);
             _run.Manager.Dispose();
 
             Assert.Equal("Writing new firmware failed.", _run.Errors.First().Message);

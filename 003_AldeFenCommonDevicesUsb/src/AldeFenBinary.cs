@@ -342,14 +342,14 @@ namespace AldeFen.Common.Devices.Usb
 
                     // The reply is echoed address (4), XOR check (4), 256 data bytes, then block
                     // size (4). All 256 data bytes are expected even when blockSize is smaller.
-                    var result = new byte[4 + 256 + 4];
+                    var result = new byte[4 + 4 + 256 + 4];
                     var inc = 0;
                     while (inc != result.Length)
                     {
                         var x = Read(DefaultTimeout);
                         if (x == null)
                             return null;
-                        // Reports are only accepted if they fit the 264 bytes exactly. Overrunning
+                        // Reports are only accepted if they fit the 268 bytes exactly. Overrunning
                         // fails the whole read.
                         if (inc + x.Length > result.Length)
                             return null;
@@ -358,7 +358,7 @@ namespace AldeFen.Common.Devices.Usb
                     }
                     if (GetValue32(result, 0) != address)
                         return null;
-                    if (GetValue32(result, 4 + 256) != blockSize)
+                    if (GetValue32(result, 4 + 4 + 256) != blockSize)
                         return null;
                     // The check field is the XOR of the 256 data bytes combined with the address,
                     // so a block returned for the wrong address fails here too.
@@ -708,7 +708,7 @@ namespace AldeFen.Common.Devices.Usb
                         var i = 0;
 
                         // Send the NAK.
-                        SendBootLoaderCommand(BootLoaderMessageCode.BOOT_CMD_PING, DefaultTimeout);
+                        SendBootLoaderCommand(BootLoaderMessageCode.NAK_PING, DefaultTimeout);
 
                         // Toggling input reports off and on appears to discard reports that are
                         // already queued before the quiet period is checked.

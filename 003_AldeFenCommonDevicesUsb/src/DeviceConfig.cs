@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text;
 using System.Xml.Linq;
 using System.IO;
+using inReach.Sync;
 using static Common.Devices.Sync.inReachSE;
 
 namespace AldeFen.Common.Devices.Usb
@@ -283,9 +284,8 @@ namespace AldeFen.Common.Devices.Usb
 			var formId = 1;
 			foreach (var form in forms)
 			{
-				// Title, destination, prefix and delimiter are quoted, but embedded quotes are not
-				// escaped.
-				var formLine = string.Format("{0},\"{1}\",\"{2}\",\"{3}\",\"{4}\"", form.id, form.title, form.destination, form.prefix, form.delimiter);
+				// Title, destination, prefix and delimiter are quoted, with embedded quotes doubled.
+				var formLine = string.Format("{0},\"{1}\",\"{2}\",\"{3}\",\"{4}\"", form.id, CsvTools.EscapeField(form.title), CsvTools.EscapeField(form.destination), CsvTools.EscapeField(form.prefix), CsvTools.EscapeField(form.delimiter));
 				formLines.Add(formLine);
 
 				foreach (var field in form.fields)
@@ -300,7 +300,7 @@ namespace AldeFen.Common.Devices.Usb
 					// out with max 40 whatever max the file gave.
 					if (field.type == SEFormField.FormFieldType.TextField) field.maxValue = field.length;
 					var formFieldLine = string.Format("{0},{1},{2},{3},{4},{5},\"{6}\",\"{7}\",\"{8}\"", 
-						field.GetUniqueId(form.id), form.id, (int)field.type, field.required ? 1 : 0, field.minValue, field.maxValue, field.name, field.defaultValue, values.ToString());
+						field.GetUniqueId(form.id), form.id, (int)field.type, field.required ? 1 : 0, field.minValue, field.maxValue, CsvTools.EscapeField(field.name), CsvTools.EscapeField(field.defaultValue), CsvTools.EscapeField(values.ToString()));
 					formFieldLines.Add(formFieldLine);
 				}
 				formId++;

@@ -349,12 +349,13 @@ namespace AldeFen.Common.Devices.Usb
 
         private DeviceVersion HandleBlueLoader(out bool possiblyCorruptFirmware)
         {
-            // Being in the BlueLoader always flags possible corruption. A serial that does not
-            // parse as a long, such as null or empty, falls back to a bootloader read.
+            // Being in the BlueLoader always flags possible corruption. No version reply, or a
+            // serial that does not parse as a long, such as null or empty, falls back to a
+            // bootloader read.
             possiblyCorruptFirmware = true;
             DeviceVersion devInfo = _aldefenUsb.GetDeviceVersion();
             long imei;
-            if (!long.TryParse(devInfo.serialNum, out imei))
+            if (devInfo == null || !long.TryParse(devInfo.serialNum, out imei))
             {
                 return HandleNullVersionInfo(out possiblyCorruptFirmware);
             }
@@ -504,7 +505,7 @@ namespace AldeFen.Common.Devices.Usb
         public bool WriteFirmware(byte[] firmware, bool inBootLoader, int VersionMajor, Action<int> setUISteps, Action eraseStepCallback, Action writeStepCallback)
         {
             // Suppressing events keeps the reboots of a flash from reaching subscribers and from
-            // clearing the batch writer. The flag is set back on exception and on success.
+            // clearing the batch writer. The flag is set back on exception, failure and success.
             RaiseEvents = false;
             bool status = false;
             try
@@ -518,6 +519,7 @@ namespace AldeFen.Common.Devices.Usb
             }
             if (!status)
             {
+                RaiseEvents = true;
                 return false;
             }
             // Major version 1 devices are not waited on after flashing.

@@ -176,7 +176,7 @@ namespace AldeFen.Common.Devices.Usb.Windows
                     if (_in.Count > 0)
                         return _in.Dequeue();
                     var now = DateTime.UtcNow;
-                    // The bootloader pings the host until the host pings back.
+                    // The bootloader pings the host until the host answers with NAK_PING.
                     if (_pinging && now >= _nextPing)
                     {
                         _nextPing = now.AddMilliseconds(PingPeriodMS);
@@ -391,7 +391,7 @@ namespace AldeFen.Common.Devices.Usb.Windows
             _out.RemoveRange(0, 4);
             switch ((BootLoaderMessageCode)command)
             {
-                case BootLoaderMessageCode.BOOT_CMD_PING:
+                case BootLoaderMessageCode.NAK_PING:
                     _pinging = false;
                     break;
                 case BootLoaderMessageCode.BOOT_CMD_IMEI:

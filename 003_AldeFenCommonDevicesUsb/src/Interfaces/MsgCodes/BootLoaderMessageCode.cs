@@ -24,6 +24,7 @@ namespace AldeFen.Common.Devices.Usb.Interfaces.MsgCodes
         BOOT_CMD_BLOCK_ERASED         = 235,
         BOOT_CMD_BLOCK_COUNT          = 188,
         BOOT_CMD_READFLASH            = 117,
+        NAK_PING                      = 172,
         ACK                           = 6
     }
 }
