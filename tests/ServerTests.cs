@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -106,6 +107,12 @@ namespace SyncDesk.Tests
     public class ServerTests : IClassFixture<ServerFixture>
     {
         private const long Se3a = 300434030000010;
+        private readonly ServerFixture _server;
+
+        public ServerTests(ServerFixture server)
+        {
+            _server = server;
+        }
 
         private static SyncRestClient.SyncRestClient Client(string password = "pw1")
         {
@@ -116,6 +123,24 @@ namespace SyncDesk.Tests
         public void ErrorsAreTheOnesTheClientMaps()
         {
             Assert.Throws<RestHttpClient.ResourceNotFoundException>(() => Client().GetRequest<object, SyncErrorModel>("/V1/Sync/Nothing?imei=" + Se3a));
+        }
+
+        [Fact]
+        public void PutAndDeleteRequestsAreSent()
+        {
+            Assert.Throws<RestHttpClient.ResourceNotFoundException>(() => Client().PutRequest<object, SyncErrorModel>("/V1/Sync/Nothing", new { imei = Se3a }));
+            Assert.Throws<RestHttpClient.ResourceNotFoundException>(() => Client().DeleteRequest<object, SyncErrorModel>("/V1/Sync/Nothing"));
+        }
+
+        [Fact]
+        public void EveryQueryValueIsSentWholeAndEncoded()
+        {
+            Assert.Throws<RestHttpClient.ResourceNotFoundException>(() => Client().GetRequest<object, SyncErrorModel>("/V1/Sync/Nothing?ids=1,2&token=YQ=="));
+            Assert.Throws<RestHttpClient.ResourceNotFoundException>(() => Client().GetRequest<object, SyncErrorModel>(new NameValueCollection { { "q", "a&b #c" } }));
+
+            Func<string, bool> answered = line => SpinWait.SpinUntil(() => { lock (_server.Requests) return _server.Requests.Contains(line); }, 5000);
+            Assert.True(answered("GET /V1/Sync/Nothing?ids=1&ids=2&token=YQ%3D%3D& -> 404"));
+            Assert.True(answered("GET /?q=a%26b%20%23c& -> 404"));
         }
     }
 }

@@ -100,8 +100,8 @@ namespace SyncRestClient
         }
 
         /// <summary>
-        /// Only the first value per key is kept, and every pair ends with "&amp;", so "a=1" becomes
-        /// "?a=1&amp;".
+        /// Every value of a key becomes its own pair, values are URL encoded, and every pair ends
+        /// with "&amp;", so "a=1" becomes "?a=1&amp;".
         /// </summary>
         protected string _makeQueryString(NameValueCollection collection, bool prependQuestionMark = true)
         {
@@ -109,7 +109,10 @@ namespace SyncRestClient
 
             for (int i = 0; i < collection.Count; i++)
             {
-                result += collection.Keys[i] + @"=" + collection.GetValues(i).First() + @"&";
+                foreach (var value in collection.GetValues(i))
+                {
+                    result += collection.Keys[i] + @"=" + Uri.EscapeDataString(value) + @"&";
+                }
             }
 
 
@@ -136,8 +139,8 @@ namespace SyncRestClient
         }
 
         /// <summary>
-        /// Comma lists become repeated keys, but _makeQueryString keeps only the first, so
-        /// "ids=1,2" sends just "ids=1". Pairs with more than one "=" are dropped.
+        /// Comma lists become repeated keys, so "ids=1,2" sends "ids=1&amp;ids=2". A pair is split at
+        /// its first "=", so a value may hold more.
         /// </summary>
         private string makeUrlQueryStringSafe(string queryString )
         {
@@ -150,7 +153,7 @@ namespace SyncRestClient
 
             foreach (var item in queryString.Split("&".ToArray()))
             {
-                var keyValuePair = item.Split("=".ToCharArray());
+                var keyValuePair = item.Split("=".ToCharArray(), 2);
 
                 if (keyValuePair.Length == 2)
                 {
@@ -158,12 +161,12 @@ namespace SyncRestClient
                     {
                         foreach (var arrayValueToBeEscaped in keyValuePair[1].Split(",".ToCharArray()))
                         {
-                            collection.Add(keyValuePair[0], Uri.EscapeUriString(arrayValueToBeEscaped));
+                            collection.Add(keyValuePair[0], arrayValueToBeEscaped);
                         }
                     }
                     else
                     {
-                        collection.Add(keyValuePair[0], Uri.EscapeUriString(keyValuePair[1]));
+                        collection.Add(keyValuePair[0], keyValuePair[1]);
                     }
                 }
                 else if (keyValuePair.Length == 1)
@@ -232,7 +235,7 @@ namespace SyncRestClient
         }
 
         /// <summary>
-        /// Only GET and POST send anything; for other methods the empty placeholder response,
+        /// GET, POST, PUT and DELETE are sent; for other methods the empty placeholder response,
         /// status OK, is deserialized.
         /// </summary>
         protected virtual T SendRequest<T, E>(Uri uri, string method, string content, bool logRequest = true)
@@ -269,6 +272,16 @@ namespace SyncRestClient
                     postContent.Headers.Add("Content-Length", contentLength);
                     
                     responseMessage = client.PostAsync(string.Empty, postContent).Result;
+                }
+
+                if (method == "PUT")
+                {
+                    responseMessage = client.PutAsync(string.Empty, new StringContent(content ?? string.Empty, Encoding.UTF8, "application/json")).Result;
+                }
+
+                if (method == "DELETE")
+                {
+                    responseMessage = client.DeleteAsync(string.Empty).Result;
                 }
 
                 // Errors are captured first and rethrown by the outer catch, so a 404 always
@@ -331,6 +344,10 @@ namespace SyncRestClient
                 }
                 _log.Error(ex);
                 throw new Exception(RESOURCES_SYNCAPP.SYNCAPP_FAILED_TO_READ_SERVER_RESPONSE);
+            }
+            finally
+            {
+                client.Dispose();
             }
         }
 
