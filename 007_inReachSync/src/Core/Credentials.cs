@@ -42,8 +42,9 @@ namespace inReach.Sync.Core
 
         /// <summary>
         /// Returns empty credentials when the name or password is missing, when decryption fails,
-        /// or when reading fails. On Windows and Mac the password is decrypted with the stored
-        /// entropy.
+        /// or when reading fails; a corrupt settings file throws its ConfigurationException for
+        /// GetCredentials to recover from. On Windows and Mac the password is decrypted with the
+        /// stored entropy.
         /// </summary>
         public static Credentials GetCredentialsFromSettings(Platform platform)
         {
@@ -84,6 +85,10 @@ namespace inReach.Sync.Core
                 }
 
                 return result;
+            }
+            catch (ConfigurationException)
+            {
+                throw;
             }
             catch (Exception ex)
             {

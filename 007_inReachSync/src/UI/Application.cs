@@ -147,20 +147,23 @@ namespace inReach.Sync.UI
                 ShowLogin();
                 return;
             }
-            // The busy flags are set on the worker thread, which is why both fields are volatile.
+            // The busy flags are set before the work is queued, so a second press is ignored; they
+            // are read on the worker thread too, which is why both fields are volatile.
+            SyncWorkInProgress = true;
+            SyncButtonPressEnabled = false;
             ThreadPool.QueueUserWorkItem(delegate
              {
-                SyncWorkInProgress = true;
-                 SyncButtonPressEnabled = false;
-
                  StartAnimation();
                  NewAnimatedMessage(RESOURCES_SYNCAPP.SYNCAPP_MAIN_STATUS_DETERMINING_UPDATES);
                  _syncManager.ConnectDevice(Credentials.Username, Credentials.Password);
 
-                // When the device is not connected or there is nothing to sync, it schedules
-                // another check instead of running steps.
+                // When the device is not connected or there is nothing to sync, it frees the button
+                // and schedules another check instead of running steps.
                 if (!_syncManager.Connected || _syncManager.SyncSteps.Count == 0)
                  {
+                    StopAnimation();
+                    SyncWorkInProgress = false;
+                    SyncButtonPressEnabled = true;
                     _syncManager.CheckRunner.ScheduleRun();
                      return;
                  }
@@ -241,7 +244,7 @@ namespace inReach.Sync.UI
         {
             string lowerURL = url.ToLower();
             string lowerParamString = paramName.ToLower() + "=";
-            string[] parts1 = lowerURL.Split('?');
+            string[] parts1 = lowerURL.Split('?', '&');
 
             foreach (var part in parts1)
             {
@@ -264,6 +267,11 @@ namespace inReach.Sync.UI
         /// </summary>
         private void ConfigureSyncManager()
         {
+            // A manager built earlier, for an IMEI handed in before Start, is let go first.
+            if (_syncManager != null)
+            {
+                _syncManager.Dispose();
+            }
             string environment = ConfigurationManager.AppSettings["SyncEnvironment"];
 
             if (Credentials != null && Credentials.Environment != null)

@@ -31,7 +31,7 @@ namespace inReach.Sync.Utils
         static string GetMacVersionInfo()
         {
             // spawn the command 
-            Process proc2 = new Process()
+            using (Process proc2 = new Process()
             {
                 StartInfo =
                 {
@@ -40,15 +40,16 @@ namespace inReach.Sync.Utils
                     FileName = "sw_vers",
                     Arguments = "-productVersion"
                 }
-            };
+            })
+            {
+                proc2.Start();
+                // Reading all output before WaitForExit avoids blocking on a full pipe; the text
+                // keeps its trailing newline.
+                string output2 = proc2.StandardOutput.ReadToEnd();
+                proc2.WaitForExit();
 
-            proc2.Start();
-            // Reading all output before WaitForExit avoids blocking on a full pipe; the text keeps
-            // its trailing newline.
-            string output2 = proc2.StandardOutput.ReadToEnd();
-            proc2.WaitForExit();
-
-            return output2;
+                return output2;
+            }
         }
 
         static string GetWindowsVersionInfo()

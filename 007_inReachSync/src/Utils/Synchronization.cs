@@ -25,7 +25,7 @@ namespace inReach.Sync.Utils
             set;
         }
 
-        static Mutex mutex_ = new Mutex(true, "com.aldefen.inreachSyncApp");
+        static Mutex mutex_ = new Mutex(false, "com.aldefen.inreachSyncApp");
 
         static IpcServerChannel listener;
 

@@ -46,13 +46,10 @@ namespace inReach.Sync.Utils
                      string[] envs = new[] { "-test", "-dev", "-int", "-local" };
                      foreach (string env in envs)
                      {
-                         // A suffix is matched anywhere in the domain, not only at the end, but
-                         // the domain is still cut by the suffix length, e.g. "site-dev" becomes
-                         // "site" with environment "dev".
-                         int index = res.Domain.LastIndexOf(env, StringComparison.InvariantCultureIgnoreCase);
-                         
+                         // Only a suffix at the end of the domain counts, and the domain is cut by
+                         // its length, e.g. "site-dev" becomes "site" with environment "dev".
                          // The environment was found by the domain of the string.
-                         if(0 <= index)
+                         if(res.Domain.EndsWith(env, StringComparison.InvariantCultureIgnoreCase))
                          {
                              // Get the environment and fix the domain.
                              int envTestLen = env.Length;
