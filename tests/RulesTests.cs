@@ -30,5 +30,15 @@ namespace SyncDesk.Tests
             Assert.EndsWith("|On \"\"my\"\" way\"\r\n", line);
             Assert.DoesNotContain("person199@", line);
         }
+
+        [Fact]
+        public void PresetLineKeepsAPipeInTheMessageAndStopsAtOneRecipient()
+        {
+            var recipients = string.Join(",", System.Linq.Enumerable.Select(System.Linq.Enumerable.Range(0, 200), i => "person" + i + "@example.com"));
+
+            Assert.EndsWith("@example.com|Left | right\"\r\n", Commands.GetPresetWriteString(2, recipients, "Left | right"));
+            var message = new string('m', inReachSE.MAX_SCRIPT_LENGTH);
+            Assert.Equal("i,3,2,\"a@example.com|" + message + "\"\r\n", Commands.GetPresetWriteString(2, "a@example.com,b@example.com", message));
+        }
     }
 }

@@ -9,10 +9,15 @@ public class Commands
 	{
 		var entry = "i," + 3 + "," + index +",\""+recipients+"|"+CsvTools.EscapeField(message)+"\"\r\n";
 		// The limit is counted in UTF-8 bytes with 6 bytes of headroom; recipients are dropped
-		// from the end until the line fits.
+		// from the end until the line fits or only one is left.
 		while ((System.Text.Encoding.UTF8.GetByteCount(entry) + 6) > inReachSE.MAX_SCRIPT_LENGTH)
 		{
-			entry = RemoveLastContact(entry);
+			var shorter = RemoveLastContact(entry);
+			if (shorter == entry)
+			{
+				break;
+			}
+			entry = shorter;
 		}
 
 		return entry;
@@ -21,8 +26,13 @@ public class Commands
 	private static string RemoveLastContact(string line)
 	{
 		// Drops the last recipient and its leading comma: i,3,0,"a,b|hi" becomes i,3,0,"a|hi".
-		int backPipe = line.LastIndexOf('|');
+		// The first pipe ends the recipients; a line with one recipient is returned as it is.
+		int backPipe = line.IndexOf('|');
 		int forComma = line.Substring(0, backPipe).LastIndexOf(',');
+		if (forComma < line.IndexOf('"'))
+		{
+			return line;
+		}
 
 		line = line.Remove(forComma, backPipe - forComma);
 		return line;
