@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Threading;
+using AldeFen.Common.Attributes;
 using Common.Devices.Sync;
 using SyncRestClient;
 using Xunit;
@@ -39,6 +40,20 @@ namespace SyncDesk.Tests
             Assert.EndsWith("@example.com|Left | right\"\r\n", Commands.GetPresetWriteString(2, recipients, "Left | right"));
             var message = new string('m', inReachSE.MAX_SCRIPT_LENGTH);
             Assert.Equal("i,3,2,\"a@example.com|" + message + "\"\r\n", Commands.GetPresetWriteString(2, "a@example.com,b@example.com", message));
+        }
+
+        private enum Small : byte
+        {
+            [StringValue("One")] One = 1,
+            [StringValue("Uno")] Uno = 1,
+            [StringValue("Two")] Two = 2
+        }
+
+        [Fact]
+        public void StringValuesComeFromSmallEnumsWithSharedValues()
+        {
+            Assert.Equal("Two", Small.Two.GetStringValue("en-US"));
+            Assert.Contains(Small.Uno.GetStringValue("en-US"), new[] { "One", "Uno" });
         }
     }
 }

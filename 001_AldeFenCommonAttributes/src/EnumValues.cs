@@ -18,8 +18,8 @@ namespace AldeFen.Common.Attributes
             if (culture == null)
                 culture = CultureInfo.CurrentUICulture.Name;
 
-            // Lookup is keyed by GetHashCode, which for an enum is its underlying value; the cache
-            // keys by the same value cast to int.
+            // Lookup is keyed by GetHashCode, which for an enum comes from its underlying value;
+            // the cache keys by the same hash code, whatever the underlying type.
             return EnumCache.GetEnumStrings(value.GetType(), culture)[value.GetHashCode()];
         }
 
@@ -65,8 +65,9 @@ namespace AldeFen.Common.Attributes
                         return _cache[key];
 
                     var list = new Dictionary<int, string>();
+                    // Names that share a value share one entry.
                     foreach (var item in Enum.GetValues(type))
-                        list.Add((int)item, GetAttributeStringValue(type, item));
+                        list[item.GetHashCode()] = GetAttributeStringValue(type, item);
 
                     _cache.Add(key, list);
                     return list;
