@@ -42,6 +42,7 @@ namespace SyncDesk.Mac.Nib
 			}
 			// The cursor rect is swapped on each enter and exit, so the hand shows only while the
 			// pointer is inside.
+			DiscardCursorRects();
 			AddCursorRect(Bounds, NSCursor.PointingHandCursor);
 			base.MouseEntered(theEvent);
 		}
@@ -52,6 +53,7 @@ namespace SyncDesk.Mac.Nib
 			{
 				OnMouseExited(theEvent);
 			}
+			DiscardCursorRects();
 			AddCursorRect(Bounds, NSCursor.ArrowCursor);
 			base.MouseExited(theEvent);
 		}

@@ -54,6 +54,7 @@ namespace AppKit
 		public CGRect Bounds { get; set; }
 		public void AddTrackingArea (NSTrackingArea trackingArea) { }
 		public void AddCursorRect (CGRect rect, NSCursor cursor) { }
+		public void DiscardCursorRects () { }
 	}
 
 	public class NSControl : NSView
