@@ -42,13 +42,17 @@ namespace SyncDesk.Wpf
                 _runningActions.Add(actionName);
             }
 
-            // If toRun throws anything other than TaskCanceledException, the name is never removed
-            // and later calls with that name are always ignored.
-            SequencedRun(toRun);
-            
-            lock (_nameSwitch)
+            // The name is removed even when toRun throws, so later calls with that name still run.
+            try
             {
-                _runningActions.Remove(actionName);
+                SequencedRun(toRun);
+            }
+            finally
+            {
+                lock (_nameSwitch)
+                {
+                    _runningActions.Remove(actionName);
+                }
             }
         }
 
