@@ -18,7 +18,7 @@ namespace SyncDesk.Tests
             {
                 OsxInstallLocalizer.Localizer.Run();
 
-                var resources = Path.GetFullPath("../../../../006_SyncDeskMacNib/Installer/resources");
+                var resources = Path.GetFullPath("../../../../SyncDesk.Mac.Nib/Installer/resources");
                 foreach (var language in Api.GetSupportedLanguages(true))
                     foreach (var file in new[] { "welcome.txt", "Localizable.strings", "license.rtf" })
                         Assert.True(File.Exists(Path.Combine(resources, language.CultureCode.Replace("-", "_") + ".lproj", file)), language.CultureCode + " " + file);

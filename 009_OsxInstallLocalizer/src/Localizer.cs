@@ -12,7 +12,7 @@ namespace OsxInstallLocalizer
         /// Relative paths resolve against the working directory, so the tool must run from its
         /// build output folder four levels below the solution.
         /// </summary>
-        private const string DEST_RESOURCE_PATH = "../../../../006_SyncDeskMacNib/Installer/resources";
+        private const string DEST_RESOURCE_PATH = "../../../../SyncDesk.Mac.Nib/Installer/resources";
 
         private const string SOURCE_LICENSE_FILE_PREFIX = "../../../../008_inReachSyncResources/Installer/license.";
         private const string DEFAULT_SOURCE_LICENSE_PATH = "../../../../008_inReachSyncResources/Installer/license.en-US.rtf";
