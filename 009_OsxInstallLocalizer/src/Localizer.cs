@@ -14,8 +14,8 @@ namespace OsxInstallLocalizer
         /// </summary>
         private const string DEST_RESOURCE_PATH = "../../../../SyncDesk.Mac.Nib/Installer/resources";
 
-        private const string SOURCE_LICENSE_FILE_PREFIX = "../../../../008_inReachSyncResources/Installer/license.";
-        private const string DEFAULT_SOURCE_LICENSE_PATH = "../../../../008_inReachSyncResources/Installer/license.en-US.rtf";
+        private const string SOURCE_LICENSE_FILE_PREFIX = "../../../../inReach.Sync.Resources/Installer/license.";
+        private const string DEFAULT_SOURCE_LICENSE_PATH = "../../../../inReach.Sync.Resources/Installer/license.en-US.rtf";
         public static void Run()
         {
             // Get all supported languages and the fallback langauges.
