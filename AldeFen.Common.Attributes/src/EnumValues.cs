@@ -64,13 +64,13 @@ namespace AldeFen.Common.Attributes
                     if (_cache.ContainsKey(key))
                         return _cache[key];
 
-                    var list = new Dictionary<int, string>();
+                    var strings = new Dictionary<int, string>();
                     // Names that share a value share one entry.
                     foreach (var item in Enum.GetValues(type))
-                        list[item.GetHashCode()] = GetAttributeStringValue(type, item);
+                        strings[item.GetHashCode()] = GetAttributeStringValue(type, item);
 
-                    _cache.Add(key, list);
-                    return list;
+                    _cache.Add(key, strings);
+                    return strings;
                 }
             }
 
