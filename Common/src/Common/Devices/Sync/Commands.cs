@@ -7,7 +7,7 @@ public class Commands
 {
 	public static String GetPresetWriteString(int index, string recipients, string message)
 	{
-		var entry = "i," + 3 + "," + index +",\""+recipients+"|"+CsvTools.EscapeField(message)+"\"\r\n";
+		var entry = "i," + (int)inReachSE.inReachSEMessageTypes.Preset + "," + index +",\""+recipients+"|"+CsvTools.EscapeField(message)+"\"\r\n";
 		// The limit is counted in UTF-8 bytes with 6 bytes of headroom; recipients are dropped
 		// from the end until the line fits or only one is left.
 		while ((System.Text.Encoding.UTF8.GetByteCount(entry) + 6) > inReachSE.MAX_SCRIPT_LENGTH)
