@@ -27,14 +27,14 @@ public class Commands
 	{
 		// Drops the last recipient and its leading comma: i,3,0,"a,b|hi" becomes i,3,0,"a|hi".
 		// The first pipe ends the recipients; a line with one recipient is returned as it is.
-		int backPipe = line.IndexOf('|');
-		int forComma = line.Substring(0, backPipe).LastIndexOf(',');
-		if (forComma < line.IndexOf('"'))
+		int pipeIndex = line.IndexOf('|');
+		int commaIndex = line.Substring(0, pipeIndex).LastIndexOf(',');
+		if (commaIndex < line.IndexOf('"'))
 		{
 			return line;
 		}
 
-		line = line.Remove(forComma, backPipe - forComma);
+		line = line.Remove(commaIndex, pipeIndex - commaIndex);
 		return line;
 	}
 }
