@@ -13,7 +13,7 @@ public class CsvTools
 	public static String CommaJoin(params Object[] args)
 	{
 		return String.Join(",",
-			args.ToArray()
+			args
 				.Select(s => "\"" + EscapeField(s) + "\"").ToArray()
 		);
 	}
