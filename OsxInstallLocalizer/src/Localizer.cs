@@ -51,14 +51,14 @@ namespace OsxInstallLocalizer
             return goodCulturesList;
         }
 
-        private static string GetFallbackCultureCode(Language s)
+        private static string GetFallbackCultureCode(Language l)
         {
-            if (!s.CultureCode.Contains("-"))
-                return s.CultureCode;
+            if (!l.CultureCode.Contains("-"))
+                return l.CultureCode;
 
             // Only the text before the first dash is kept, so "zh-Hans-CN" gives "zh".
-            int i = s.CultureCode.IndexOf("-");
-            return s.CultureCode.Substring(0, i);
+            int i = l.CultureCode.IndexOf("-");
+            return l.CultureCode.Substring(0, i);
         }
 
         #endregion
@@ -104,10 +104,10 @@ namespace OsxInstallLocalizer
 
             // Localized strings file. Mac file appear to ignore localized values, but we'll set them up just in case.
             destFile = Path.Combine(destPath, "Localizable.strings");
-            var SYNCAPP_INSTALLER_TITLE = RESOURCES_SYNCAPP.SYNCAPP_INSTALLER_TITLE;
+            var titleText = RESOURCES_SYNCAPP.SYNCAPP_INSTALLER_TITLE;
             // A title containing a double quote would break this strings line, since the value is
             // not escaped.
-            File.WriteAllText(destFile, $"\"SYNCAPP_INSTALLER_TITLE\" = \"{SYNCAPP_INSTALLER_TITLE}\";");
+            File.WriteAllText(destFile, $"\"SYNCAPP_INSTALLER_TITLE\" = \"{titleText}\";");
         }
 
         private static string GetLicenseSourcePath(Language l)
