@@ -13,12 +13,12 @@ namespace inReach.Sync.Resources
             // Convert data value to what percent expects ie 34% as 0.34
             float value = percent / 100.0f;
             var culture = GetCurrentCulture();
-            var percentFormatter = "P" + precision.ToString();
+            var percentFormat = "P" + precision.ToString();
             // CurrentCulture is never null in practice, so this branch only guards the contract of
             // GetCurrentCulture.
             if (culture == null)
-                return value.ToString(percentFormatter);
-            return value.ToString(percentFormatter, culture);
+                return value.ToString(percentFormat);
+            return value.ToString(percentFormat, culture);
         }
         /// <summary>
         /// Format localized string (ie string resource) with params (ie strings)
@@ -30,11 +30,11 @@ namespace inReach.Sync.Resources
         {
             // The number, date and separator style of the text follows the culture chosen for the
             // resources, not only the thread's.
-            var practicalCulture = GetCurrentCulture();
+            var culture = GetCurrentCulture();
             // Failsafe
-            if (practicalCulture == null)
+            if (culture == null)
                 return String.Format(format, args);
-            return String.Format(practicalCulture, format, args);
+            return String.Format(culture, format, args);
         }
 
         public static System.Globalization.CultureInfo GetCurrentCulture()
