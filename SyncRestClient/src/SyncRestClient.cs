@@ -107,7 +107,7 @@ namespace SyncRestClient
             PostRequest<object, SyncErrorModel>(CONTACTS_URI + @"?synced=true&imei=" + imei, "{}");
         }
 
-        public void MarkDeviceAddressBookSynced(long imei)
+        public void MarkDeviceQuickTextsSynced(long imei)
         {
             PostRequest<object, SyncErrorModel>(QUICKTEXT_URI + @"?synced=true&imei=" + imei, "{}");
         }

@@ -1532,7 +1532,7 @@ namespace inReach.Sync
 										DateTime? lastModified = deviceInfo?.SyncData?.FirstOrDefault((DataTypeSyncHighwater x) => x.DataType == DataTypeEnum.QuickTexts)?.LastModified;
 										if (this._syncDevice.SyncQuickTexts(quickTexts, lastModified))
 										{
-											rest.MarkDeviceAddressBookSynced(imei);
+											rest.MarkDeviceQuickTextsSynced(imei);
 										}
 									}
 								});
