@@ -40,10 +40,10 @@ namespace SyncRestClient
                 {
                     // Splits the revision into service and build parts after padding to eight
                     // digits; 1230045 becomes "01230045", giving service 123 and build 45.
-                    string temp = VersionRev.ToString().PadLeft(8, '0');
+                    string paddedRevision = VersionRev.ToString().PadLeft(8, '0');
 
-                    string sv = temp.Substring(0, 4);
-                    string bv = temp.Substring(4);
+                    string sv = paddedRevision.Substring(0, 4);
+                    string bv = paddedRevision.Substring(4);
 
                     // A negative revision pads to a string with a minus sign inside, so this parse
                     // throws.

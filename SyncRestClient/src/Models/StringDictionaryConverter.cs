@@ -26,8 +26,8 @@ namespace SyncRestClient.Models
                 return dictionary;
             }
 
-            JObject obj = JObject.Load(reader);
-            foreach (var item in obj)
+            JObject jsonObject = JObject.Load(reader);
+            foreach (var item in jsonObject)
             {
                 // Non-string values are kept as their JSON text; duplicate keys would throw here.
                 dictionary.Add(item.Key, item.Value.ToString());
