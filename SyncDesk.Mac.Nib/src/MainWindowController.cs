@@ -241,7 +241,7 @@ namespace SyncDesk.Mac.Nib
 				{
 					lblSyncMapsProgressDetail.StringValue = statusUp;
 					lblSyncMapsProgressOverall.StringValue = statusDown;
-					pbSyncMapsProgress.DoubleValue = (double) report.OverallPercentComplete;
+					pbSyncMapsProgress.DoubleValue = report.OverallPercentComplete;
 				}
 
 				return;
