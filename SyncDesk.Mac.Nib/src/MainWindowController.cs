@@ -160,13 +160,12 @@ namespace SyncDesk.Mac.Nib
 				LabelSyncButton.StringValue = string.Format (message, args);
 			});
 			_app.UpdateDescriptionMarkup += () => InvokeOnMainThread (() => {
-				var msg = inReach.Sync.Resources.RESOURCES_SYNCAPP.SYNCAPP_MAIN_UPDATE_DESCRIPTION;
 				if (DescriptionLabel == null)
 				{
 					return;
 				}
 
-				var text = msg;
+				var text = inReach.Sync.Resources.RESOURCES_SYNCAPP.SYNCAPP_MAIN_UPDATE_DESCRIPTION;
 				// The environment tag is appended only when the environment name is non-empty.
 				if (!string.IsNullOrEmpty (_app.ConnectedEnvironment))
 				{
@@ -279,8 +278,7 @@ namespace SyncDesk.Mac.Nib
 				AnimationCounter++;
 				// The counter runs 1 to 4, then resets, so the text cycles through one to four
 				// trailing dots.
-				var textMsg = SourceStatusText + (new string ('.', AnimationCounter));
-				SyncStatusLabel.StringValue = textMsg;
+				SyncStatusLabel.StringValue = SourceStatusText + (new string ('.', AnimationCounter));
 
 				if (AnimationCounter > 3)
 				{
