@@ -54,8 +54,6 @@ namespace SyncDesk.Mac.Nib
 		}
 		static void Main(string[] args)
 		{
-
-			var handler = new UrlHandler ();
 			log.Debug ("args: " + string.Join (",", args));
 			_args = args;
 			// Startup is coordinated through Synchronization; AfterStart eventually runs the Cocoa
@@ -73,7 +71,6 @@ namespace SyncDesk.Mac.Nib
 		private static void ShowError (string message, Exception ex)
 		{
 			log.Error (message, ex);
-			return;
 		}
 		
 		static void AfterStart ()
