@@ -221,9 +221,9 @@ namespace SyncDesk.Mac.Nib
 			{
 				var report = args[1] as MapsProgressReport;
 
-				var statusUp = inReach.Sync.Resources.Localizer.Format (inReach.Sync.Resources.RESOURCES_SYNCAPP.SYNCAPP_MAIN_STATUS_MAP_OVERALL_PROGRESS_DETAIL, report.DownloadProgressReport.CompleteCount, report.DownloadProgressReport.TotalItems, inReach.Sync.Resources.Localizer.GetPercent ((float) report.DownloadProgressReport.PercentComplete),
+				var statusDetail = inReach.Sync.Resources.Localizer.Format (inReach.Sync.Resources.RESOURCES_SYNCAPP.SYNCAPP_MAIN_STATUS_MAP_OVERALL_PROGRESS_DETAIL, report.DownloadProgressReport.CompleteCount, report.DownloadProgressReport.TotalItems, inReach.Sync.Resources.Localizer.GetPercent ((float) report.DownloadProgressReport.PercentComplete),
 					report.CopyProgressReport.CompleteCount, report.CopyProgressReport.TotalItems, inReach.Sync.Resources.Localizer.GetPercent ((float) report.CopyProgressReport.PercentComplete));
-				var statusDown = inReach.Sync.Resources.Localizer.Format (inReach.Sync.Resources.RESOURCES_SYNCAPP.SYNCAPP_MAIN_STATUS_MAP_OVERALL_PROGRESS, inReach.Sync.Resources.Localizer.GetPercent ((float) report.OverallPercentComplete));
+				var statusOverall = inReach.Sync.Resources.Localizer.Format (inReach.Sync.Resources.RESOURCES_SYNCAPP.SYNCAPP_MAIN_STATUS_MAP_OVERALL_PROGRESS, inReach.Sync.Resources.Localizer.GetPercent ((float) report.OverallPercentComplete));
 
 				// A finished report hides the map controls whether or not the user cancelled.
 				if (report.IsComplete)
@@ -238,8 +238,8 @@ namespace SyncDesk.Mac.Nib
 
 				if (!cancelled)
 				{
-					lblSyncMapsProgressDetail.StringValue = statusUp;
-					lblSyncMapsProgressOverall.StringValue = statusDown;
+					lblSyncMapsProgressDetail.StringValue = statusDetail;
+					lblSyncMapsProgressOverall.StringValue = statusOverall;
 					pbSyncMapsProgress.DoubleValue = report.OverallPercentComplete;
 				}
 
