@@ -315,12 +315,12 @@ namespace SyncDesk.Mac.Nib
 
 		public void AskForIMEI ()
 		{
-			var imei = new IMEIInputDialogController ();
-			imei.Window.MakeKeyAndOrderFront (this);
-			imei.Window.Center ();
-			imei.GotIMEI += IMEI => {
+			var imeiDialog = new IMEIInputDialogController ();
+			imeiDialog.Window.MakeKeyAndOrderFront (this);
+			imeiDialog.Window.Center ();
+			imeiDialog.GotIMEI += imei => {
 				InvokeOnMainThread (() => {
-					App.SetIncomingIMEI (IMEI);
+					App.SetIncomingIMEI (imei);
 				});
 			};
 		}
