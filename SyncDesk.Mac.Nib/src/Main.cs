@@ -83,12 +83,12 @@ namespace SyncDesk.Mac.Nib
 			NSApplication.Main (_args);
 		}
 
-		private static void ReceiveUrl (string obj)
+		private static void ReceiveUrl (string url)
 		{
 			log.MethodCalled ();
 			// Queued, so a URL that launches the app arrives after DidFinishLaunching has created
 			// the main window controller.
-			NSApplication.SharedApplication.BeginInvokeOnMainThread (() => ((AppDelegate)NSApplication.SharedApplication.Delegate).MainWindowController.ReceiveUrl (obj));
+			NSApplication.SharedApplication.BeginInvokeOnMainThread (() => ((AppDelegate)NSApplication.SharedApplication.Delegate).MainWindowController.ReceiveUrl (url));
 		}
 
 		private static void BeforeStart ()
