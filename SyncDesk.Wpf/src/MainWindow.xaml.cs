@@ -194,41 +194,41 @@ namespace SyncDesk.Wpf
                 (args[1] != null) && args[1].GetType() == typeof(MapsProgressReport))
             {
 
-                var m = (MapsProgressReport)args[1];
+                var report = (MapsProgressReport)args[1];
 
                 Model.MapsUIStatus = MapSyncUIStatus.MapsInProgress;
-                Model.CopyFilesPercentComplete = m.CopyProgressReport.PercentComplete;
-                Model.DownloadFilesPercentComplete = m.DownloadProgressReport.PercentComplete;
-                Model.MapsOverallPercentComplete = m.OverallPercentComplete;
+                Model.CopyFilesPercentComplete = report.CopyProgressReport.PercentComplete;
+                Model.DownloadFilesPercentComplete = report.DownloadProgressReport.PercentComplete;
+                Model.MapsOverallPercentComplete = report.OverallPercentComplete;
 
-                Model.MapsOverallPercentString = Localizer.Format(RESOURCES_SYNCAPP.SYNCAPP_MAIN_STATUS_MAP_OVERALL_PROGRESS, Localizer.GetPercent((float)m.OverallPercentComplete, 2));
+                Model.MapsOverallPercentString = Localizer.Format(RESOURCES_SYNCAPP.SYNCAPP_MAIN_STATUS_MAP_OVERALL_PROGRESS, Localizer.GetPercent((float)report.OverallPercentComplete, 2));
                 Model.Status = string.Format(format, args);
 
                 Model.MapsDownloadStatusString = Localizer.Format(
                     RESOURCES_SYNCAPP.SYNCAPP_MAIN_STATUS_MAP_DOWNLOAD_PROGRESS,
-                    m.DownloadProgressReport.CompleteCount,
-                    m.DownloadProgressReport.TotalItems,
-                    m.DownloadProgressReport.TotalBytesCompleted,
-                    m.DownloadProgressReport.TotalBytesExpected,
-                    Localizer.GetPercent((float)m.DownloadProgressReport.PercentComplete, 2));
+                    report.DownloadProgressReport.CompleteCount,
+                    report.DownloadProgressReport.TotalItems,
+                    report.DownloadProgressReport.TotalBytesCompleted,
+                    report.DownloadProgressReport.TotalBytesExpected,
+                    Localizer.GetPercent((float)report.DownloadProgressReport.PercentComplete, 2));
 
                 Model.MapsCopyStatusString = Localizer.Format(
                     RESOURCES_SYNCAPP.SYNCAPP_MAIN_STATUS_MAP_COPY_PROGRESS,
-                    m.CopyProgressReport.CompleteCount,
-                    m.CopyProgressReport.TotalItems,
-                    m.CopyProgressReport.TotalBytesCompleted,
-                    m.CopyProgressReport.TotalBytesExpected,
-                    Localizer.GetPercent((float)m.CopyProgressReport.PercentComplete, 2));
+                    report.CopyProgressReport.CompleteCount,
+                    report.CopyProgressReport.TotalItems,
+                    report.CopyProgressReport.TotalBytesCompleted,
+                    report.CopyProgressReport.TotalBytesExpected,
+                    Localizer.GetPercent((float)report.CopyProgressReport.PercentComplete, 2));
 
                 Model.MapsOverallStatusString = Localizer.Format(
                     RESOURCES_SYNCAPP.SYNCAPP_MAIN_STATUS_MAP_OVERALL_PROGRESS_DETAIL,
-                    m.DownloadProgressReport.CompleteCount,
-                    m.DownloadProgressReport.TotalItems,
-                    Localizer.GetPercent((float)m.DownloadProgressReport.PercentComplete, 2),
-                    m.CopyProgressReport.CompleteCount,
-                    m.CopyProgressReport.TotalItems,
-                    Localizer.GetPercent((float)m.CopyProgressReport.PercentComplete, 2));
-                if (m.IsComplete)
+                    report.DownloadProgressReport.CompleteCount,
+                    report.DownloadProgressReport.TotalItems,
+                    Localizer.GetPercent((float)report.DownloadProgressReport.PercentComplete, 2),
+                    report.CopyProgressReport.CompleteCount,
+                    report.CopyProgressReport.TotalItems,
+                    Localizer.GetPercent((float)report.CopyProgressReport.PercentComplete, 2));
+                if (report.IsComplete)
                 {
                     Model.MapsUIStatus = MapSyncUIStatus.MapsComplete;
                 }
