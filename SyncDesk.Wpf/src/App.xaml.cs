@@ -53,7 +53,7 @@ namespace SyncDesk.Wpf
             log.Info("Current Culture: " + (culture.Name ?? "Null Culture Name"));
         }
 
-        private static void OsxCallback(Action<string> obj)
+        private static void OsxCallback(Action<string> callback)
         {
             log.Warn("OsxCallback called in windows app.");
         }
@@ -76,11 +76,11 @@ namespace SyncDesk.Wpf
             _main.StartSyncAppEvents();
         }
 
-        public static void ShowError(string m, Exception ex)
+        public static void ShowError(string message, Exception ex)
         {
             log.Error(ex);
 
-            var msg = m;
+            var msg = message;
             if (String.IsNullOrWhiteSpace(msg))
             {
                 msg = ex.Message;
@@ -97,9 +97,9 @@ namespace SyncDesk.Wpf
                 MessageBoxButton.OK);
         }
 
-        internal static void ShowError(string m)
+        internal static void ShowError(string message)
         {
-            MessageBox.Show(Application.Current.MainWindow, m, RESOURCES_SYNCAPP.SYNCAPP_ERROR_BOX_CAPTION,
+            MessageBox.Show(Application.Current.MainWindow, message, RESOURCES_SYNCAPP.SYNCAPP_ERROR_BOX_CAPTION,
                 MessageBoxButton.OK);
         }
 

@@ -49,9 +49,9 @@ namespace SyncDesk.Wpf
         /// </summary>
         public static AppUpdateWindow CreateAndShow(Window owner, ApplicationInfo newVersionInfo)
         {
-            var w = new AppUpdateWindow(newVersionInfo){Owner = owner};
-            w.ShowDialog();
-            return w;
+            var window = new AppUpdateWindow(newVersionInfo){Owner = owner};
+            window.ShowDialog();
+            return window;
         }
 
         private void OkButton_Click(object sender, RoutedEventArgs e)

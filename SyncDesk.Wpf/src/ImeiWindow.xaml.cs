@@ -50,11 +50,11 @@ namespace SyncDesk.Wpf
         {
             // forcefully synchronize model with XAML control since Update controls
             // on Source / Target Change is not the case, only "every key press"
-            var b = ImeiInput.GetBindingExpression(TextBox.TextProperty);
+            var binding = ImeiInput.GetBindingExpression(TextBox.TextProperty);
             // Pushes the current text into the model before IsValid is checked.
-            if (b != null)
+            if (binding != null)
             {
-                b.UpdateSource();
+                binding.UpdateSource();
             }
 
             // The dialog stays open on invalid input.

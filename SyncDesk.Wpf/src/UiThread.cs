@@ -19,9 +19,9 @@ namespace SyncDesk.Wpf
         private readonly HashSet<string> _runningActions = new HashSet<string>();
         private readonly ILog _log = LogManager.GetLogger(typeof(UiThread));
 
-        public UiThread(Dispatcher d)
+        public UiThread(Dispatcher dispatcher)
         {
-            _dispatcher = d;
+            _dispatcher = dispatcher;
         }
 
         /// <summary>
