@@ -80,20 +80,19 @@ namespace SyncDesk.Wpf
         {
             log.Error(ex);
 
-            var msg = message;
-            if (String.IsNullOrWhiteSpace(msg))
+            if (String.IsNullOrWhiteSpace(message))
             {
-                msg = ex.Message;
+                message = ex.Message;
             }
 
             // At startup the MainWindow is null.
             if (Application.Current == null || Application.Current.MainWindow == null)
             {
-                MessageBox.Show(msg, RESOURCES_SYNCAPP.SYNCAPP_ERROR_BOX_CAPTION, MessageBoxButton.OK);
+                MessageBox.Show(message, RESOURCES_SYNCAPP.SYNCAPP_ERROR_BOX_CAPTION, MessageBoxButton.OK);
                 return;
             }
 
-            MessageBox.Show(Application.Current.MainWindow, msg, RESOURCES_SYNCAPP.SYNCAPP_ERROR_BOX_CAPTION,
+            MessageBox.Show(Application.Current.MainWindow, message, RESOURCES_SYNCAPP.SYNCAPP_ERROR_BOX_CAPTION,
                 MessageBoxButton.OK);
         }
 

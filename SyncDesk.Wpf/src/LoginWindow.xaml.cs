@@ -147,8 +147,7 @@ namespace SyncDesk.Wpf
             if (PropertyChanged == null)
                 return;
 
-            var args = new PropertyChangedEventArgs(propertyName);
-            PropertyChanged(this, args);
+            PropertyChanged(this, new PropertyChangedEventArgs(propertyName));
         }
 
         private void Password_PasswordChanged(object sender, RoutedEventArgs e)

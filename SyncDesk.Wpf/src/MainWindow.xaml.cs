@@ -457,8 +457,7 @@ namespace SyncDesk.Wpf
 
         protected override void OnClosing(CancelEventArgs e)
         {
-            var canClose = Model.AllowExit;
-            e.Cancel = !canClose;
+            e.Cancel = !Model.AllowExit;
 
             base.OnClosing(e);
         }
