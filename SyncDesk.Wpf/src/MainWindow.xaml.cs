@@ -439,11 +439,11 @@ namespace SyncDesk.Wpf
 
             _syncAppEvents.SetIncomingIMEI(url);
             BootloaderInstructions = Bootloader1XInstructionsWindow.Create(this);
-            BootloaderInstructions.Closed += ToHide_Closed;
+            BootloaderInstructions.Closed += BootloaderInstructions_Closed;
             BootloaderInstructions.ShowDialog();
         }
 
-        private void ToHide_Closed(object sender, EventArgs e)
+        private void BootloaderInstructions_Closed(object sender, EventArgs e)
         {
             BootloaderInstructions = null;
         }
