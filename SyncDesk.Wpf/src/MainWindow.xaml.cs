@@ -392,7 +392,7 @@ namespace SyncDesk.Wpf
             ReceiveUrl(url, 0);
         }
 
-        private void ReceiveUrl(string url, int trys)
+        private void ReceiveUrl(string url, int tries)
         {
             // This is really primitive.
             // The issue is that we properly queue messages so that this fires after
@@ -403,10 +403,10 @@ namespace SyncDesk.Wpf
             }
             catch (Exception ex)
             {
-                trys++;
-                if (trys < 15)
+                tries++;
+                if (tries < 15)
                 {
-                    ReceiveUrl(url, trys);
+                    ReceiveUrl(url, tries);
                     return;
                 }
 
