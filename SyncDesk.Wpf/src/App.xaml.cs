@@ -135,17 +135,17 @@ namespace SyncDesk.Wpf
 
         private static string[] SetCultureFromArgs(string[] args)
         {
-            var cultureToArgs = GetAndRemoveCulture(args);
+            var cultureAndArgs = GetAndRemoveCulture(args);
 
-            if (!String.IsNullOrWhiteSpace(cultureToArgs.Culture))
+            if (!String.IsNullOrWhiteSpace(cultureAndArgs.Culture))
             {
                 // Set possible fall back set
-                var culture = new System.Globalization.CultureInfo(cultureToArgs.Culture);
+                var culture = new System.Globalization.CultureInfo(cultureAndArgs.Culture);
                 log.Debug("Culture before change - " + (RESOURCES_SYNCAPP.Culture == null ? "No Culture Set" : RESOURCES_SYNCAPP.Culture.DisplayName));
                 RESOURCES_SYNCAPP.Culture = culture;
             }
 
-            return cultureToArgs.Args;
+            return cultureAndArgs.Args;
         }
 
         private static RemoveCultureResult GetAndRemoveCulture(string[] args)
@@ -155,8 +155,8 @@ namespace SyncDesk.Wpf
                 return new RemoveCultureResult();
             }
 
-            var argsNews = new System.Collections.Generic.List<String>();
-            var results = new RemoveCultureResult();
+            var remainingArgs = new System.Collections.Generic.List<String>();
+            var result = new RemoveCultureResult();
 
             for (var index = 0; index < args.Length; index++)
             {
@@ -165,7 +165,7 @@ namespace SyncDesk.Wpf
                     index++;
                     if (index < args.Length)
                     {
-                        results.Culture = args[index];
+                        result.Culture = args[index];
                     }
                     else
                     {
@@ -175,13 +175,13 @@ namespace SyncDesk.Wpf
                 }
                 else
                 {
-                    argsNews.Add(args[index]);
+                    remainingArgs.Add(args[index]);
                 }
             }
 
-            results.Args = argsNews.ToArray();
+            result.Args = remainingArgs.ToArray();
 
-            return results;
+            return result;
         }
 
         internal class RemoveCultureResult
