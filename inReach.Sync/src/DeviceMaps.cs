@@ -628,11 +628,11 @@ namespace inReach.Sync
 		long GetAvailableSpace(string driveName)
 		{
 			long availableSpace = -1;
-			foreach (var type in DriveInfo.GetDrives()) 
+			foreach (var drive in DriveInfo.GetDrives()) 
 			{
-				if (type.IsReady && type.Name == driveName)
+				if (drive.IsReady && drive.Name == driveName)
 				{
-					availableSpace = type.AvailableFreeSpace;
+					availableSpace = drive.AvailableFreeSpace;
 				}
 			}
 			return availableSpace;
@@ -660,7 +660,7 @@ namespace inReach.Sync
 			return ((double)sizeInBytes / bytesModifier).ToString("0.00", culture) + measurement;
 		}
 
-		private void DownloadAndMoveFiles(List<MapPackage> packages, object cancelMapsCancellationTokenSource)
+		private void DownloadAndMoveFiles(List<MapPackage> packages, object cancelMapsCancellationToken)
 		{
 			var spaceAvailable = GetAvailableSpace(_cacheRootDrive);
 			var totalSize = GetTotalFileSize(packages);
@@ -676,7 +676,7 @@ namespace inReach.Sync
 					string.Format(RESOURCES_SYNCAPP.SYNCAPP_NOT_ENOUGH_SPACE,
 					              requestedSpaceNeeded, acceptedSpaceAvailable));
 			}
-			var cancelMapsToken = (CancellationToken)cancelMapsCancellationTokenSource;
+			var cancelMapsToken = (CancellationToken)cancelMapsCancellationToken;
 			_progress.Clear();
 			_progress.AddItems(TrackedItemsForDownload(packages));
 			_progress.AddItems(TrackedItemsForCopy(packages));
@@ -744,7 +744,7 @@ namespace inReach.Sync
 						}
 					}
 				}
-			}, cancelMapsCancellationTokenSource);
+			}, cancelMapsCancellationToken);
 		}
 
 		private Task<bool> CreateAndStartFullDeleteTask()

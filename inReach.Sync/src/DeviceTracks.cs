@@ -106,10 +106,10 @@ namespace inReach.Sync
             rm.Append(trackId);
             rm.Append("\r\n");
 
-            Queue<string> waypointCommands = new Queue<string>();
-            waypointCommands.Enqueue(rm.ToString());
+            Queue<string> trackCommands = new Queue<string>();
+            trackCommands.Enqueue(rm.ToString());
 
-            Device.BatchTableWrite(tracksTable, waypointCommands);
+            Device.BatchTableWrite(tracksTable, trackCommands);
         }
 
         internal void Write(string trackBlocks)

@@ -149,8 +149,8 @@ namespace inReach.Sync
 		{
 			try
 			{
-				var trackingTable = GetTable(TableNames.Settings);
-				using(var strRdr = new StringReader(ReadTable(trackingTable)))
+				var settingsTable = GetTable(TableNames.Settings);
+				using(var strRdr = new StringReader(ReadTable(settingsTable)))
 				{
 					using(CsvReader row = new CsvReader(strRdr, false))
 					{
@@ -338,7 +338,7 @@ namespace inReach.Sync
 				{
 					return true;
 				}
-				var contactTable = GetTable(TableNames.SyncData);
+				var syncDataTable = GetTable(TableNames.SyncData);
 				Queue<String> qCommands = new Queue<string>();
 				int presetIndex = 14;
 				foreach(var preset in presets.Presets.Where(preset => preset != null))
@@ -355,7 +355,7 @@ namespace inReach.Sync
 					}
 				}
 			
-				if(!BatchTableWrite(contactTable, qCommands))
+				if(!BatchTableWrite(syncDataTable, qCommands))
 				{
 					return false;
 				}
@@ -378,14 +378,14 @@ namespace inReach.Sync
 				{
 					return true;
 				}
-				var contactTable = GetTable(TableNames.SyncData);
+				var syncDataTable = GetTable(TableNames.SyncData);
 				Queue<String> qCommands = new Queue<string>();
 				foreach(var qt in quickTexts.QuickTexts.Where(qt => qt != null))
 				{
 					qCommands.Enqueue("i," + 2 + "," + qt.ID + ",\"" + CsvTools.EscapeField(qt.Text) + "\"\r\n");
 				}
 
-				if(!BatchTableWrite(contactTable, qCommands))
+				if(!BatchTableWrite(syncDataTable, qCommands))
 				{
 					return false;
 				}
@@ -717,8 +717,8 @@ namespace inReach.Sync
 			if (tableInfo.Version < minSupportedVersion ||
 			    tableInfo.Version > maxSupportedVersion)
 			{
-				Enum.TryParse(tableInfo.Name, out TableNames tableColId);
-				throw new UnsupportedTableVersion(tableInfo.Version, tableColId);
+				Enum.TryParse(tableInfo.Name, out TableNames tableName);
+				throw new UnsupportedTableVersion(tableInfo.Version, tableName);
 			}
 		}
 
