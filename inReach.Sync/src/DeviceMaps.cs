@@ -807,8 +807,8 @@ namespace inReach.Sync
 								return false;
 							}
 
-							var tt = file.Key;
-							var toFileName = Path.GetFileName(tt) ?? string.Empty;
+							var cachedFile = file.Key;
+							var toFileName = Path.GetFileName(cachedFile) ?? string.Empty;
 							var toFile = Path.Combine(directory, fromPath, toFileName);
 							if (toExists)
 							{
@@ -828,7 +828,7 @@ namespace inReach.Sync
 
 							// After the first failed file, the remaining files are skipped and the
 							// staging folder is not renamed.
-							mapFilesMoved = mapFilesMoved && MoveMapPackageFile(tt, toFile, cancelMapsToken);
+							mapFilesMoved = mapFilesMoved && MoveMapPackageFile(cachedFile, toFile, cancelMapsToken);
 						}
 
 						if (mapFilesMoved)
@@ -951,8 +951,8 @@ namespace inReach.Sync
 							{
 								System.IO.Directory.Delete(secondLevel.FullName, true);
 
-								var s = secondLevel.Parent.Name.ToLower();
-								if (_earthmateHuntTypes.Where(t => t.Contains(s)).Any())
+								var typeName = secondLevel.Parent.Name.ToLower();
+								if (_earthmateHuntTypes.Where(t => t.Contains(typeName)).Any())
 								{
 									_huntMapsDeleted = true;
 								}

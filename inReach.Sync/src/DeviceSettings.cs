@@ -60,16 +60,16 @@ namespace inReach.Sync
             var reader = new CsvReader(new System.IO.StringReader(_device.ReadTable(_table)), false);
             // Short records get empty strings for missing fields instead of throwing.
             reader.MissingFieldAction = MissingFieldAction.ReplaceByEmpty;
-            int num;
+            int key;
             string curVal = "";
             string defVal = "";
             while (reader.ReadNextRecord())
             {
-                if (int.TryParse(reader[0], out num))
+                if (int.TryParse(reader[0], out key))
                 {
                     curVal = reader.FieldCount > 1 ? reader[1] : "";
                     defVal = reader.FieldCount > 2 ? reader[2] : "";
-                    _internalSettings[num] = new DeviceSetting { Key = num, CurrentValue = curVal, DefaultValue = defVal };
+                    _internalSettings[key] = new DeviceSetting { Key = key, CurrentValue = curVal, DefaultValue = defVal };
                 }
             }
         }

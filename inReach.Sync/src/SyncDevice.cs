@@ -50,9 +50,9 @@ namespace inReach.Sync
 					: base(FormatErrorMessage(version, tableName)) { }
 		}
 
-		public SyncDevice(IDeviceManager devMgr, object sl)
+		public SyncDevice(IDeviceManager devMgr, object syncLock)
 		{
-			_syncLock = sl;
+			_syncLock = syncLock;
 			_devMgr = devMgr;
 			_devMgr.DeviceConnected += devMgr_DeviceConnected;
 			_devMgr.DeviceDisconnected += _devMgr_DeviceDisconnected;
@@ -106,8 +106,8 @@ namespace inReach.Sync
 		{
 			if(DeviceChanged != null) DeviceChanged(SyncStatus.DetermingUpdates, null, null);
 
-			var wgtDevicesByPath = _devMgr.ConnectedUsbDevices();
-			if(wgtDevicesByPath == null || wgtDevicesByPath.Length == 0)
+			var connectedDevices = _devMgr.ConnectedUsbDevices();
+			if(connectedDevices == null || connectedDevices.Length == 0)
 				throw new Exception(inReach.Sync.Resources.RESOURCES_SYNCAPP.SYNCAPP_NO_DEVICE);
 
 			ThreadPool.QueueUserWorkItem(x =>
