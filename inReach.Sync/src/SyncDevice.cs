@@ -295,7 +295,7 @@ namespace inReach.Sync
 			VoidLocker(() => _devMgr.ChangeToAppMode());
 		}
 
-		private bool deleteTypesFromTable(TableInfo table, int valueIndex, Predicate<string> ValuePredicate)
+		private bool deleteTypesFromTable(TableInfo table, int valueIndex, Predicate<string> valuePredicate)
 		{
 			using(var strRdr = new StringReader(Locker(() => _devMgr.ReadTable(table))))
 			{
@@ -305,7 +305,7 @@ namespace inReach.Sync
 					while(row.ReadNextRecord())
 					{
 						int outID;
-						if(row.FieldCount >= valueIndex && Int32.TryParse(row[0], out outID) && ValuePredicate(row[valueIndex]))
+						if(row.FieldCount >= valueIndex && Int32.TryParse(row[0], out outID) && valuePredicate(row[valueIndex]))
 						{
 							lsIdstoDelete.Add(outID);
 						}
@@ -549,14 +549,14 @@ namespace inReach.Sync
 				try
 				{
 					byte[] firmwareBytes;
-					using(WebClient _webClient = new WebClient())
+					using(WebClient webClient = new WebClient())
 					{
-						_webClient.DownloadProgressChanged += (sender, e) =>
+						webClient.DownloadProgressChanged += (sender, e) =>
 						{
 							_log.Debug("Download " + e.ProgressPercentage + "%");
 						};
 						_log.Debug("Beginning download of \"" + firmware.URL + "\"");
-						firmwareBytes = _webClient.DownloadData(firmware.URL);
+						firmwareBytes = webClient.DownloadData(firmware.URL);
 					}
 					_log.Debug("Finished download.");
 
@@ -564,22 +564,22 @@ namespace inReach.Sync
 
 
 					_ignoreEvents = true;
-					double _stepCount = 0d;
-					double _totalSteps = 0d;
-					int _lastPercent = -1;
-					var IsSuccessful = _devMgr.WriteFirmware(firmwareBytes, inBootLoaderAlready, firmware.VersionMajor,
-						(totalSteps => Interlocked.Exchange(ref _totalSteps, (double)totalSteps)),
-						() => DeviceChanged(SyncStatus.PreparingFirmware, Localizer.GetPercent((float)(int)(++_stepCount / _totalSteps * 100d), 0), null),
+					double stepCount = 0d;
+					double totalStepCount = 0d;
+					int lastPercent = -1;
+					var isSuccessful = _devMgr.WriteFirmware(firmwareBytes, inBootLoaderAlready, firmware.VersionMajor,
+						(totalSteps => Interlocked.Exchange(ref totalStepCount, (double)totalSteps)),
+						() => DeviceChanged(SyncStatus.PreparingFirmware, Localizer.GetPercent((float)(int)(++stepCount / totalStepCount * 100d), 0), null),
 						() =>
 						{
-							int progressPercentage = (int)(++_stepCount / _totalSteps * 100d);
-							if(progressPercentage == _lastPercent)
+							int progressPercentage = (int)(++stepCount / totalStepCount * 100d);
+							if(progressPercentage == lastPercent)
 							{
 								return;
 							}
 							else
 							{
-								_lastPercent = progressPercentage;
+								lastPercent = progressPercentage;
 							}
 
 							if(progressPercentage > 100)
@@ -590,7 +590,7 @@ namespace inReach.Sync
 							DeviceChanged(SyncStatus.InstallProgressUpdate, firmware.Name, Localizer.GetPercent((float)(progressPercentage), 0));
 						});
 
-					if(!IsSuccessful)
+					if(!isSuccessful)
 					{
 						handleError("Writing new firmware failed.");
 						return false;
