@@ -275,7 +275,7 @@ namespace inReach.Sync
 
             if (routeTableInfo.Version < SMALLEST_SUPPORTED_ROUTE_VERSION || routeTableInfo.Version > LARGEST_SUPPORTED_ROUTE_VERSION)
             {
-                throw new SyncDevice.UnsupportedTableVersion((int)routeTableInfo.Version, tableName);
+                throw new SyncDevice.UnsupportedTableVersion(routeTableInfo.Version, tableName);
             }
         }
 

@@ -167,11 +167,11 @@ namespace inReach.Sync
 							}
 							catch(Exception)
 							{
-								return (int?)null;
+								return null;
 							}
 						}
 
-						return (int?)null;
+						return null;
 					}
 				}
 			}
@@ -179,7 +179,7 @@ namespace inReach.Sync
 			{
 				//suppress exceptions...
 			}
-			return (int?)null;
+			return null;
 		}
 
 		public bool DeleteSyncDataTable()
@@ -568,8 +568,8 @@ namespace inReach.Sync
 					double totalStepCount = 0d;
 					int lastPercent = -1;
 					var isSuccessful = _devMgr.WriteFirmware(firmwareBytes, inBootLoaderAlready, firmware.VersionMajor,
-						(totalSteps => Interlocked.Exchange(ref totalStepCount, (double)totalSteps)),
-						() => DeviceChanged(SyncStatus.PreparingFirmware, Localizer.GetPercent((float)(int)(++stepCount / totalStepCount * 100d), 0), null),
+						(totalSteps => Interlocked.Exchange(ref totalStepCount, totalSteps)),
+						() => DeviceChanged(SyncStatus.PreparingFirmware, Localizer.GetPercent((int)(++stepCount / totalStepCount * 100d), 0), null),
 						() =>
 						{
 							int progressPercentage = (int)(++stepCount / totalStepCount * 100d);
@@ -587,7 +587,7 @@ namespace inReach.Sync
 								progressPercentage = 100;
 							}
 
-							DeviceChanged(SyncStatus.InstallProgressUpdate, firmware.Name, Localizer.GetPercent((float)(progressPercentage), 0));
+							DeviceChanged(SyncStatus.InstallProgressUpdate, firmware.Name, Localizer.GetPercent(progressPercentage, 0));
 						});
 
 					if(!isSuccessful)
