@@ -252,8 +252,7 @@ namespace inReach.Sync
 						// on separately before the preload scan runs.
 						MapDownloadAndCopyTask.Wait();
 
-						var tasks = pkgMoveTasks.ToArray();
-						Task.WaitAll(tasks);
+						Task.WaitAll(pkgMoveTasks.ToArray());
 						_log.Info("Done with MapDownloadAndCopyTask");
 					}
 
@@ -262,8 +261,7 @@ namespace inReach.Sync
 						PreloadScanTask.Start();
 						PreloadScanTask.Wait();
 
-						var tasks = pkgMoveTasks.ToArray();
-						Task.WaitAll(tasks);
+						Task.WaitAll(pkgMoveTasks.ToArray());
 						_log.Info("Done with PreloadScanTask");
 					}
 				} 
@@ -503,8 +501,7 @@ namespace inReach.Sync
 				if (_deviceType != ProductType.Explorer3)
 					return;
 
-				var maps = new AvailableMapResponse();
-				maps = _restClient.GetMapUrls(imei);
+				var maps = _restClient.GetMapUrls(imei);
 
 				string cachePath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData);
 				string cachedMapFolderPath = cachePath + System.IO.Path.DirectorySeparatorChar + CacheDirName;
@@ -705,8 +702,7 @@ namespace inReach.Sync
 				x.Wait();
 			});
 
-			var tasks = pkgDownloadTasks.ToArray();
-			Task.WaitAll(tasks);
+			Task.WaitAll(pkgDownloadTasks.ToArray());
 
 			pkgDownloadTasks.Clear();
 			// Prunes the local cache in the background. Within each package, numeric version

@@ -71,13 +71,11 @@ namespace inReach.Sync
 
             // Splits on '\n' and trims each line, which also removes the '\r' of "\r\n" endings;
             // blank lines are dropped.
-            List<string> blocks = tracks
+            return tracks
                 .Split('\n')
                 .Where(record => !string.IsNullOrWhiteSpace(record))
                 .Select(record => record.Trim())
                 .ToList();
-
-            return blocks;
         }
 
         internal void ValidateVersion()
