@@ -111,7 +111,7 @@ namespace inReach.Sync
 				_progress.CurrentCopyTask = copyingFile.Name;
 				Directory.CreateDirectory(Path.GetDirectoryName(toFile));
 		
-				var buffer = new byte[1048576]; // Copy 1 MB at a time, (tweak to higher values for faster)						
+				var buffer = new byte[BYTES_TO_MB]; // Copy 1 MB at a time, (tweak to higher values for faster)						
 
 				// Copy the data for the file from one stream to another
 				using (FileStream fileToCopyStream = new FileStream(fromFile, FileMode.Open, FileAccess.Read))
