@@ -57,7 +57,7 @@ namespace inReach.Sync
         /// Replaces every route on the device: old routes and their tracks are deleted first, then
         /// the given list is written. An empty list leaves the device with no routes.
         /// </summary>
-        public void Write(Route[] list)
+        public void Write(Route[] routes)
         {
             TableInfo routeTableInfo = _device.GetTable(TableNames.Routes);
 
@@ -72,9 +72,9 @@ namespace inReach.Sync
 
             Queue<string> routeCsv = new Queue<string>();
 
-            for (int i = 0; i < list.Length; i++)
+            for (int i = 0; i < routes.Length; i++)
             {
-                EncodeRouteAndWriteTrack(list[i], routeCsv);
+                EncodeRouteAndWriteTrack(routes[i], routeCsv);
             }
 
             // No write is sent when every route was skipped or the list was empty.
