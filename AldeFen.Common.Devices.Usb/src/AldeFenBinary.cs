@@ -257,7 +257,7 @@ namespace AldeFen.Common.Devices.Usb
                 // device replied with no payload.
                 return "Response not received.";
             }
-            return response.Data == null ? (string)null : Encoding.UTF8.GetString(response.Data);
+            return response.Data == null ? null : Encoding.UTF8.GetString(response.Data);
         }
 
         /// <summary>
@@ -845,8 +845,8 @@ namespace AldeFen.Common.Devices.Usb
                                 {
                                     sum ^= bytes[i];
                                 }
-                                SetValue(bytes, 0, (uint)(block.Address + low));
-                                SetValue(bytes, 4, (uint)sum);
+                                SetValue(bytes, 0, block.Address + low);
+                                SetValue(bytes, 4, sum);
                                 SetValue(bytes, 264, (uint)copySize);
 
                                 // Get the bootloader's acknowledgment that it's ready for the next block.
