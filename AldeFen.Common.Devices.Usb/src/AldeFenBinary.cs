@@ -1211,8 +1211,7 @@ namespace AldeFen.Common.Devices.Usb
                 }
                 sum += data[i];
             }
-            sum = (ushort)(65536 - sum);
-            return (ushort)sum;
+            return (ushort)(65536 - sum);
         }
 
         /// <summary>

@@ -409,8 +409,7 @@ namespace AldeFen.Common.Devices.Usb
             string version = _aldefenUsb.GetDeviceFirmwareVersion();
             string productName = _aldefenUsb.GetDeviceProductName();
             // companyName, gpsFirmware, extraInfo and gpsFwMemAddress keep their defaults here.
-            DeviceVersion info = new DeviceVersion() { serialNum = serial, firmwareVer = version, productName = productName };
-            return info;
+            return new DeviceVersion() { serialNum = serial, firmwareVer = version, productName = productName };
         }
 
 

@@ -23,8 +23,7 @@ namespace AldeFen.Common.Devices.Usb
         public Boolean BadImei()
         {
             long i;
-            String serialPadded = serialNum;
-            if (!Int64.TryParse(serialPadded, out i) || i == 0)
+            if (!Int64.TryParse(serialNum, out i) || i == 0)
             {
                 return true;
             }
