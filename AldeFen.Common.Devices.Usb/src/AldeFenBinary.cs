@@ -343,18 +343,18 @@ namespace AldeFen.Common.Devices.Usb
                     // The reply is echoed address (4), XOR check (4), 256 data bytes, then block
                     // size (4). All 256 data bytes are expected even when blockSize is smaller.
                     var result = new byte[4 + 4 + 256 + 4];
-                    var inc = 0;
-                    while (inc != result.Length)
+                    var received = 0;
+                    while (received != result.Length)
                     {
-                        var x = Read(DefaultTimeout);
-                        if (x == null)
+                        var chunk = Read(DefaultTimeout);
+                        if (chunk == null)
                             return null;
                         // Reports are only accepted if they fit the 268 bytes exactly. Overrunning
                         // fails the whole read.
-                        if (inc + x.Length > result.Length)
+                        if (received + chunk.Length > result.Length)
                             return null;
-                        Array.Copy(x, 0, result, inc, x.Length);
-                        inc += x.Length;
+                        Array.Copy(chunk, 0, result, received, chunk.Length);
+                        received += chunk.Length;
                     }
                     if (GetValue32(result, 0) != address)
                         return null;
@@ -1120,24 +1120,24 @@ namespace AldeFen.Common.Devices.Usb
                 msg.MessageCode = (DelBinMessages)GetValue16(data, 2);
                 if (length > 0)
                 {
-                    var inc = data.Length - 8;
+                    var received = data.Length - 8;
                     msg.Data = new byte[length];
-                    Array.Copy(data, 8, msg.Data, 0, inc);
-                    while (inc < length)
+                    Array.Copy(data, 8, msg.Data, 0, received);
+                    while (received < length)
                     {
                         // Continuation reports each get the full timeout again, not what remains
                         // of it.
                         data = Read(millisecondsTimeout);
                         if (data == null)
                             return null;
-                        if (inc + data.Length <= length)
+                        if (received + data.Length <= length)
                         {
-                            Array.Copy(data, 0, msg.Data, inc, data.Length);
+                            Array.Copy(data, 0, msg.Data, received, data.Length);
                         }
-                        inc += data.Length;
+                        received += data.Length;
                     }
 
-                    if (inc > length) continue;
+                    if (received > length) continue;
                     if (GetValue16(msg.Data, msg.Data.Length - 4) != CheckSum(msg.Data, msg.Data.Length - 4)) continue;
                     if (GetValue16(msg.Data, msg.Data.Length - 2) != TrailingCode) continue;
                 }
@@ -1279,21 +1279,21 @@ namespace AldeFen.Common.Devices.Usb
             while (!sr.EndOfStream)
             {
                 var tokens = sr.ReadLine().Split(' ').Where(x => x.Length > 0).ToArray();
-                var line = uint.Parse(tokens[0], System.Globalization.NumberStyles.HexNumber);
+                var address = uint.Parse(tokens[0], System.Globalization.NumberStyles.HexNumber);
                 // This is unsigned arithmetic. An address below the block's current end wraps to a
                 // large value, so it fails the margin test.
-                if (block != null && line - block.Address - length < margin)
+                if (block != null && address - block.Address - length < margin)
                 {
                     if (length + tokens.Length + margin > block.Data.Length)
                     {
                         Array.Resize(ref block.Data, block.Data.Length + tokens.Length + 1000);
                     }
-                    while (block.Address + length < line)
+                    while (block.Address + length < address)
                     {
                         block.Data[length++] = 0xFF;
                     }
                 }
-                if (block == null || line != block.Address + length)
+                if (block == null || address != block.Address + length)
                 {
                     if (block != null)
                     {
@@ -1302,7 +1302,7 @@ namespace AldeFen.Common.Devices.Usb
                     }
                     block = new DataBlock
                     {
-                        Address = line,
+                        Address = address,
                         Data = new byte[1000]
                     };
                     length = 0;
