@@ -29,10 +29,10 @@ namespace AldeFen.Common.Devices.Usb
         /// </summary>
         public uint GetValue32(int offset)
         {
-            uint a1, b1;
-            a1 = GetValue16(offset);
-            b1 = GetValue16(offset + 2);
-            return a1 + (b1 * 65536);   // 2^16
+            uint low, high;
+            low = GetValue16(offset);
+            high = GetValue16(offset + 2);
+            return low + (high * 65536);   // 2^16
         }
 
         /// <summary>
