@@ -501,7 +501,7 @@ namespace AldeFen.Common.Devices.Usb
             }
         }
 
-        public bool WriteFirmware(byte[] firmware, bool inBootLoader, int VersionMajor, Action<int> setUISteps, Action eraseStepCallback, Action writeStepCallback)
+        public bool WriteFirmware(byte[] firmware, bool inBootLoader, int versionMajor, Action<int> setUISteps, Action eraseStepCallback, Action writeStepCallback)
         {
             // Suppressing events keeps the reboots of a flash from reaching subscribers and from
             // clearing the batch writer. The flag is set back on exception, failure and success.
@@ -522,7 +522,7 @@ namespace AldeFen.Common.Devices.Usb
                 return false;
             }
             // Major version 1 devices are not waited on after flashing.
-            if (VersionMajor == 1) {
+            if (versionMajor == 1) {
                 RaiseEvents = true;
 
                 return true;
