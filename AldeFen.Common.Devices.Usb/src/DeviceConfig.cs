@@ -54,14 +54,14 @@ namespace AldeFen.Common.Devices.Usb
 				else if (tableName.ToLower().Equals("contacts")) list = contacts;
 				else if (tableName.ToLower().Equals("syncdata")) dict = syncData;
 
-				foreach (XElement me in table.Elements())
+				foreach (XElement entry in table.Elements())
 				{
 					// A repeated key keeps the last value; list tables keep duplicates in file
 					// order.
 					if (dict != null)
-						dict[GetAttributeOrThrow(me, "key")] = me.Value;
+						dict[GetAttributeOrThrow(entry, "key")] = entry.Value;
 					else if (list != null)
-						list.Add(me.Value);
+						list.Add(entry.Value);
 				}
 			}
 
@@ -160,10 +160,10 @@ namespace AldeFen.Common.Devices.Usb
 
 		static void AddValuesToElement(List<string> list, XElement element)
 		{
-			foreach (var pair in list)
+			foreach (var item in list)
 			{
 				var newField = new XElement("entry");
-				newField.SetValue(pair);
+				newField.SetValue(item);
 				element.Add(newField);
 			}
 		}
