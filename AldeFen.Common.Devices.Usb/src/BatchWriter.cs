@@ -85,27 +85,27 @@ namespace AldeFen.Common.Devices.Usb
             if (individualCommands == null) { throw new ArgumentNullException("individualCommands"); }
 
             bool startProcessing = false;
-            string currentCommand = String.Empty;
+            string currentBatch = String.Empty;
 
             //Process the queue in scope
             while (individualCommands.Count > 0)
             {
                 //Convert our individual command into its batched form
-                string curTemp = AppendCommandTerminator(individualCommands.Peek());
+                string command = AppendCommandTerminator(individualCommands.Peek());
                 // Measured after the terminator is appended, so the two CRLF bytes count toward
                 // the limit.
-                int curTempNativeBufferLength = EncodedByteLength(curTemp);
+                int commandLength = EncodedByteLength(command);
 
                 //Basic checks on the command
-                if (String.IsNullOrWhiteSpace(curTemp))
+                if (String.IsNullOrWhiteSpace(command))
                     throw new Exception("Current command null or empty");
                 // A single command must be strictly shorter than the limit; otherwise it could
                 // never fit an empty batch and the loop would never dequeue it.
-                if (curTempNativeBufferLength >= MaxScriptLength)
+                if (commandLength >= MaxScriptLength)
                     throw new Exception("Line too long");
 
                 //Check if the current buffer plus new line still falls within the max script length
-                if (curTempNativeBufferLength + EncodedByteLength(currentCommand) < MaxScriptLength)
+                if (commandLength + EncodedByteLength(currentBatch) < MaxScriptLength)
                 {
                     //The command will fit, so let's add it to the pipeline
                     individualCommands.Dequeue();
@@ -115,7 +115,7 @@ namespace AldeFen.Common.Devices.Usb
                         startProcessing = true;
 
                     //Add the line
-                    currentCommand += curTemp;
+                    currentBatch += command;
                 }
                 else
                 {
@@ -126,12 +126,12 @@ namespace AldeFen.Common.Devices.Usb
                 //Process
                 if (startProcessing)
                 {
-                    string writeResult = _aldefenUsb.WriteTable(table.TableID, table.Version, currentCommand);
+                    string writeResult = _aldefenUsb.WriteTable(table.TableID, table.Version, currentBatch);
                     if (!String.IsNullOrWhiteSpace(writeResult))
                         throw new Exception("Error during batch write: " + writeResult);
 
                     //Reset the current buffer and signal variable
-                    currentCommand = String.Empty;
+                    currentBatch = String.Empty;
                     // Resetting here lets the same still-queued command be tried again against an
                     // empty buffer on the next pass.
                     startProcessing = false;
