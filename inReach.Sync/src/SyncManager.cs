@@ -307,9 +307,8 @@ namespace inReach.Sync
 		{
 			get
 			{
-				object connectedLock = this._connectedLock;
 				bool result;
-				lock (connectedLock)
+				lock (this._connectedLock)
 				{
 					// True only when the flag is set and the device manager also reports a
 					// connection.
@@ -319,8 +318,7 @@ namespace inReach.Sync
 			}
 			set
 			{
-				object connectedLock = this._connectedLock;
-				lock (connectedLock)
+				lock (this._connectedLock)
 				{
 					this._connected = value;
 				}
@@ -405,8 +403,7 @@ namespace inReach.Sync
 			}
 			if (status == SyncStatus.Connected)
 			{
-				object connectedLock = this._connectedLock;
-				lock (connectedLock)
+				lock (this._connectedLock)
 				{
 					if (!this._connected)
 					{
@@ -421,8 +418,7 @@ namespace inReach.Sync
 			if (status == SyncStatus.NotConnected)
 			{
 				SyncManager._log.Info("Device disconnected, resetting sync manager data");
-				object connectedLock = this._connectedLock;
-				lock (connectedLock)
+				lock (this._connectedLock)
 				{
 					this._settingsMgr = null;
 					this._connected = false;
@@ -493,10 +489,9 @@ namespace inReach.Sync
 
 		private void DisposeDeviceAndManager()
 		{
-			object syncingLock = this._syncingLock;
 			// Takes the sync lock, so this waits for a running sync to finish. It removes handlers
 			// before Disconnect, so the disconnect raises nothing into this manager.
-			lock (syncingLock)
+			lock (this._syncingLock)
 			{
 				if (this._syncDevice != null)
 				{
@@ -746,8 +741,7 @@ namespace inReach.Sync
 			{
 				// Flush errors queued before this run, so they do not abort the first step.
 				this.SendErrors();
-				object syncingLock = this._syncingLock;
-				lock (syncingLock)
+				lock (this._syncingLock)
 				{
 					this.SyncStatusChanged(SyncStatus.Syncing, null, null);
 					using (List<SyncTaskStep>.Enumerator enumerator = this.SyncSteps.GetEnumerator())
@@ -1152,8 +1146,7 @@ namespace inReach.Sync
 		{
 			if (firmware != null)
 			{
-				object syncingLock = this._syncingLock;
-				lock (syncingLock)
+				lock (this._syncingLock)
 				{
 					this._syncSteps.Add(new SyncTaskStep
 					{
@@ -1432,8 +1425,7 @@ namespace inReach.Sync
 				{
 					SyncRestClient.SyncRestClient rest = new SyncRestClient.SyncRestClient(this._syncInfo.SyncURL, this._username, this._password);
 					SyncManager._log.Info("Getting sync data under [" + this._username + "]");
-					object syncingLock = this._syncingLock;
-					lock (syncingLock)
+					lock (this._syncingLock)
 					{
 						// Position after any steps already queued, such as a firmware install.
 						// RemoveSyncData is later inserted here, so it runs after those steps and
