@@ -537,7 +537,7 @@ namespace inReach.Sync
 				}
 				// serialNum must parse as a long. A FormatException here reaches SyncError, and
 				// _deviceVersionInfo is not updated.
-				this._imei = new long?(long.Parse(devInfo.serialNum));
+				this._imei = long.Parse(devInfo.serialNum);
 				this.GetSyncInfoIfNeeded();
 				SyncManager._log.InfoFormat("Sync Url: " + this._syncInfo.SyncURL, new object[0]);
 				// Set only after sync info was fetched. On any failure above it keeps its previous
@@ -569,7 +569,7 @@ namespace inReach.Sync
 					if (this.GetProductType(devInfo, null) == ProductType.OneX)
 					{
 						devInfo.serialNum = this._incomingIMEI;
-						return new bool?(true);
+						return true;
 					}
 				}
 				else
@@ -579,10 +579,10 @@ namespace inReach.Sync
 						this.SyncStatusChanged(SyncStatus.NeedIMEI, null, null);
 						return null;
 					}
-					return new bool?(false);
+					return false;
 				}
 			}
-			return new bool?(false);
+			return false;
 		}
 
 		public void CheckForAppUpdate()
@@ -706,9 +706,9 @@ namespace inReach.Sync
 				if (!this._imei.HasValue)
 				{
 					bool imeiFlag;
-					this._imei = new long?(long.Parse(this._syncDevice.GetIMEI(out imeiFlag).serialNum));
+					this._imei = long.Parse(this._syncDevice.GetIMEI(out imeiFlag).serialNum);
 				}
-				this._syncInfo = this.getSyncInfo(new long?(this._imei.Value));
+				this._syncInfo = this.getSyncInfo(this._imei.Value);
 			}
 			// Applies even when sync info is cached. A provisioned device needs both username and
 			// password.
@@ -794,7 +794,7 @@ namespace inReach.Sync
 						}
 					}
 					// A restart failure counts as a failed sync. OneX is never restarted.
-					ProductType productType = this.GetProductType(this._deviceVersionInfo, new bool?(this._devicePossiblyBricked));
+					ProductType productType = this.GetProductType(this._deviceVersionInfo, this._devicePossiblyBricked);
 					try
 					{
 						if (!failed && productType != ProductType.OneX)
@@ -941,7 +941,7 @@ namespace inReach.Sync
 			// long.
 			if (!imei.HasValue && this.getConfigKey("IMEI") != null)
 			{
-				imei = new long?(long.Parse(this.getConfigKey("IMEI")));
+				imei = long.Parse(this.getConfigKey("IMEI"));
 			}
 			SyncWeb syncWeb = new SyncWeb(this.AccountApiUrl);
 			SyncManager._log.Info("Getting sync url with IMEI " + imei + "...");
@@ -995,7 +995,7 @@ namespace inReach.Sync
 				syncRestClient = new SyncRestClient.SyncRestClient(this._syncInfo.SyncURL, null, null);
 			}
 			DeviceVersionInfo deviceVersionInfo = this.ParseHardwareVersion();
-			FirmewareResponseModel firmwareByIMEI = syncRestClient.GetFirmwareByIMEI(this._imei.Value, new int?(deviceVersionInfo.Major), new int?(deviceVersionInfo.Minor), new int?(deviceVersionInfo.Revision), deviceVersionInfo.HardwareMinor);
+			FirmewareResponseModel firmwareByIMEI = syncRestClient.GetFirmwareByIMEI(this._imei.Value, deviceVersionInfo.Major, deviceVersionInfo.Minor, deviceVersionInfo.Revision, deviceVersionInfo.HardwareMinor);
 			bool result;
 			if (firmwareByIMEI != null)
 			{
@@ -1076,7 +1076,7 @@ namespace inReach.Sync
 					Major = major,
 					Minor = minor,
 					Revision = revision,
-					HardwareMinor = new int?(hardwareMinor)
+					HardwareMinor = hardwareMinor
 				};
 			}
 			return result;
@@ -1098,7 +1098,7 @@ namespace inReach.Sync
 				else
 				{
 					DeviceVersionInfo deviceVersionInfo = this.ParseHardwareVersion();
-					firmwareResponseModel = syncRestClient.GetFirmwareByIMEI(this._imei.Value, new int?(deviceVersionInfo.Major), new int?(deviceVersionInfo.Minor), new int?(deviceVersionInfo.Revision), deviceVersionInfo.HardwareMinor);
+					firmwareResponseModel = syncRestClient.GetFirmwareByIMEI(this._imei.Value, deviceVersionInfo.Major, deviceVersionInfo.Minor, deviceVersionInfo.Revision, deviceVersionInfo.HardwareMinor);
 				}
 				if (firmwareResponseModel != null)
 				{
@@ -1157,7 +1157,7 @@ namespace inReach.Sync
 							SyncManager._log.Info("Installing firmware: " + firmware);
 							bool installed = false;
 							string previousRev = "";
-							ProductType productType = this.GetProductType(this._deviceVersionInfo, new bool?(this._devicePossiblyBricked));
+							ProductType productType = this.GetProductType(this._deviceVersionInfo, this._devicePossiblyBricked);
 							// Before installing, keep the current value of setting 424 and write
 							// the new revision into it. If the install fails, the old value is
 							// written back. An empty previous value is never restored.
@@ -1205,7 +1205,7 @@ namespace inReach.Sync
 								{
 									try
 									{
-										new SyncRestClient.SyncRestClient(this._syncInfo.SyncURL, this._username, this._password).MarkFirmwareUpdated(this._imei.GetValueOrDefault(), firmware.VersionMajor, firmware.VersionMinor, firmware.VersionRev, new int?(firmware.FirmwareRevId));
+										new SyncRestClient.SyncRestClient(this._syncInfo.SyncURL, this._username, this._password).MarkFirmwareUpdated(this._imei.GetValueOrDefault(), firmware.VersionMajor, firmware.VersionMinor, firmware.VersionRev, firmware.FirmwareRevId);
 									}
 									catch (Exception ex)
 									{
@@ -1400,9 +1400,9 @@ namespace inReach.Sync
 					revision = parts[2];
 					appReportModel.DeviceVersion = this._deviceVersionInfo.firmwareVer;
 				}
-				appReportModel.FirmwareMajor = new int?(major);
-				appReportModel.FirmwareMinor = new int?(minor);
-				appReportModel.FirmwareRevision = new int?(revision);
+				appReportModel.FirmwareMajor = major;
+				appReportModel.FirmwareMinor = minor;
+				appReportModel.FirmwareRevision = revision;
 			}
 			// Needs _syncInfo to be set; a failure here propagates to the caller.
 			SyncRestClient.SyncRestClient syncRestClient = new SyncRestClient.SyncRestClient(this._syncInfo.SyncURL, this._username, this._password);
