@@ -633,8 +633,8 @@ namespace inReach.Sync
 					else
 					{
 						this._syncDevice.ChangeToAppMode();
-						bool imeiFlag = false;
-						DeviceVersion deviceVersion = this._syncDevice.GetIMEI(out imeiFlag);
+						bool possiblyCorrupt = false;
+						DeviceVersion deviceVersion = this._syncDevice.GetIMEI(out possiblyCorrupt);
 						if (deviceVersion != null)
 						{
 							this.haveDeviceVersionInfo(deviceVersion);
@@ -705,8 +705,8 @@ namespace inReach.Sync
 			{
 				if (!this._imei.HasValue)
 				{
-					bool imeiFlag;
-					this._imei = long.Parse(this._syncDevice.GetIMEI(out imeiFlag).serialNum);
+					bool possiblyCorrupt;
+					this._imei = long.Parse(this._syncDevice.GetIMEI(out possiblyCorrupt).serialNum);
 				}
 				this._syncInfo = this.getSyncInfo(this._imei.Value);
 			}
@@ -1224,7 +1224,7 @@ namespace inReach.Sync
 			ProductType productType = ProductType.Unknown;
 			if (dVersion != null)
 			{
-				string foundStr = (dVersion.productName ?? string.Empty).ToUpper();
+				string upperProductName = (dVersion.productName ?? string.Empty).ToUpper();
 				// These three checks are case-sensitive. The 3A and MINI checks below use the
 				// upper-cased copy, so they match any case.
 				if (dVersion.productName == "D1" || dVersion.productName == "inReach Bluetooth" || dVersion.productName == null)
@@ -1261,9 +1261,9 @@ namespace inReach.Sync
 						productType = ProductType.Explorer;
 					}
 				}
-				else if (foundStr.Contains("INREACH 3A"))
+				else if (upperProductName.Contains("INREACH 3A"))
 				{
-					if (foundStr.Contains("EX"))
+					if (upperProductName.Contains("EX"))
 					{
 						productType = ProductType.Explorer3;
 					}
@@ -1272,7 +1272,7 @@ namespace inReach.Sync
 						productType = ProductType.SE3;
 					}
 				}
-				else if (foundStr.Contains("MINI"))
+				else if (upperProductName.Contains("MINI"))
 				{
 					productType = ProductType.Mini;
 				}
