@@ -952,7 +952,7 @@ namespace inReach.Sync
 		{
 			string platformName = this.GetPlatformName();
 			SyncWeb syncWeb = new SyncWeb(this.AccountApiUrl);
-			return syncWeb.GetLatestSyncAppVersionInfo("SyncApp", platformName);
+			return syncWeb.GetLatestSyncAppVersionInfo(SyncManager._appName, platformName);
 		}
 
 		private string GetPlatformName()
@@ -1368,7 +1368,7 @@ namespace inReach.Sync
 		{
 			AppReportModel appReportModel = new AppReportModel
 			{
-				ApplicationName = "SyncApp",
+				ApplicationName = SyncManager._appName,
 				ApplicationVersion = this._appVersion,
 				Platform = this._platform.ToString(),
 				OSVersion = this.GetOSVersion(),
