@@ -34,17 +34,17 @@ namespace inReach.Sync
                 if (syncInfo != null)
                     return syncInfo;
             }
-            catch(ServerError ex1)
+            catch(ServerError ex)
             {
                 // Only a ServerError carrying a WebApiError is logged here; the exception is
                 // always rethrown with its original stack.
-                var testError = ex1.Error as WebApiError;
-                if(testError != null)
+                var webApiError = ex.Error as WebApiError;
+                if(webApiError != null)
                 {
-                    _log.Error(testError);
+                    _log.Error(webApiError);
                 }
 
-                _log.Error(testError);
+                _log.Error(webApiError);
                 throw;
             }
 
@@ -63,13 +63,13 @@ namespace inReach.Sync
                 if (res != null)
                     return res;
             }
-            catch(ServerError ex1)
+            catch(ServerError ex)
             {
                 // log the message
-                var testError = ex1.Error as WebApiError;
-                if (testError != null)
+                var webApiError = ex.Error as WebApiError;
+                if (webApiError != null)
                 {
-                    _log.Error(testError);
+                    _log.Error(webApiError);
                 }
 
                 throw;
