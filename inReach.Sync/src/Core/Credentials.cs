@@ -61,7 +61,7 @@ namespace inReach.Sync.Core
                 {
                     try
                     {
-                        result.Password = unEncode(SyncDeskSettings.Default.UserPassword, SyncDeskSettings.Default.Entropy);
+                        result.Password = decryptPassword(SyncDeskSettings.Default.UserPassword, SyncDeskSettings.Default.Entropy);
                         result.Username = SyncDeskSettings.Default.UserName;
                         result.Environment = SyncDeskSettings.Default.Environment;
                     }
@@ -108,7 +108,7 @@ namespace inReach.Sync.Core
                 if (platform == Platform.WINDOWS || platform == Platform.OSX)
                 {
                     SyncDeskSettings.Default.UserName = creds.Username;
-                    SyncDeskSettings.Default.UserPassword = convertPass(creds.Password, out entropy);
+                    SyncDeskSettings.Default.UserPassword = encryptPassword(creds.Password, out entropy);
                     SyncDeskSettings.Default.Entropy = entropy;
                     SyncDeskSettings.Default.Environment = creds.Environment;
                 }
@@ -135,7 +135,7 @@ namespace inReach.Sync.Core
         /// base64 characters. Only the same Windows user with the same entropy can decrypt it, so
         /// the ciphertext and entropy must always be stored together.
         /// </summary>
-        private static string convertPass(string pass, out string entropyBase64)
+        private static string encryptPassword(string pass, out string entropyBase64)
         {
             var plaintext = Encoding.UTF8.GetBytes(pass);
             var entropy = new byte[20];
@@ -156,7 +156,7 @@ namespace inReach.Sync.Core
         /// <summary>
         /// Throws if the user or the entropy differ from the ones used to encrypt.
         /// </summary>
-        private static string unEncode(string base64Cipher, string entropyBase64)
+        private static string decryptPassword(string base64Cipher, string entropyBase64)
         {
 
             var plaintext = ProtectedData.Unprotect(Convert.FromBase64String(base64Cipher),
