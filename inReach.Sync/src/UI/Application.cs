@@ -244,14 +244,14 @@ namespace inReach.Sync.UI
         {
             string lowerURL = url.ToLower();
             string lowerParamString = paramName.ToLower() + "=";
-            string[] parts1 = lowerURL.Split('?', '&');
+            string[] urlParts = lowerURL.Split('?', '&');
 
-            foreach (var part in parts1)
+            foreach (var part in urlParts)
             {
                 if (part.StartsWith(lowerParamString,StringComparison.InvariantCulture))
                 {
-                    string[] parts2 = part.Split('=');
-                    return parts2[1];
+                    string[] keyAndValue = part.Split('=');
+                    return keyAndValue[1];
                 }
             }
             return string.Empty;

@@ -31,7 +31,7 @@ namespace inReach.Sync.Utils
         static string GetMacVersionInfo()
         {
             // spawn the command 
-            using (Process proc2 = new Process()
+            using (Process proc = new Process()
             {
                 StartInfo =
                 {
@@ -42,13 +42,13 @@ namespace inReach.Sync.Utils
                 }
             })
             {
-                proc2.Start();
+                proc.Start();
                 // Reading all output before WaitForExit avoids blocking on a full pipe; the text
                 // keeps its trailing newline.
-                string output2 = proc2.StandardOutput.ReadToEnd();
-                proc2.WaitForExit();
+                string output = proc.StandardOutput.ReadToEnd();
+                proc.WaitForExit();
 
-                return output2;
+                return output;
             }
         }
 

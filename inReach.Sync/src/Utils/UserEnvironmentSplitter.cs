@@ -22,21 +22,21 @@ namespace inReach.Sync.Utils
             Parts res = new Parts {Name = trimmed, Domain = string.Empty, Environment = string.Empty};
 
             // Split name from the domain+environment
-            string[] parts1 = trimmed.Split(new[] {'@'});
+            string[] nameAndDomain = trimmed.Split(new[] {'@'});
             // With no '@', or more than one, the whole trimmed token is kept as Name with an empty
             // domain and environment.
-            if(parts1.Length < 2) return res;
-            if (parts1.Length != 2) return res;
+            if(nameAndDomain.Length < 2) return res;
+            if (nameAndDomain.Length != 2) return res;
 
-            res.Name = parts1[0].Trim();
+            res.Name = nameAndDomain[0].Trim();
  
             // Split the domain from the environment
-            string[] parts2 = parts1[1].Split(new[] { ':' });
-            res.Domain = parts2[0].Trim();
+            string[] domainAndEnvironment = nameAndDomain[1].Split(new[] { ':' });
+            res.Domain = domainAndEnvironment[0].Trim();
 
              // If the the environment was supplied, then grab it.
-             if(parts2.Length > 1)
-                res.Environment = String.Join(":", parts2, 1, parts2.Length - 1).Trim();
+             if(domainAndEnvironment.Length > 1)
+                res.Environment = String.Join(":", domainAndEnvironment, 1, domainAndEnvironment.Length - 1).Trim();
              else
                  // Hack alert! If there is no environment, see if the domain inherantly has it. 
                  // This occurs when having forward and loopback on same laptop (test, local) 
