@@ -17,18 +17,18 @@ namespace inReach.Sync.Utils
 
             // If it has a description string, then it is probably a COAST version
             // append that to the version string.
-            string desc = VersionInfo.AssemblyDescriptionStrict.ToString().Trim();
+            string desc = VersionInfo.AssemblyDescriptionStrict.Trim();
             // Only the first word of the description is appended, e.g. "1.0.91.2719" with "X12
             // build" gives "1.0.91.2719 (X12)".
             if (!String.IsNullOrWhiteSpace(desc))
             {
                 // Get the first part of the string, after the first space, title
-                string lvc = desc;
+                string firstWord = desc;
                 int space = desc.IndexOf(" ");
-                if (0 <= space) lvc = lvc.Substring(0, space).Trim();
+                if (0 <= space) firstWord = firstWord.Substring(0, space).Trim();
 
-                if (!String.IsNullOrEmpty(lvc))
-                    version += " (" + lvc + ")";
+                if (!String.IsNullOrEmpty(firstWord))
+                    version += " (" + firstWord + ")";
             }
 
             return version;
