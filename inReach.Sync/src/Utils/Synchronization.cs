@@ -126,7 +126,7 @@ namespace inReach.Sync.Utils
                     if (args != null && args.Length > 0 && args[0] != null)
                     {
                         // send signal to previously running app receiveUrl
-                        SignalReceiver sigRec = (SignalReceiver)Activator.GetObject(typeof(SignalReceiver), "ipc://com.aldefen.inreachSyncApp.signalingChannel/com.aldefen.inreachSyncApp.signalingObject");
+                        SignalReceiver sigRec = (SignalReceiver)Activator.GetObject(typeof(SignalReceiver), "ipc://" + SIGNALING_CHANNEL_NAME + "/" + SIGNALING_OBJECT_NAME);
                         sigRec.ReceiveUrl(args[0]);
                     }
                 }
