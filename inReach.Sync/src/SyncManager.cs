@@ -382,13 +382,7 @@ namespace inReach.Sync
 
 		private void SyncDevice_DeviceChangedEvent(SyncStatus status, string message = null, object data = null)
 		{
-			SyncManager._log.Info(string.Concat(new object[]
-			{
-				"SyncDevice_DeviceChangedEvent: ",
-				status,
-				", Message: ",
-				message
-			}));
+			SyncManager._log.Info("SyncDevice_DeviceChangedEvent: " + status + ", Message: " + message);
 			if (data != null && data is DeviceVersion)
 			{
 				this.haveDeviceVersionInfo(data as DeviceVersion);
@@ -520,7 +514,7 @@ namespace inReach.Sync
 				}
 				if (devInfo != null && !devInfo.BadImei())
 				{
-					SyncManager._log.InfoFormat("Synced to device: " + devInfo, new object[0]);
+					SyncManager._log.InfoFormat("Synced to device: " + devInfo);
 					this._devicePossiblyBricked = false;
 				}
 				if (devInfo.NoImei())
@@ -539,7 +533,7 @@ namespace inReach.Sync
 				// _deviceVersionInfo is not updated.
 				this._imei = long.Parse(devInfo.serialNum);
 				this.GetSyncInfoIfNeeded();
-				SyncManager._log.InfoFormat("Sync Url: " + this._syncInfo.SyncURL, new object[0]);
+				SyncManager._log.InfoFormat("Sync Url: " + this._syncInfo.SyncURL);
 				// Set only after sync info was fetched. On any failure above it keeps its previous
 				// value, and CheckAllSyncDataImpl stops if that is null.
 				this._deviceVersionInfo = devInfo;
@@ -999,15 +993,7 @@ namespace inReach.Sync
 			bool result;
 			if (firmwareByIMEI != null)
 			{
-				SyncManager._log.Info(string.Concat(new object[]
-				{
-					"Firmware update exists: ",
-					firmwareByIMEI.VersionMajor,
-					".",
-					firmwareByIMEI.VersionMinor,
-					".",
-					firmwareByIMEI.VersionRev
-				}));
+				SyncManager._log.Info("Firmware update exists: " + firmwareByIMEI.VersionMajor + "." + firmwareByIMEI.VersionMinor + "." + firmwareByIMEI.VersionRev);
 				// A same-version response is skipped for non-OneX devices unless
 				// ForceFirmwareUpdate is set. Example: device 2.10.3 and server 2.10.3 skip the
 				// update. OneX always reinstalls. The force flag is cleared after its first use,
