@@ -1042,7 +1042,7 @@ namespace inReach.Sync
 					// firmwareVer needs at least three numeric dot-separated parts; "2.10.3" gives
 					// major 2, minor 10, revision 3. Fewer parts or non-numeric parts throw.
 					int[] parts = (from s in this._deviceVersionInfo.firmwareVer.Split(".".ToCharArray())
-					select int.Parse(s)).ToArray<int>();
+					select int.Parse(s)).ToArray();
 					major = parts[0];
 					minor = parts[1];
 					revision = parts[2];
@@ -1271,7 +1271,7 @@ namespace inReach.Sync
 
 		private string _findLogFile()
 		{
-			FileAppender fileAppender = ((Hierarchy)LogManager.GetRepository()).Root.Appenders.OfType<FileAppender>().FirstOrDefault<FileAppender>();
+			FileAppender fileAppender = ((Hierarchy)LogManager.GetRepository()).Root.Appenders.OfType<FileAppender>().FirstOrDefault();
 			string result;
 			if (fileAppender == null)
 			{
@@ -1380,7 +1380,7 @@ namespace inReach.Sync
 				if (!string.IsNullOrEmpty(this._deviceVersionInfo.firmwareVer))
 				{
 					int[] parts = (from s in this._deviceVersionInfo.firmwareVer.Split(".".ToCharArray())
-					select int.Parse(s)).ToArray<int>();
+					select int.Parse(s)).ToArray();
 					major = parts[0];
 					minor = parts[1];
 					revision = parts[2];
@@ -1417,7 +1417,7 @@ namespace inReach.Sync
 						// RemoveSyncData is later inserted here, so it runs after those steps and
 						// after the factory reset step, but before the contacts, presets and quick
 						// texts steps.
-						int insertIndex = this._syncSteps.Count<SyncTaskStep>();
+						int insertIndex = this._syncSteps.Count();
 						if (!this._devicePossiblyBricked && this.SettingsManager.IsActivationPending())
 						{
 							SyncManager._log.Info("Detected activation is pending on device, adding WebAPI Factory Reset Step.");
@@ -1552,7 +1552,7 @@ namespace inReach.Sync
 							currTrackingInterval = this._syncDevice.GetCurrentTrackingInterval();
 						}
 						DeviceCommandsResponseModel cmds = rest.GetDeviceCommands(imei, currTrackingInterval);
-						if (cmds != null && cmds.DeviceCommands != null && cmds.DeviceCommands.Count<DeviceCommandsModel>() > 0)
+						if (cmds != null && cmds.DeviceCommands != null && cmds.DeviceCommands.Count() > 0)
 						{
 							this._syncSteps.Add(new SyncTaskStep
 							{
@@ -1564,7 +1564,7 @@ namespace inReach.Sync
 								}
 							});
 						}
-						if (this.UnassignedDevice && (this._syncSteps.Any((SyncTaskStep x) => x.Step == SyncStep.Firmware) || (cmds != null && cmds.DeviceCommands != null && cmds.DeviceCommands.Count<DeviceCommandsModel>() > 0)))
+						if (this.UnassignedDevice && (this._syncSteps.Any((SyncTaskStep x) => x.Step == SyncStep.Firmware) || (cmds != null && cmds.DeviceCommands != null && cmds.DeviceCommands.Count() > 0)))
 						{
 							rest.CheckDeviceOwned(imei);
 						}
